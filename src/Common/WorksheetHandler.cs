@@ -1,0 +1,51 @@
+using OfficeOpenXml;
+using System;
+using System.IO;
+
+namespace br.ixvanor.produto.mensagens.consumidor.Common
+{
+  public class WorksheetHandler
+  {
+    /// <summary>
+    /// The template file is opened read-write and must exist; the output file is created if
+    /// missing, and EPPlus saves the filled template into it.
+    /// </summary>
+    public static void Write(string templatePath, string path, Action<ExcelWorksheets> action)
+    {
+      using (FileStream stream = new FileStream(templatePath, FileMode.Open, FileAccess.ReadWrite))
+      {
+        using (FileStream stream2 = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+        {
+          using (ExcelPackage excelPackage = new ExcelPackage(stream2, stream))
+          {
+            ExcelWorksheets worksheets = excelPackage.Workbook.Worksheets;
+            action?.Invoke(worksheets);
+            excelPackage.Save();
+          }
+        }
+      }
+    }
+
+    /// <summary>
+    /// Calls the action once per row from firstRow to the last used row; an empty sheet has a null
+    /// Dimension and throws.
+    /// </summary>
+    public static void Read(string path, int worksheetIndex, Action<int, ExcelWorksheet> action, int firstRow)
+    {
+      using (FileStream fileStream = new FileStream(path, FileMode.Open))
+      {
+        using (ExcelPackage excelPackage = new ExcelPackage(fileStream))
+        {
+          // The worksheet index base follows the EPPlus Worksheets indexer.
+          ExcelWorksheet arg = excelPackage.Workbook.Worksheets[worksheetIndex];
+          int row = arg.Dimension.End.Row;
+          for (int i = firstRow; i <= row; i++)
+          {
+            Action<int, ExcelWorksheet> action2 = action;
+            action2?.Invoke(i, arg);
+          }
+        }
+      }
+    }
+  }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Data;
+
+namespace br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts
+{
+  /// <summary>
+  /// Internal exposes the wrapped IDbTransaction for APIs that need the raw transaction.
+  /// </summary>
+  public interface ITransactionWrapper : IDbTransaction, IDisposable
+  {
+    IDbTransaction Internal { get; }
+  }
+}

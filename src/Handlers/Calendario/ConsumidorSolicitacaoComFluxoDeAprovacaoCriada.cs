@@ -1,0 +1,42 @@
+using System;
+using br.ixvanor.produto.core.eventos.Produtos.LMS;
+using br.ixvanor.produto.infra.Logging;
+using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
+using Rebus;
+
+namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
+{
+    /// <summary>
+    /// Registered for created approval-flow requests; Process has an empty body, so the message is
+    /// consumed with no calendar change.
+    /// </summary>
+    public class ConsumidorSolicitacaoComFluxoDeAprovacaoCriada
+        : HandleMessageBase<SolicitacaoComFluxoDeAprovacaoCriada>
+    {
+        public ConsumidorSolicitacaoComFluxoDeAprovacaoCriada(IDbContext dbContext) : base(dbContext) { }
+
+        protected override void Process(SolicitacaoComFluxoDeAprovacaoCriada message)
+        {
+        }
+
+        /// <summary>
+        /// Runs the calendar script built from the message inside the given transaction; any
+        /// failure is rethrown unchanged to the caller.
+        /// </summary>
+        private void AtualizarCalendarioDosUsuarios(
+            SolicitacaoComFluxoDeAprovacaoCriada message,
+            ITransactionWrapper transaction)
+        {
+            try
+            {
+                _dbContext.Execute(ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message),
+                    null,
+                    transaction);
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+    }
+}

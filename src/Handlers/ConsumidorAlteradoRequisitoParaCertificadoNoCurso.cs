@@ -1,0 +1,39 @@
+namespace br.ixvanor.produto.mensagens.consumidor.Handlers
+{
+    using System;
+    using Dapper;
+    using br.ixvanor.produto.core.eventos.Produtos.LMS;
+    using DataAccess.Contracts;
+
+    /// <summary>
+    /// Recomputes pending-requirement records when certificate requirements change on a course.
+    /// </summary>
+    public class ConsumidorAlteradoRequisitoParaCertificadoNoCurso : HandleMessageBase<AlteradoRequisitoParaCertificadoNoCurso>
+    {
+        public ConsumidorAlteradoRequisitoParaCertificadoNoCurso(IDbContext dbContext) : base(dbContext) { }
+
+        protected override void Process(AlteradoRequisitoParaCertificadoNoCurso message)
+        {
+            if (message.TipoCurso == 2 && message.IdCurso > 0)
+            {
+                // A null IdUsuario makes this a course-wide recompute rather than a per-user one.
+                _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = default(int?), IdCursoOnline = message.IdCurso });
+            }
+        }
+
+        /// <summary>
+        /// This method is not called from Process.
+        /// </summary>
+        private void AtualizarCalendarioDosUsuarios(AlteradoRequisitoParaCertificadoNoCurso message, ITransactionWrapper transaction)
+        {
+            try
+            {
+                _dbContext.Execute(Calendario.ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message), transaction: transaction);
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+    }
+}

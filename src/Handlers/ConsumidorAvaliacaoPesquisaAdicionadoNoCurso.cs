@@ -1,0 +1,40 @@
+namespace br.ixvanor.produto.mensagens.consumidor.Handlers
+{
+    using System;
+    using System.Data;
+    using Dapper;
+    using br.ixvanor.produto.core.eventos.Produtos.LMS;
+    using DataAccess.Contracts;
+
+    /// <summary>
+    /// Refreshes the user links of an online course when a survey is added to it.
+    /// </summary>
+    public class ConsumidorAvaliacaoPesquisaAdicionadoNoCurso : HandleMessageBase<AvaliacaoPesquisaAdicionadoNoCurso>
+    {
+        public ConsumidorAvaliacaoPesquisaAdicionadoNoCurso(IDbContext dbContext) : base(dbContext) { }
+
+        protected override void Process(AvaliacaoPesquisaAdicionadoNoCurso message)
+        {
+            // Only a TipoCurso of 2 with a positive course id triggers work. Anything else is
+            // acknowledged and does nothing.
+            if (message.TipoCurso == 2 && message.IdCurso > 0)
+            {
+                // No user id is passed, so the procedure is called for the whole course.
+                _dbContext.Execute("PROC_AtualizarUsuarioEmRelCursoOnlineUsuarios", new { IdCursoOnline = message.IdCurso }, CommandType.StoredProcedure, true);
+            }
+
+        }
+
+        private void AtualizarCalendarioDosUsuarios(AvaliacaoPesquisaAdicionadoNoCurso message, ITransactionWrapper transaction)
+        {
+            try
+            {
+                _dbContext.Execute(Calendario.ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message), transaction: transaction);
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+    }
+}

@@ -1,0 +1,149 @@
+using br.ixvanor.produto.core.dominio.Core.Extensions;
+using br.ixvanor.produto.core.dominio.Core.ObjetosValor;
+using br.ixvanor.produto.core.eventos.Produtos.Core;
+using br.ixvanor.produto.mensagens.consumidor.Common;
+using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
+using log4net;
+using OfficeOpenXml;
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace br.ixvanor.produto.mensagens.consumidor.Handlers
+{
+    public partial class ConsumidorImportacaoUsuarioCriada : HandleMessageBase<ImportacaoUsuarioCriada>
+    {
+        #region Methods
+        private OperationListResult<ExcelDataRow> Process(string path, bool allowNulls, bool isComplete)
+        {
+            var processedRows = new List<ExcelDataRow>();
+
+            // Reads the first worksheet starting at row 3, since the first two rows are treated as
+            // headers.
+            WorksheetHandler.Read(path, 1, (rowIndex, worksheet) => {
+                dynamic dataRow = new ExcelDataRow(rowIndex, SPREADSHEET_COLUMNS, worksheet.Cells, true);
+                var result = Validate(dataRow, allowNulls: allowNulls, isComplete: isComplete, worksheet: worksheet) as string;
+
+                // A row that fails validation is still added, with its error attached, so the
+                // error log can list every row.
+                if (result.IsNotEmpty())
+                    dataRow.SetError(result);
+
+                processedRows.Add(dataRow);
+            }, 3);
+
+            _log.Debug($"[DEBUG] Processada planilha de usuarios com {processedRows.Count} linhas.");
+
+            // Always reports success. Row errors are carried on the rows themselves.
+            return OperationListResult<ExcelDataRow>.Create(processedRows, true, "");
+        }
+
+        private OperationListResult<ExcelDataRow> ImportErrorHandle(OperationListResult<ExcelDataRow> operation, dynamic import)
+        {
+            _log.Debug("[DEBUG] Executando 'ImportErrorHandle'.");
+
+            //Se foram encontrados erros, preenche a tabela ImportacaoUsuario.
+            if (!operation.Success)
+            {
+                _log.Debug("[DEBUG] Atualizando erros na importacao");
+                try
+                {
+                    var parameters = new
+                    {
+                        id = import.Id,
+                        situacao = ImportacaoUsuarioSituacao.Erro.ToString(),
+                        log = Path.GetFileName(operation.ErrorLogPath)
+                    };
+
+                    // Only the file name of the log is stored, not its full path.
+                    _dbContext.Execute("UPDATE ImportacaoUsuario SET Situacao = @situacao, NomeArquivoLog = @log WHERE id = @id", parameters);
+                }
+                catch (Exception ex)
+                {
+                    _log.Error("Erro ao atualizar erros na importacao", ex);
+                    // A failed update is reported as a failed operation that keeps the processed
+                    // rows. The error log name is dropped.
+                    return OperationListResult<ExcelDataRow>.Create(operation.Items, false, "");
+                }
+            }
+
+            return operation;
+        }
+
+        private OperationListResult<ExcelDataRow> GenerateUnexpectedErrorLog(int id, Exception exception)
+        {
+            // The second-level timestamp keeps log names distinct, for example 05032024_142501.
+            // Two failures within the same second would produce the same name.
+            var time = DateTime.Now.ToString("ddMMyyyy_HHmmss");
+            var logPath = $"{LOG_DIRECTORY}\\log_erro_inesperado_{time}.xlsx";
+            var templateLog = $"{TEMPLATE_INCONSISTENCY_LOG}";
+
+            _log.Debug("[DEBUG] Gerando log erro inesperado...");
+
+            WorksheetHandler.Write(templateLog, logPath, worksheets =>
+            {
+                var worksheet = worksheets[1];
+                // Row 2 is written because the template's first row is taken as the header. Row
+                // number 0 marks an error that belongs to no spreadsheet row.
+                worksheet.Cells[2, 1].Value = 0;
+                worksheet.Cells[2, 2].Value = $"Mensagem: {exception.Message} \r\n StackTrace:{exception.StackTrace} \r\n Source:{exception.Source}";
+            });
+
+            _log.Debug($"[DEBUG] Gerado log erro inesperado em: {logPath}.");
+
+            // Returns no rows and a failed result carrying the log file name, so ImportErrorHandle
+            // can record it on the import.
+            return OperationListResult<ExcelDataRow>.Create(new List<ExcelDataRow>(), false, Path.GetFileName(logPath));
+        }
+
+        private OperationListResult<ExcelDataRow> UpdateImportData(OperationListResult<ExcelDataRow> operation, dynamic import)
+        {
+            _log.Debug("[DEBUG] Executando 'UpdateImportData'.");
+
+            // A failed operation is passed through untouched, so the error status set earlier is
+            // never overwritten with a waiting stage.
+            if (!operation.Success)
+            {
+                _log.Debug("[DEBUG] Cancelada atualizacao da importacao.");
+                return operation;
+            }
+
+            _log.Debug("[DEBUG] Atualizando dados importacao");
+
+            try
+            {
+                // Full imports go to AguardandoMapeamento while any vocabulary row is not
+                // 'confirmado', and to AguardandoRegrasSenha otherwise. Simple imports always go
+                // to AguardandoRegrasSenha. Any other Tipo falls through the CASE and sets
+                // Situacao to NULL. The count covers every vocabulary row, not just those of this
+                // import.
+                string cmd = @" UPDATE iu
+                                    SET Situacao = CASE WHEN iu.Tipo = 'completa' AND t.Total = 0 
+		                                THEN 'AguardandoRegrasSenha'
+		                                WHEN iu.Tipo = 'completa' AND t.Total > 0 
+		                                THEN 'AguardandoMapeamento'
+		                                WHEN iu.Tipo = 'simples'
+		                                THEN 'AguardandoRegrasSenha' END
+                                  FROM ImportacaoUsuario iu (NOLOCK)
+                                  CROSS JOIN (SELECT COUNT(1) Total
+			                                    FROM ImportacaoUsuarioVocabulario (NOLOCK)
+			                                   WHERE Situacao != 'confirmado') t
+                                 WHERE iu.Id = @id";
+
+                var parameters = new
+                {
+                    id = import.Id
+                };
+
+                _dbContext.Execute(cmd, parameters);
+            }
+            catch (Exception ex)
+            {
+                _log.Error("Erro ao atualizar dados da importacao", ex);
+                return OperationListResult<ExcelDataRow>.Create(operation.Items, false, "");
+            }
+            return operation;
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,153 @@
+using br.ixvanor.produto.core.dominio.Core.DTO.Integracao;
+using br.ixvanor.produto.core.dominio.Core.DTO.Integracao.Usuario;
+using IxvaNor.Produto.WebApi.Models.IntegrarUsuario;
+using br.ixvanor.produto.core.dominio.Core.ObjetosValor;
+using br.ixvanor.produto.core.eventos.Produtos.Core;
+using br.ixvanor.produto.mensagens.consumidor.Models;
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
+
+namespace br.ixvanor.produto.mensagens.consumidor.Handlers
+{
+    public partial class ConsumidorImportacaoUsuarioProcessar : HandleMessageBase<ImportacaoUsuarioProcessar>
+    {
+        public ResultadosDaIntegracao IntegrarDados(IEnumerable<IntegrarUsuarioViewModel> dados, dynamic import)
+        {
+            this._log.Debug("Método IntegrarDados a executar");
+            try
+            {
+                // A fresh result holder for each call, so results from an earlier import are not
+                // carried into this one.
+                this._resultadosDaIntegracao = new ResultadosDaIntegracao();
+                this._resultadosDaIntegracao.ResultadoIntegracaoUsuarios = this.IntegrarDadosUsuarios(dados, import);
+                this._log.Debug("Método IntegrarDados concluído");
+                return this._resultadosDaIntegracao;
+            }
+            catch (Exception e)
+            {
+                this._log.Error(string.Format("Método IntegrarDados gerou exception: {0}, InnerException: {1}", (object)e.Message, (object)e.InnerException?.Message));
+                // Only the message is rethrown. The original stack trace and the inner exception
+                // are logged above but not passed on.
+                throw new Exception(e.Message);
+            }
+        }
+        
+        private ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO> IntegrarDadosUsuarios(IEnumerable<IntegrarUsuarioViewModel> dados, dynamic import)
+        {
+            this._log.Debug("Método IntegrarDadosUsuarios a executar");
+            IEnumerable<IntegrarUsuarioViewModel> integrarUsuarioViewModels = this.OrdenarUsuarios(dados);
+
+            // The batch size comes from app settings on every call, and it is read before any
+            // batch is built.
+            var quantidadeRegistrosEnvio = ConfigurationManager.AppSettings["QuantidadeDeRegistrosPorEnvio"].ToString();
+
+            List<IntegrarUsuarioViewModel> integrarUsuarioViewModelList = new List<IntegrarUsuarioViewModel>();
+            List<ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO>> usuarioDaIntegracaoDtoList = new List<ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO>>();
+            // The loop ends once every ordered record has been added to the sent list. Each batch
+            // is added only after its web service call returns.
+            while (integrarUsuarioViewModels.Count<IntegrarUsuarioViewModel>() > integrarUsuarioViewModelList.Count<IntegrarUsuarioViewModel>())
+            {
+                this._log.Debug("While do método IntegrarDadosUsuarios");
+                ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO> usuarioDaIntegracaoDto = new ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO>();
+                // Each pass skips the records already sent and takes the next batch. With 250
+                // records and a setting of 100, three calls go out, carrying 100, 100 and 50
+                // records.
+                IEnumerable<IntegrarUsuarioViewModel> dados1 = integrarUsuarioViewModels.Skip<IntegrarUsuarioViewModel>(integrarUsuarioViewModelList.Count<IntegrarUsuarioViewModel>()).Take<IntegrarUsuarioViewModel>(Convert.ToInt32(quantidadeRegistrosEnvio));
+                IntegracaoUsuariosViewModel model = new IntegracaoUsuariosViewModel();
+                model.Dados = dados1;
+                // Each batch is stamped with local time when it is built, so batches from one
+                // import carry different stamps.
+                model.Timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
+                this._log.Debug("Chamada do método IntegrarUsuariosWebApi");
+                usuarioDaIntegracaoDto = this.IntegrarUsuarioWebApi(model, import);
+                usuarioDaIntegracaoDtoList.Add(usuarioDaIntegracaoDto);
+                integrarUsuarioViewModelList.AddRange(dados1);
+            }
+            return this.OrganizarRetornoIntegracaoWebApi(usuarioDaIntegracaoDtoList);
+        }
+
+        private ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO> OrganizarRetornoIntegracaoWebApi(IEnumerable<ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO>> listaRetorno)
+        {
+            try
+            {
+                var retornoIntegracao = new ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO>();
+                // These queries are lazy. They are evaluated by the Join and AddRange calls below,
+                // so every item in listaRetorno must have non-null record lists.
+                var erros = from x in listaRetorno
+                            select x.ErroGeral?.MensagemDeErro;
+                var registroCadastrado = from x in listaRetorno
+                                         from y in x.RegistrosCadastrados
+                                         select y;
+                var registroAlterado = from x in listaRetorno
+                                       from y in x.RegistrosAlterados
+                                       select y;
+                var registroComErro = from x in listaRetorno
+                                      from y in x.RegistrosComErro
+                                      select y;
+                var errogeral = new ErroNaIntegracaoDTO();
+
+                // Batches with no general error give null, and Join writes null as empty. With
+                // three batches where only the second failed, the result is "; msg; ".
+                errogeral.MensagemDeErro = string.Join("; ", erros);
+
+                retornoIntegracao.ErroGeral = errogeral;
+                retornoIntegracao.RegistrosCadastrados.AddRange(registroCadastrado);
+                retornoIntegracao.RegistrosAlterados.AddRange(registroAlterado);
+                retornoIntegracao.RegistrosComErro.AddRange(registroComErro);
+
+                return retornoIntegracao;
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// The output order is: users with no usable leader first, then users whose leader is not
+        /// in the input, then users led by those, level by level. A leader in the input is
+        /// therefore always sent before the users it leads.
+        /// </summary>
+        private IEnumerable<IntegrarUsuarioViewModel> OrdenarUsuarios(IEnumerable<IntegrarUsuarioViewModel> registrosNumerados)
+        {
+            this._log.Debug("Método OrdenarUsuarios a executar");
+            List<IntegrarUsuarioViewModel> integrarUsuarioViewModelList = new List<IntegrarUsuarioViewModel>();
+            // A leader is usable only if it has a document with a non-blank number and a defined
+            // DocumentoTipo. Users without one go first.
+            IEnumerable<IntegrarUsuarioViewModel> datas = registrosNumerados.Where<IntegrarUsuarioViewModel>((Func<IntegrarUsuarioViewModel, bool>)(x => x.Lider == null || x.Lider.Documento == null || string.IsNullOrWhiteSpace(x.Lider.Documento.Numero) ||
+            !Enum.IsDefined(typeof(DocumentoTipo), x.Lider.Documento.Tipo)));
+            integrarUsuarioViewModelList.AddRange(datas);
+            // Users whose leader matches no record's document by number and type. The leader is
+            // outside this import, so nothing here has to be sent before them.
+            IEnumerable<IntegrarUsuarioViewModel> lideres = registrosNumerados.Where<IntegrarUsuarioViewModel>((Func<IntegrarUsuarioViewModel, bool>)(x => x.Lider != null && x.Lider.Documento != null && !string.IsNullOrWhiteSpace(x.Lider.Documento.Numero) && Enum.IsDefined(typeof(DocumentoTipo), x.Lider.Documento.Tipo) && Enumerable.All<IntegrarUsuarioViewModel>(Enumerable.Where<IntegrarUsuarioViewModel>(registrosNumerados, (Func<IntegrarUsuarioViewModel, bool>)(y => y.Documento != null)), (Func<IntegrarUsuarioViewModel, bool>)(y => y.Documento.Numero != x.Lider.Documento.Numero || y.Documento.Tipo != x.Lider.Documento.Tipo))));
+            integrarUsuarioViewModelList.AddRange(lideres);
+            // Passing the list built so far seeds the walk down the leadership levels.
+            integrarUsuarioViewModelList.AddRange(this.ObterUsuariosLiderados(registrosNumerados, integrarUsuarioViewModelList));
+            this._log.Debug("Método OrdenarUsuarios executado");
+            return (IEnumerable<IntegrarUsuarioViewModel>)integrarUsuarioViewModelList;
+        }
+
+        /// <summary>
+        /// This adds the users led by anyone in lideres, then recurses with them as the next
+        /// leaders. It stops at the first level that adds nobody. A user whose leader chain never
+        /// reaches an earlier group is left out.
+        /// </summary>
+        private IEnumerable<IntegrarUsuarioViewModel> ObterUsuariosLiderados(IEnumerable<IntegrarUsuarioViewModel> registrosNumerados, IEnumerable<IntegrarUsuarioViewModel> lideres)
+        {
+            List<IntegrarUsuarioViewModel> integrarUsuarioViewModelList1 = new List<IntegrarUsuarioViewModel>();
+            // Leader matching uses both document number and type. Records without a document
+            // cannot act as leaders.
+            List<IntegrarUsuarioViewModel> list = Enumerable.ToList<IntegrarUsuarioViewModel>(Enumerable.Where<IntegrarUsuarioViewModel>(registrosNumerados, (Func<IntegrarUsuarioViewModel, bool>)(x => x.Lider != null && x.Lider.Documento != null && !string.IsNullOrWhiteSpace(x.Lider.Documento.Numero) && Enum.IsDefined(typeof(DocumentoTipo), x.Lider.Documento.Tipo) && Enumerable.Any<IntegrarUsuarioViewModel>(Enumerable.Where<IntegrarUsuarioViewModel>(lideres, (Func<IntegrarUsuarioViewModel, bool>)(y => y.Documento != null)), (Func<IntegrarUsuarioViewModel, bool>)(y => y.Documento.Numero == x.Lider.Documento.Numero && y.Documento.Tipo == x.Lider.Documento.Tipo)))));
+            integrarUsuarioViewModelList1.AddRange((IEnumerable<IntegrarUsuarioViewModel>)list);
+            if (Enumerable.Any<IntegrarUsuarioViewModel>((IEnumerable<IntegrarUsuarioViewModel>)list))
+            {
+                List<IntegrarUsuarioViewModel> integrarUsuarioViewModelList2 = integrarUsuarioViewModelList1;
+                IEnumerable<IntegrarUsuarioViewModel> usuariosLiderados = this.ObterUsuariosLiderados(registrosNumerados, (IEnumerable<IntegrarUsuarioViewModel>)list);
+                integrarUsuarioViewModelList2.AddRange(usuariosLiderados);
+            }
+            return (IEnumerable<IntegrarUsuarioViewModel>)integrarUsuarioViewModelList1;
+        }
+    }
+}
