@@ -54,8 +54,23 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
             return DoExecute(connection => connection.Execute(command), persistConnection);
         }
 
-        public int Execute(string sql, object param, IDbTransaction transaction, bool persistConnection = true)
+        public int Execute(string sql, object param)
         {
+            return Execute(sql, param, true);
+        }
+
+        public int Execute(string sql, object param = null, IDbTransaction transaction = null, bool persistConnection = true, bool useStoredProcedure = false, bool useTransaction = false, bool shouldConvertComandTypeToStoredProcedure = false)
+        {
+            if (useTransaction && transaction == null)
+            {
+                using (var currentTransaction = GetCurrentTransaction())
+                {
+                    var result = Execute(sql, param, currentTransaction, persistConnection, useStoredProcedure);
+                    currentTransaction.Commit();
+                    return result;
+                }
+            }
+
             // The wrapper is unwrapped to the provider transaction, because the provider command
             // expects its own transaction type.
             var transactionWrapper = transaction as ITransactionWrapper;
@@ -64,11 +79,18 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
                 transaction = transactionWrapper.Internal;
             }
 
+            // Only a bare procedure name can run as a stored procedure; "EXEC PROC_X @a" and the
+            // calendar scripts call their procedures as text.
+            var commandType = (useStoredProcedure || shouldConvertComandTypeToStoredProcedure) && !sql.Trim().Any(char.IsWhiteSpace)
+                ? CommandType.StoredProcedure
+                : CommandType.Text;
+
             var command = new
                 CommandDefinition(sql,
                 param,
                 transaction: transaction,
-                commandTimeout: ConnectionManager.DbCommandTimeout);
+                commandTimeout: ConnectionManager.DbCommandTimeout,
+                commandType: commandType);
 
             OnExecutingCommand(command);
             return DoExecute(connection => connection.Execute(command), persistConnection);
@@ -203,7 +225,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
         /// Dapper buffers Query results by default, so closing the connection afterwards does not
         /// cut off the rows.
         /// </summary>
-        public IEnumerable<T> Query<T>(string sql, object param, bool persistConnection = true)
+        public IEnumerable<dynamic> Query(string sql, object param)
+        {
+            return Query<dynamic>(sql, param);
+        }
+
+        public IEnumerable<T> Query<T>(string sql, object param = null, bool persistConnection = true)
         {
             var command = new
                 CommandDefinition(sql,

@@ -1,5 +1,4 @@
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
-using br.ixvanor.produto.mensagens.consumidor.Dtos.AulaEvento;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
-using br.ixvanor.produto.core.dominio.Core.Entidades;
-using br.ixvanor.produto.core.dominio.Core.Interfaces.Enumeradores;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Helpers
 {

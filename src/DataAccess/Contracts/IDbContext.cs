@@ -50,6 +50,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts
     /// </remarks>
     int Execute(string sql, object param, bool persistConnection = true, int? timeoutSeconds = null);
 
+    int Execute(string sql, object param);
+
     /// <summary>
     /// Dapper's Execute method wrapper. Executes sql within specified transaction
     /// </summary>
@@ -57,10 +59,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts
     /// <param name="param">The param.</param>
     /// <param name="transaction">The transaction.</param>
     /// <param name="persistConnection">if set to <c>true</c> [persist connection].</param>
+    /// <param name="useStoredProcedure">Runs a bare procedure name as a stored procedure; an "EXEC ..." text or a script runs as text.</param>
+    /// <param name="useTransaction">With no transaction given, runs in the current transaction and commits it.</param>
+    /// <param name="shouldConvertComandTypeToStoredProcedure">The same as useStoredProcedure.</param>
     /// <returns>
     /// Result of execution
     /// </returns>
-    int Execute(string sql, object param, IDbTransaction transaction, bool persistConnection = true);
+    int Execute(string sql, object param = null, IDbTransaction transaction = null, bool persistConnection = true, bool useStoredProcedure = false, bool useTransaction = false, bool shouldConvertComandTypeToStoredProcedure = false);
 
     /// <summary>
     /// Dapper's Execute method wrapper. Executes sql using connection with custom command type.
@@ -158,7 +163,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts
     /// <param name="param">The param.</param>
     /// <param name="persistConnection">if set to <c>true</c> [persist connection].</param>
     /// <returns>Collection of strongly typed objects</returns>
-    IEnumerable<T> Query<T>(string sql, object param, bool persistConnection = true);
+    IEnumerable<T> Query<T>(string sql, object param = null, bool persistConnection = true);
+
+    /// <summary>
+    /// Dapper's Query method wrapper that reads the rows as dynamic objects
+    /// </summary>
+    IEnumerable<dynamic> Query(string sql, object param);
 
     /// <summary>
     /// Dapper's Query method wrapper. Executes within specified transaction

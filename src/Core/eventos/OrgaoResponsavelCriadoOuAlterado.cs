@@ -1,0 +1,7 @@
+namespace br.ixvanor.produto.core.eventos
+{
+    public class OrgaoResponsavelCriadoOuAlterado
+    {
+        public int IdOrgaoResponsavel { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.CMS
+{
+    public class ConteudoAlterado
+    {
+        public int IdConteudo { get; set; }
+    }
+}

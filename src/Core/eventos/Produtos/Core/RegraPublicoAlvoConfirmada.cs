@@ -1,0 +1,7 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.Core
+{
+    public class RegraPublicoAlvoConfirmada
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.Core
+{
+    public class RegraPublicoAlvoCriada
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.Core
+{
+    public class RegraPublicoItemRemovido
+    {
+        public string RegraExclusao { get; set; }
+
+        public string Tipo { get; set; }
+
+        public int IdPublico { get; set; }
+
+        public int IdItem { get; set; }
+
+        public int IdRegra { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.LMS
+{
+    public class AlteradoRequisitoParaCertificadoNoCurso
+    {
+        public int IdAvaliacaoPesquisa { get; set; }
+
+        public int IdCurso { get; set; }
+
+        public int TipoCurso { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.LMS
+{
+    public class CursoInativado
+    {
+        public int IdCurso { get; set; }
+    }
+}

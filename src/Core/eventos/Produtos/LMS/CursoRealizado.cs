@@ -1,0 +1,11 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.LMS
+{
+    public class CursoRealizado
+    {
+        public int IdCurso { get; set; }
+
+        public int IdUsuario { get; set; }
+
+        public int TipoCurso { get; set; }
+    }
+}

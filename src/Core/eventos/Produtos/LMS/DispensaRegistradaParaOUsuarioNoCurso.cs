@@ -1,0 +1,9 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.LMS
+{
+    public class DispensaRegistradaParaOUsuarioNoCurso
+    {
+        public int IdCurso { get; set; }
+
+        public int IdUsuario { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.LMS
+{
+    public class TurmaOnlineInativada : TurmaOnlineEvento
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace br.ixvanor.produto.core.eventos.Produtos.LMS
+{
+    public class UsuariosRemovidosDeCursoPresencial
+    {
+        public int IdCursoPresencial { get; set; }
+
+        public IEnumerable<int> IdsDosUsuarios { get; set; }
+    }
+}

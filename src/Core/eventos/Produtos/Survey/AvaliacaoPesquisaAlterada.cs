@@ -1,0 +1,7 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.Survey
+{
+    public class AvaliacaoPesquisaAlterada
+    {
+        public int IdAvaliacaoPesquisa { get; set; }
+    }
+}

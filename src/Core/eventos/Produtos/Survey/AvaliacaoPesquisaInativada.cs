@@ -1,0 +1,6 @@
+namespace br.ixvanor.produto.core.eventos.Produtos.Survey
+{
+    public class AvaliacaoPesquisaInativada : AvaliacaoPesquisaEvento
+    {
+    }
+}

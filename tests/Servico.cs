@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using br.ixvanor.produto.core.dominio.ControleDeCache;
+using br.ixvanor.produto.mensagens.consumidor.Initializers;
+using br.ixvanor.produto.mensagens.consumidor.Servicos;
+using Castle.Windsor;
+using Castle.Windsor.Installer;
+using Dapper;
+using log4net.Config;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Rebus;
+using Xunit;
+
+namespace br.ixvanor.produto.mensagens.consumidor.Tests
+{
+    /// <summary>
+    /// The SQL Server stand-in on a free port, then the service wired as Program does it: log4net,
+    /// the Windsor container with its installer (which starts the bus on its folder queue), the
+    /// cache refresh and the Web API URL update.
+    /// </summary>
+    public sealed class Servico : IDisposable
+    {
+        private static readonly JsonSerializerSettings Json = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
+        private readonly Process _sqlServer;
+        private readonly IWindsorContainer _container;
+        private readonly string _fila;
+        private readonly string _filaDeErro;
+        private readonly string _journal;
+
+        public string Raiz { get; }
+        public string Pasta { get; }
+        public string StringDeConexao { get; }
+
+        public Servico()
+        {
+            Raiz = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(Raiz, "stubs", "SqlServer", "server.py")))
+            {
+                Raiz = Path.GetDirectoryName(Raiz.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            Pasta = Path.Combine(Path.GetTempPath(), "consumidor-testes-" + Guid.NewGuid().ToString("n"));
+            Directory.CreateDirectory(Pasta);
+            _fila = Path.Combine(Pasta, "fila");
+            _filaDeErro = Path.Combine(Pasta, "fila.erro");
+            _journal = Path.Combine(Pasta, "journal.jsonl");
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var porta = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            _sqlServer = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\" \"{3}\" \"{4}\"",
+                Path.Combine(Raiz, "stubs", "SqlServer", "server.py"), porta, Path.Combine(Pasta, "produto.sqlite"), _journal,
+                Path.Combine(Raiz, "src", "Database", "schema.sql")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            string linha;
+            while ((linha = _sqlServer.StandardOutput.ReadLine()) != "ready")
+            {
+                if (linha == null)
+                {
+                    throw new InvalidOperationException("The SQL Server stand-in did not start");
+                }
+            }
+
+            StringDeConexao = string.Format("Data Source=127.0.0.1,{0};Initial Catalog=produto;User ID=consumidor;Password=consumidor", porta);
+            var config = ConfigurationManager.OpenMappedExeConfiguration(
+                new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None);
+            config.ConnectionStrings.ConnectionStrings["default"].ConnectionString = StringDeConexao;
+            var rebus = (Rebus.Configuration.RebusConfigurationSection)config.GetSection("rebus");
+            rebus.InputQueue = _fila;
+            rebus.ErrorQueue = _filaDeErro;
+            config.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection("connectionStrings");
+            ConfigurationManager.RefreshSection("rebus");
+
+            XmlConfigurator.Configure();
+            _container = new WindsorContainer().Install(FromAssembly.Containing<WindsorConfigurator>());
+            new ServicoDeCache().Execute();
+            new Utilitario().ConfiguraUrlWebAPI();
+            _container.Resolve<MessageService>().Start();
+        }
+
+        /// <summary>
+        /// Drops the message into the input queue, waits until the bus has taken it, and returns
+        /// the requests that reached the stand-in meanwhile. Fails when the message ends in the
+        /// error queue.
+        /// </summary>
+        public List<Pedido> Envie(object mensagem)
+        {
+            var antes = Pedidos().Count;
+            var nome = DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + "-" + Guid.NewGuid().ToString("n") + ".json";
+            var temporario = Path.Combine(Pasta, nome + ".tmp");
+            File.WriteAllText(temporario, JsonConvert.SerializeObject(mensagem, Json));
+            File.Move(temporario, Path.Combine(_fila, nome));
+
+            var limite = DateTime.UtcNow.AddSeconds(60);
+            while (File.Exists(Path.Combine(_fila, nome)))
+            {
+                Assert.True(DateTime.UtcNow < limite, "The bus did not take " + mensagem.GetType().Name);
+                Thread.Sleep(50);
+            }
+            Assert.False(File.Exists(Path.Combine(_filaDeErro, nome)), mensagem.GetType().Name + " ended in the error queue");
+            return Pedidos().Skip(antes).ToList();
+        }
+
+        public List<Pedido> Pedidos()
+        {
+            using (var stream = new FileStream(_journal, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd().Split('\n').Where(l => l.Trim().Length > 0).Select(l => new Pedido(JObject.Parse(l))).ToList();
+            }
+        }
+
+        public int Execute(string sql, object param = null)
+        {
+            using (var conexao = new SqlConnection(StringDeConexao))
+            {
+                return conexao.Execute(sql, param);
+            }
+        }
+
+        public List<T> Consulte<T>(string sql, object param = null)
+        {
+            using (var conexao = new SqlConnection(StringDeConexao))
+            {
+                return conexao.Query<T>(sql, param).ToList();
+            }
+        }
+
+        public void Dispose()
+        {
+            _container.Resolve<IBus>().Dispose();
+            _container.Dispose();
+            if (!_sqlServer.HasExited)
+            {
+                _sqlServer.Kill();
+            }
+            _sqlServer.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// One request in the stand-in's journal.
+    /// </summary>
+    public class Pedido
+    {
+        public Pedido(JObject linha)
+        {
+            Tipo = (string)linha["kind"];
+            Sql = (string)linha["sql"];
+            Transacao = (string)linha["tran"];
+            Resultado = (string)linha["outcome"];
+            Parametros = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (var parametro in (JArray)linha["params"] ?? new JArray())
+            {
+                Parametros[((string)parametro["name"]).TrimStart('@')] = ((JValue)parametro["value"]).Value;
+            }
+        }
+
+        public string Tipo { get; }
+        public string Sql { get; }
+        public string Transacao { get; }
+        public string Resultado { get; }
+        public Dictionary<string, object> Parametros { get; }
+
+        public object this[string parametro] => Parametros[parametro];
+
+        public override string ToString()
+        {
+            return Sql + " " + string.Join(", ", Parametros.Select(p => "@" + p.Key + "=" + (p.Value ?? "NULL")));
+        }
+    }
+
+    [CollectionDefinition("Servico")]
+    public class ServicoCollection : ICollectionFixture<Servico>
+    {
+    }
+}
