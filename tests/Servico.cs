@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -8,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Xml.Linq;
 using br.ixvanor.produto.core.dominio.ControleDeCache;
 using br.ixvanor.produto.mensagens.consumidor.Initializers;
 using br.ixvanor.produto.mensagens.consumidor.Servicos;
@@ -17,7 +17,6 @@ using Dapper;
 using log4net.Config;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Rebus;
 using Xunit;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Tests
@@ -31,7 +30,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
     {
         private static readonly JsonSerializerSettings Json = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
         private readonly Process _sqlServer;
-        private readonly IWindsorContainer _container;
+        private AppDomain _dominio;
+        private Anfitriao _anfitriao;
         private readonly string _fila;
         private readonly string _filaDeErro;
         private readonly string _journal;
@@ -63,8 +63,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 Path.Combine(Raiz, "src", "Database", "schema.sql")))
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             });
+            _sqlServer.ErrorDataReceived += (sender, e) => { };
+            _sqlServer.BeginErrorReadLine();
             string linha;
             while ((linha = _sqlServer.StandardOutput.ReadLine()) != "ready")
             {
@@ -75,21 +78,41 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             }
 
             StringDeConexao = string.Format("Data Source=127.0.0.1,{0};Initial Catalog=produto;User ID=consumidor;Password=consumidor", porta);
-            var config = ConfigurationManager.OpenMappedExeConfiguration(
-                new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None);
-            config.ConnectionStrings.ConnectionStrings["default"].ConnectionString = StringDeConexao;
-            var rebus = (Rebus.Configuration.RebusConfigurationSection)config.GetSection("rebus");
-            rebus.InputQueue = _fila;
-            rebus.ErrorQueue = _filaDeErro;
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("connectionStrings");
-            ConfigurationManager.RefreshSection("rebus");
+            try
+            {
+                _dominio = AppDomain.CreateDomain("servico", null, new AppDomainSetup
+                {
+                    ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                    ConfigurationFile = Configuracao()
+                });
+                _anfitriao = (Anfitriao)_dominio.CreateInstanceAndUnwrap(typeof(Anfitriao).Assembly.FullName, typeof(Anfitriao).FullName);
+                _anfitriao.Inicie();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+        }
 
-            XmlConfigurator.Configure();
-            _container = new WindsorContainer().Install(FromAssembly.Containing<WindsorConfigurator>());
-            new ServicoDeCache().Execute();
-            new Utilitario().ConfiguraUrlWebAPI();
-            _container.Resolve<MessageService>().Start();
+        /// <summary>
+        /// The tests' app config with the stand-in's port and this run's queue folders.
+        /// </summary>
+        private string Configuracao()
+        {
+            var config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString", StringDeConexao);
+            config.Root.Element("rebus").SetAttributeValue("inputQueue", _fila);
+            config.Root.Element("rebus").SetAttributeValue("errorQueue", _filaDeErro);
+            var appSettings = config.Root.Element("appSettings");
+            foreach (var pasta in new[] { "DiretorioUploadPlanilhaRegraPublico", "DiretorioLogsRegrasPublico", "DiretorioUploadPlanilhaImportacaoUsuario", "DiretorioLogsImportacaoUsuario" })
+            {
+                appSettings.Add(new XElement("add", new XAttribute("key", pasta), new XAttribute("value", Directory.CreateDirectory(Path.Combine(Pasta, pasta)).FullName)));
+            }
+            appSettings.Add(new XElement("add", new XAttribute("key", "TemplateLogInconsistencia"), new XAttribute("value", Path.Combine(Raiz, "src", "Templates", "LogInconsistencia.xlsx"))));
+            var caminho = Path.Combine(Pasta, "servico.config");
+            config.Save(caminho);
+            return caminho;
         }
 
         /// <summary>
@@ -142,13 +165,45 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
 
         public void Dispose()
         {
-            _container.Resolve<IBus>().Dispose();
-            _container.Dispose();
+            if (_anfitriao != null)
+            {
+                _anfitriao.Pare();
+                _anfitriao = null;
+            }
+            if (_dominio != null)
+            {
+                AppDomain.Unload(_dominio);
+                _dominio = null;
+            }
             if (!_sqlServer.HasExited)
             {
                 _sqlServer.Kill();
             }
             _sqlServer.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// Runs in the service's own app domain, which reads the app config that the harness wrote,
+    /// and starts the service as Program does.
+    /// </summary>
+    public class Anfitriao : MarshalByRefObject
+    {
+        private IWindsorContainer _container;
+
+        public void Inicie()
+        {
+            XmlConfigurator.Configure();
+            _container = new WindsorContainer().Install(FromAssembly.Containing<WindsorConfigurator>());
+            new ServicoDeCache().Execute();
+            new Utilitario().ConfiguraUrlWebAPI();
+            _container.Resolve<MessageService>().Start();
+        }
+
+        public void Pare()
+        {
+            _container.Resolve<MessageService>().Stop();
+            _container.Dispose();
         }
     }
 

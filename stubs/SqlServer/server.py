@@ -266,7 +266,7 @@ def encode(kind, nullable, arg, v):
 
 
 def result_set(cols):
-    """COLMETADATA then ROW tokens; cols = [(name, kind, nullable, arg, flags)], values given separately."""
+    """COLMETADATA; cols = [(name, kind, nullable, arg, flags)]: NOT NULL -> fixed type, nullable -> N-type."""
     out = b'\x81' + struct.pack('<H', len(cols))
     for name, kind, nullable, arg, flags in cols:
         out += struct.pack('<IH', 0, flags | nullable) + type_info(kind, nullable, arg) + bvarchar(name[:128])
@@ -278,7 +278,8 @@ def rows_tokens(cols, rows):
 
 
 def guessed_result(names, rows):
-    cols = [(n,) + (lambda ka: (ka[0], True, ka[1], 0))(guess_kind([r[i] for r in rows])) for i, n in enumerate(names)]
+    kinds = [guess_kind([r[i] for r in rows]) for i in range(len(names))]
+    cols = [(n, kind, True, arg, 0) for n, (kind, arg) in zip(names, kinds)]      # always nullable N-types
     return result_set(cols) + rows_tokens(cols, rows)
 
 
@@ -403,7 +404,7 @@ INSERT_BULK = re.compile(r'\s*insert\s+bulk\s+(.+?)\s*\(', re.I | re.S)
 FMTONLY = re.compile(r'SET\s+FMTONLY\s+ON\s+select\s+\*\s+from\s+(.+?)\s+SET\s+FMTONLY\s+OFF', re.I | re.S)
 CMD = {'SELECT': 0xC1, 'WITH': 0xC1, 'INSERT': 0xC3, 'DELETE': 0xC4, 'UPDATE': 0xC5}
 ERRORS = [(r'no such table: (?:\w+\.)?(.+)', 208, "Invalid object name '%s'."), (r'no such column: (.+)', 207, "Invalid column name '%s'."),
-          (r'UNIQUE constraint|PRIMARY KEY', 2627, None), (r'NOT NULL constraint', 515, None), (r'FOREIGN KEY', 547, None),
+          (r'UNIQUE constraint', 2627, None), (r'NOT NULL constraint', 515, None), (r'FOREIGN KEY', 547, None),
           (r'constraint|already exists|datatype mismatch|too big', 50000, None), (r'database is locked', 1205, None)]
 
 
@@ -464,13 +465,14 @@ class Session:
                     self.end_tran(False, '(connection reset)')
                 try:
                     handlers.get(typ, lambda d: self.send(done()))(data)
-                except SqlError as e:
-                    self.send(error_token(e) + done(2))
                 except (ConnectionError, OSError):
                     raise
-                except Exception as e:
-                    traceback.print_exc()
-                    self.send(error_token(SqlError(50000, 'stand-in internal error: %r' % e)) + done(2))
+                except Exception as e:          # a request the stand-in could not read: journal it, answer an error
+                    if not isinstance(e, SqlError):
+                        traceback.print_exc()
+                        e = SqlError(50000, 'stand-in internal error: %r' % e)
+                    self.journal({1: 'batch', 3: 'rpc', 7: 'bulk'}.get(typ, 'batch'), None, outcome='error', error=e.msg)
+                    self.send(error_token(e) + done(2))
         except (ConnectionError, OSError):
             pass
         finally:

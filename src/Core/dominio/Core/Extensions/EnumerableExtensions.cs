@@ -16,5 +16,18 @@ namespace br.ixvanor.produto.core.dominio.Core.Extensions
                 action(item, index++);
             }
         }
+
+        public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+            {
+                action(item);
+            }
+        }
+
+        public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            items.Each(action);
+        }
     }
 }
