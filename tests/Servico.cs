@@ -6,9 +6,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using br.ixvanor.produto.core.dominio.ControleDeCache;
+using br.ixvanor.produto.mensagens.consumidor.DataAccess;
 using br.ixvanor.produto.mensagens.consumidor.Initializers;
 using br.ixvanor.produto.mensagens.consumidor.Servicos;
 using Castle.Windsor;
@@ -138,6 +140,20 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             return Pedidos().Skip(antes).ToList();
         }
 
+        /// <summary>
+        /// Lists the modules in the Versions table and makes the service read them again, as a
+        /// restart would.
+        /// </summary>
+        public void Modulos(params string[] modulos)
+        {
+            Execute("DELETE FROM Versions");
+            foreach (var modulo in modulos)
+            {
+                Execute("INSERT INTO Versions (Module) VALUES (@modulo)", new { modulo });
+            }
+            _anfitriao.EsquecaModulos();
+        }
+
         public List<Pedido> Pedidos()
         {
             using (var stream = new FileStream(_journal, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -198,6 +214,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             new ServicoDeCache().Execute();
             new Utilitario().ConfiguraUrlWebAPI();
             _container.Resolve<MessageService>().Start();
+        }
+
+        public void EsquecaModulos()
+        {
+            typeof(ModulosDAO).GetField("_modulos", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         public void Pare()
