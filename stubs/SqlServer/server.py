@@ -364,6 +364,7 @@ RULES = [(re.compile(a, re.I), b) for a, b in (
     (r'\bGETDATE\s*\(\s*\)', "strftime('%Y-%m-%d %H:%M:%f','now','localtime')"),
     (r'\bGETUTCDATE\s*\(\s*\)', "strftime('%Y-%m-%d %H:%M:%f','now')"),
     (r'\bISNULL\s*\(', 'IFNULL('),
+    (r'([\w."]+)\s*\+\s*(?=\0\d+\0)', r'\1 || '),                                   # column + 'text' concatenates
     (r'\bLEN\s*\(', 'LENGTH('),
     (r'\b(?:SCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b)', 'last_insert_rowid()'),
     (r'\bN?VARCHAR\s*\(\s*MAX\s*\)', 'TEXT'),
