@@ -2,7 +2,6 @@ using System;
 using br.ixvanor.produto.core.dominio.Core.Infra;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
-using br.ixvanor.produto.mensagens.consumidor.Base;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using Dapper;
@@ -35,9 +34,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     {
                         idUsuario = idDoUsuario,
                         idCurso = message.IdCursoPresencial,
-                        idTurma = (int?)null
+                        idTurma = (int?)null,
+                        IdTrilha = (int?)null
                     },transaction); 
                 }
+                AtualizarCalendarioDosUsuarios(message, transaction);
                 transaction.Commit();
             }
         }

@@ -1,4 +1,3 @@
-using br.ixvanor.produto.mensagens.consumidor.Base;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using System.Linq;
@@ -27,7 +26,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                             {
                                 idUsuario = aety.IdUsuarioLogado,
                                 idCurso = (int?)null,
-                                idTurma = (int?)null
+                                idTurma = (int?)null,
+                                IdTrilha = (int?)null
                             }, true); 
                         }
                     }
@@ -40,7 +40,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                             _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new
                             {
                                 idUsuario = aety.IdUsuarioLogado,
-                                idCurso = aety.idCursoContexto,
+                                IdCursoOnline = aety.idCursoContexto,
                             }, true);
                         }
                 }

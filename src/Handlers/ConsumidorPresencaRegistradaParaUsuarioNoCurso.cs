@@ -2,10 +2,10 @@ using System;
 using br.ixvanor.produto.core.dominio.Core.Infra;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
-using br.ixvanor.produto.mensagens.consumidor.Base;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using Dapper;
+using System.Data;
 using br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
@@ -17,8 +17,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         }
 
         /// <summary>
-        /// Recalculates progress for this single user and course, with no class given and no
-        /// explicit transaction.
+        /// Recalculates progress for this single user and course, with no trail given and no
+        /// explicit transaction, then updates the user's calendar in a transaction of its own.
         /// </summary>
         protected override void Process(PresencaRegistradaParaUsuarioNoCurso message)
         {
@@ -26,8 +26,15 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 idUsuario = message.IdUsuario,
                 idCurso = message.IdCurso,
-                idTurma = (int?)null
+                idTurma = (int?)null,
+                IdTrilha = (int?)null
             });
+
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         private void AtualizarCalendarioDosUsuarios(PresencaRegistradaParaUsuarioNoCurso message, ITransactionWrapper transaction)

@@ -1,5 +1,6 @@
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
+using System.Data;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
@@ -30,8 +31,14 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new
                 {
                     IdUsuario = message.IdUsuario,
-                    IdCurso = message.IdCurso
+                    IdCursoOnline = message.IdCurso
                 }); 
+            }
+
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
             }
         }
 

@@ -1,6 +1,7 @@
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using System;
+using System.Data;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
@@ -17,6 +18,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {
             _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg,
                 new { IdTrilha = message.IdTrilha, Idusuario = (int?)null, IdCurso = (int?)null });
+
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         private void AtualizarCalendarioDosUsuarios(SubtrilhasDaTrilhaAlteradas message, ITransactionWrapper transaction)

@@ -1,6 +1,7 @@
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using System;
+using System.Data;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
@@ -23,10 +24,16 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             _dbContext.Execute(Queries.ExecutarProcedureAtualizaHierarquiaPublicosAlvo, null);
             _dbContext.Execute(Queries.ExecutarProcedureTTrilhaTraducao,
                 new { IdTrilha = message.IdTrilha });
-            // DataAcao uses the consumer's local clock, whereas the SQL elsewhere in these
+            // InscritoEm uses the consumer's local clock, whereas the SQL elsewhere in these
             // handlers stamps GETDATE().
             _dbContext.Execute(Queries.SqlCriarUsuariosTrilhaPorIdTrilha, 
-                new { IdTrilha = message.IdTrilha, DataAcao = DateTime.Now });
+                new { IdTrilha = message.IdTrilha, InscritoEm = DateTime.Now });
+
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         private void AtualizarCalendarioDosUsuarios(TrilhaAlterada message, ITransactionWrapper transaction)

@@ -26,8 +26,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 {
                     _dbContext.Execute(Queries.ExecutarProcedureTTurmaPresencialTraducao, new { IdTurmaPresencial = message.IdTurma }, transaction: transaction);
                 }
+                AtualizarCalendarioDosUsuarios(message, transaction);
                 // Without this commit, disposing the transaction wrapper leaves the translation
-                // refresh unapplied.
+                // refresh and the calendar unapplied.
                 transaction.Commit();
             }
         }

@@ -31,16 +31,17 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 {
                     // Status is refreshed before the pending relation for each user, and both use
                     // the same course id.
-                    this._dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = idUsuario, IdCurso = message.IdCursoOnline, IdCursoOnlineTraducaoIdioma = (int?)null }, transaction: transaction);
+                    this._dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = idUsuario, IdCurso = message.IdCursoOnline, IdCursoOnlineTraducaoIdioma = (int?)null, IdTrilha = (int?)null }, transaction: transaction);
                     this._dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = idUsuario, IdCursoOnline = message.IdCursoOnline }, transaction: transaction);
                 }
 
+                AtualizarCalendarioDosUsuarios(message, transaction);
                 transaction.Commit();
             }
         }
 
         /// <summary>
-        /// Runs the calendar script as a stored procedure in the given transaction. The catch only
+        /// Runs the calendar script as text in the given transaction. The catch only
         /// rethrows.
         /// </summary>
         private void AtualizarCalendarioDosUsuarios(UsuariosAdicionadosACursoOnline message, ITransactionWrapper transaction)

@@ -29,7 +29,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 // Pending relations are computed before course status, inside the same
                 // transaction.
                 this._dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = (int?)null, IdCursoOnline = message.IdCursoOnline }, transaction: transaction);
-                this._dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = (int?)null, IdCurso = message.IdCursoOnline, IdCursoOnlineTraducaoIdioma = (int?)null }, transaction: transaction);
+                this._dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = (int?)null, IdCurso = message.IdCursoOnline, IdCursoOnlineTraducaoIdioma = (int?)null, IdTrilha = (int?)null }, transaction: transaction);
 
                 // If either call throws, the commit is never reached and disposing the wrapper
                 // leaves the work uncommitted.

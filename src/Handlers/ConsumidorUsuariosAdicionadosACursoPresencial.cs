@@ -3,7 +3,6 @@ using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using System;
 using br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario;
-using br.ixvanor.produto.mensagens.consumidor.Entidades;
 using System.Data;
 using br.ixvanor.produto.mensagens.consumidor.Common;
 
@@ -36,19 +35,20 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 foreach (var idUsuario in message.IdsDosUsuarios)
                 {
-                    // The translation-language id is null, so the procedure is not limited to one
-                    // course translation.
-                    var param = new { IdUsuario = idUsuario, IdCurso = message.IdCursoPresencial, IdCursoOnlineTraducaoIdioma = (int?)null };
+                    // The trail id is null, so the procedure is not limited to one trail.
+                    var param = new { IdUsuario = idUsuario, IdCurso = message.IdCursoPresencial, IdCursoOnlineTraducaoIdioma = (int?)null, IdTrilha = (int?)null };
                     this._dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, param, transaction: transaction);
                 }
 
-                // Commits only after every user succeeds. Any exception skips the commit.
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                // Commits only after every user and the calendar succeed. Any exception skips the
+                // commit.
                 transaction.Commit();
             }
         }
 
         /// <summary>
-        /// Runs the calendar script as a stored procedure in the given transaction. Errors are
+        /// Runs the calendar script as text in the given transaction. Errors are
         /// rethrown unchanged.
         /// </summary>
         private void AtualizarCalendarioDosUsuarios(UsuariosAdicionadosACursoPresencial message, ITransactionWrapper transaction)

@@ -1,9 +1,9 @@
 using br.ixvanor.produto.mensagens.consumidor.DataAccess;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
-using br.ixvanor.produto.mensagens.consumidor.Entidades;
 using br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario;
 using System;
+using System.Data;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
@@ -27,15 +27,21 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {
             foreach (var idUsuario in message.IdsDosUsuarios)
             {
-                var param = new { IdUsuario = idUsuario, IdCurso = message.IdCursoPresencial, IdCursoOnlineTraducaoIdioma = (int?)null };
+                var param = new { IdUsuario = idUsuario, IdCurso = message.IdCursoPresencial, IdCursoOnlineTraducaoIdioma = (int?)null, IdTrilha = (int?)null };
                 // Same status procedure as on add. The removal itself is not applied here; this
                 // step only recomputes course status from the current data.
                 this._dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, param);
             }
+
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         /// <summary>
-        /// Runs the calendar script as a stored procedure in the given transaction. The catch only
+        /// Runs the calendar script as text in the given transaction. The catch only
         /// rethrows.
         /// </summary>
         private void AtualizarCalendarioDosUsuarios(UsuariosRemovidosDeAulaPresencial message, ITransactionWrapper transaction)

@@ -21,13 +21,14 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {
             foreach (var usuario in message.IdsDosUsuarios)
             {
-                // A null enrolment id is passed for every removed user, so the status procedure
-                // runs without a specific enrolment.
+                // A null trail id is passed for every removed user, so the status procedure runs
+                // without a specific trail.
                 _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new
                 {
                     IdUsuario = usuario,
                     IdCurso = message.IdCursoOnline,
-                    IdUsuarioInscricao = default(int?)
+                    IdUsuarioInscricao = default(int?),
+                    IdTrilha = (int?)null
                 });
 
                 _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new
@@ -42,6 +43,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     IdCursoOnline = message.IdCursoOnline,
                     IdUsuario = usuario
                 }, CommandType.StoredProcedure, true);
+            }
+
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
             }
         }
 

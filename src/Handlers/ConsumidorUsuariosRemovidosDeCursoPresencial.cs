@@ -1,6 +1,7 @@
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
     using System;
+    using System.Data;
     using Dapper;
     using br.ixvanor.produto.core.eventos.Produtos.LMS;
     using DataAccess.Contracts;
@@ -18,14 +19,17 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {
             foreach (var usuario in message.IdsDosUsuarios)
             {
-                // A null enrolment id is passed, the same as for online removals.
-                _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = usuario, IdCurso = message.IdCursoPresencial, IdUsuarioInscricao = default(int?) });
+                // A null trail id is passed, the same as for online removals.
+                _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = usuario, IdCurso = message.IdCursoPresencial, IdUsuarioInscricao = default(int?), IdTrilha = (int?)null });
+            }
+
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
             }
         }
 
-        /// <summary>
-        /// This method is never called from Process, so calendars are not updated on this path.
-        /// </summary>
         private void AtualizarCalendarioDosUsuarios(UsuariosRemovidosDeCursoPresencial message, ITransactionWrapper transaction)
         {
             try
