@@ -491,7 +491,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         /// </summary>
         private string ValidateException(dynamic dataRow)
         {
-            var details = GivenData<dynamic>.Validate(dataRow)
+            var details = GivenData<dynamic>.Validate((object)dataRow)
                                               .When(c => ((object)c.Origem).IsNullOrEmpty(),
                                                     _ => "O campo Origem é obrigatório")
                                               .When(c => ((object)c.Origem).IsNotNullOrEmpty() && !((object)c.Origem).ToString().Match(@"(matricula|documento)", RegexOptions.IgnoreCase),
