@@ -1,10 +1,169 @@
 -- Tables for the SQL Server stand-in (stubs/SqlServer), written in T-SQL; the stand-in creates them in SQLite.
+-- Cargo, Departamento, Empresa, EmpresaCargoNivel, EmpresaUnidade and their Traducao tables: the audience rules look
+-- them up by translated name within a company; ConsumidorTermoVocabularioCriado inserts them with output INSERTED.Id.
+CREATE TABLE Cargo (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdentificadorCliente VARCHAR(100) NULL,
+    IdEmpresa INT NULL,
+    IdEmpresaCargoNivel INT NULL
+);
+
+CREATE TABLE CargoTraducao (
+    IdCargo INT NOT NULL,
+    IdIdioma INT NULL,
+    Nome NVARCHAR(200) NULL
+);
+
 -- Configuracao: Utilitario.ConfiguraUrlWebAPI inserts without a column list ('Webapi','UrlWebApi',@Url,'Url da WebAPI.').
 CREATE TABLE Configuracao (
     Grupo NVARCHAR(100) NULL,
     Chave NVARCHAR(200) NOT NULL,
     Valor NVARCHAR(MAX) NULL,
     Descricao NVARCHAR(500) NULL
+);
+
+CREATE TABLE Departamento (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdentificadorCliente VARCHAR(100) NULL,
+    IdEmpresa INT NULL
+);
+
+CREATE TABLE DepartamentoTraducao (
+    IdDepartamento INT NOT NULL,
+    IdIdioma INT NULL,
+    Nome NVARCHAR(200) NULL
+);
+
+CREATE TABLE Empresa (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdentificadorCliente VARCHAR(100) NULL
+);
+
+CREATE TABLE EmpresaCargoNivel (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdentificadorCliente VARCHAR(100) NULL,
+    IdEmpresa INT NULL
+);
+
+CREATE TABLE EmpresaCargoNivelTraducao (
+    IdEmpresaCargoNivel INT NOT NULL,
+    IdIdioma INT NULL,
+    Nome NVARCHAR(200) NULL
+);
+
+CREATE TABLE EmpresaTraducao (
+    IdEmpresa INT NOT NULL,
+    IdIdioma INT NULL,
+    Nome NVARCHAR(200) NULL
+);
+
+CREATE TABLE EmpresaUnidade (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdentificadorCliente VARCHAR(100) NULL,
+    IdEmpresa INT NULL
+);
+
+CREATE TABLE EmpresaUnidadeTraducao (
+    IdEmpresaUnidade INT NOT NULL,
+    IdIdioma INT NULL,
+    Nome NVARCHAR(200) NULL
+);
+
+-- Idioma: ConsumidorTermoVocabularioCriado stores names in the pt-BR language.
+CREATE TABLE Idioma (
+    Id INT NOT NULL,
+    Sigla NVARCHAR(10) NOT NULL
+);
+
+-- ImportacaoUsuarioDados, ImportacaoUsuarioVocabulario: ConsumidorTermoVocabularioCriado finds the import's company.
+CREATE TABLE ImportacaoUsuarioDados (
+    IdImportacao INT NOT NULL,
+    Empresa NVARCHAR(200) NULL
+);
+
+CREATE TABLE ImportacaoUsuarioVocabulario (
+    De NVARCHAR(400) NULL,
+    Para NVARCHAR(400) NULL,
+    Tipo NVARCHAR(50) NULL,
+    CodigoCliente VARCHAR(100) NULL
+);
+
+-- Posicao: a user's company, department and role.
+CREATE TABLE Posicao (
+    Id INT NOT NULL,
+    IdEmpresa INT NULL,
+    IdDepartamento INT NULL,
+    IdCargo INT NULL
+);
+
+-- RegraPublicoAlvo and its criteria: the audience rules (ConsumidorRegraPublico*).
+CREATE TABLE RegraPublicoAlvo (
+    Id INT NOT NULL,
+    Perfil NVARCHAR(50) NULL,
+    Situacao NVARCHAR(20) NULL,
+    ArquivoExcecoes NVARCHAR(260) NULL,
+    ArquivoConfiguracao NVARCHAR(260) NULL,
+    ArquivoLogExcecoes NVARCHAR(260) NULL,
+    ArquivoLogConfiguracao NVARCHAR(260) NULL
+);
+
+CREATE TABLE RegraPublicoAlvoCargo (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdRegra INT NOT NULL,
+    IdCargo INT NOT NULL
+);
+
+CREATE TABLE RegraPublicoAlvoCargoNivel (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdRegra INT NOT NULL,
+    IdEmpresaCargoNivel INT NOT NULL
+);
+
+CREATE TABLE RegraPublicoAlvoDepartamento (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdRegra INT NOT NULL,
+    IdDepartamento INT NOT NULL
+);
+
+CREATE TABLE RegraPublicoAlvoEmpresa (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdRegra INT NOT NULL,
+    IdEmpresa INT NOT NULL
+);
+
+CREATE TABLE RegraPublicoAlvoPublicos (
+    IdRegra INT NOT NULL,
+    IdPublicoAlvo INT NOT NULL
+);
+
+CREATE TABLE RegraPublicoAlvoUnidade (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdRegra INT NOT NULL,
+    IdEmpresaUnidade INT NOT NULL
+);
+
+CREATE TABLE RegraPublicoAlvoUsuarioExcecao (
+    IdRegra INT NOT NULL,
+    IdUsuario INT NOT NULL
+);
+
+-- Usuario: the audience rules match users by position, unit and profile, and by Matricula or Documento.
+CREATE TABLE Usuario (
+    IdPessoa INT NOT NULL,
+    Perfil NVARCHAR(50) NULL,
+    IdEmpresaUnidade INT NULL,
+    IdPosicao INT NULL,
+    Matricula NVARCHAR(50) NULL,
+    Documento NVARCHAR(50) NULL
+);
+
+-- UsuarioPublicoAlvo: audience memberships, closed by DataFinal.
+CREATE TABLE UsuarioPublicoAlvo (
+    Id INT IDENTITY(1,1) PRIMARY KEY,
+    IdUsuario INT NOT NULL,
+    IdPublicoAlvo INT NOT NULL,
+    DataInicial DATETIME NULL,
+    DataFinal DATETIME NULL
 );
 
 -- Versions: ModulosDAO reads SELECT Module FROM Versions GROUP BY Module.
