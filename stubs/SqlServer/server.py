@@ -55,10 +55,11 @@ BYTELEN = {0x24, 0x26, 0x68, 0x6D, 0x6E, 0x6F}      # GUID, INTN, BITN, FLTN, MO
 SCALED = {0x29, 0x2A, 0x2B}                          # TIME, DATETIME2, DATETIMEOFFSET
 CHARS = {0xA7: 'varchar', 0xAF: 'char', 0xE7: 'nvarchar', 0xEF: 'nchar'}
 BINS = {0xA5: 'varbinary', 0xAD: 'binary'}
+LONGS = {0x23: 'text', 0x63: 'ntext', 0x22: 'image'}   # SqlCommand sends a statement over 4000 characters as ntext
 NAMES = {0x24: 'uniqueidentifier', 0x28: 'date', 0x29: 'time', 0x2A: 'datetime2', 0x2B: 'datetimeoffset',
          0x30: 'tinyint', 0x32: 'bit', 0x68: 'bit', 0x34: 'smallint', 0x38: 'int', 0x7F: 'bigint', 0x3A: 'smalldatetime',
          0x3D: 'datetime', 0x3E: 'float', 0x3B: 'real', 0x3C: 'money', 0x7A: 'smallmoney', 0x6E: 'money',
-         0x6A: 'decimal', 0x6C: 'decimal', 0x1F: 'null', **CHARS, **BINS}
+         0x6A: 'decimal', 0x6C: 'decimal', 0x1F: 'null', **CHARS, **BINS, **LONGS}
 
 
 def type_name(ti):
@@ -84,6 +85,8 @@ def read_ti(b, p):
     elif t in CHARS or t in BINS:
         size, p = struct.unpack_from('<H', b, p)[0], p + 2
         p += 5 if t in CHARS else 0
+    elif t in LONGS:
+        size, p = struct.unpack_from('<I', b, p)[0], p + 4 + (5 if t != 0x22 else 0)
     elif t != 0x28:
         raise SqlError(50000, 'stand-in: TDS type 0x%02x is not supported' % t)
     return (t, size, prec, scale), p
@@ -107,6 +110,11 @@ def read_val(ti, b, p):
     elif t in CHARS or t in BINS:
         n, p = struct.unpack_from('<H', b, p)[0], p + 2
         if n == 0xFFFF:
+            return None, p
+        raw, p = b[p:p + n], p + n
+    elif t in LONGS:
+        n, p = struct.unpack_from('<I', b, p)[0], p + 4
+        if n == 0xFFFFFFFF:
             return None, p
         raw, p = b[p:p + n], p + n
     else:
@@ -146,8 +154,8 @@ def decode(t, raw, scale):
         if t == 0x2B:
             v += dt.timedelta(minutes=struct.unpack('<h', raw[-2:])[0])
         return v.date() if t == 0x28 else v.time() if t == 0x29 else v
-    if t in CHARS:
-        return raw.decode('utf-16-le' if t in (0xE7, 0xEF) else 'cp1252')
+    if t in CHARS or t in (0x23, 0x63):
+        return raw.decode('utf-16-le' if t in (0xE7, 0xEF, 0x63) else 'cp1252')
     return bytes(raw)
 
 
@@ -365,6 +373,7 @@ RULES = [(re.compile(a, re.I), b) for a, b in (
     (r'\bGETUTCDATE\s*\(\s*\)', "strftime('%Y-%m-%d %H:%M:%f','now')"),
     (r'\bISNULL\s*\(', 'IFNULL('),
     (r'\bLEN\s*\(', 'LENGTH('),
+    (r'\bCONVERT\s*\(\s*(\w+(?:\s*\(\s*\d+\s*\))?)\s*,\s*(@?[\w.]+)\s*\)', r'CAST(\2 AS \1)'),  # CONVERT(type, x)
     (r'\b(?:SCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b)', 'last_insert_rowid()'),
     (r'\bN?VARCHAR\s*\(\s*MAX\s*\)', 'TEXT'),
     (r'\bVARBINARY\s*\(\s*MAX\s*\)', 'BLOB'),
@@ -394,7 +403,42 @@ def rewrite(s):
     m = OUTPUT.search(s)          # OUTPUT INSERTED.x -> RETURNING x
     if m:
         s = s[:m.start()] + s[m.end():].rstrip() + ' RETURNING ' + re.sub(r'(?i)\b(?:INSERTED|DELETED)\.', '', m.group(1))
-    return s
+    return aliased(s)
+
+
+ALIASED = re.compile(r'\s*(DELETE|UPDATE)\s+(\w+)\s+(?:(FROM)|SET)\b', re.I)
+
+
+def outside_parens(s, rx):
+    """The matches of rx in s that are not inside parentheses."""
+    depth, out = 0, []
+    for m in re.finditer(r'[()]|' + rx, s, re.I):
+        depth += {'(': 1, ')': -1}.get(m.group(0), 0)
+        if depth == 0 and m.group(0) not in ('(', ')'):
+            out.append(m)
+    return out
+
+
+def aliased(s):
+    """DELETE a FROM T a JOIN ... / UPDATE a SET c = e FROM T a JOIN ...: acts on the rows of T that the joined query finds."""
+    m = ALIASED.match(s)
+    start = m and (m.start(3) if m.group(3) else m.end())
+    froms = m and outside_parens(s[start:], r'\bFROM\b')
+    if not froms:
+        return s
+    alias, query = m.group(2), s[start + froms[0].start():]
+    t = re.search(r'\b(?:FROM|JOIN)\s+(\w+)(?:\s+AS)?\s+%s\b' % alias, query, re.I)
+    if not t and not re.search(r'\b(?:FROM|JOIN)\s+%s\b' % alias, query, re.I):
+        return s                  # the target is not among the joined tables: leave the statement as it is
+    table = t.group(1) if t else alias
+    if m.group(3):
+        return 'DELETE FROM %s WHERE rowid IN (SELECT %s.rowid %s)' % (table, alias, query)
+    body = s[m.end():start + froms[0].start()]
+    cuts = [0] + [c.end() for c in outside_parens(body, ',')] + [len(body) + 1]
+    sets = [re.match(r'\s*(?:\w+\.)?(\w+)\s*=(.*)', body[a:b - 1], re.S).groups() for a, b in zip(cuts, cuts[1:])]
+    return 'UPDATE %s SET %s FROM (SELECT %s.rowid AS rowid__, %s %s) AS set__ WHERE %s.rowid = set__.rowid__' % (
+        table, ', '.join('%s = set__.v%d__' % (c, i) for i, (c, _) in enumerate(sets)), alias,
+        ', '.join('%s AS v%d__' % (e.strip(), i) for i, (_, e) in enumerate(sets)), query, table)
 
 
 PROC = re.compile(r'\s*EXEC(?:UTE)?\s+(?:@\w+\s*=\s*)?((?:"[^"]+"|\[[^\]]+\]|[\w#$]+)(?:\s*\.\s*(?:"[^"]+"|\[[^\]]+\]|[\w#$]+))*)', re.I)
