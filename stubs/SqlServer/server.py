@@ -58,7 +58,7 @@ BINS = {0xA5: 'varbinary', 0xAD: 'binary'}
 NAMES = {0x24: 'uniqueidentifier', 0x28: 'date', 0x29: 'time', 0x2A: 'datetime2', 0x2B: 'datetimeoffset',
          0x30: 'tinyint', 0x32: 'bit', 0x68: 'bit', 0x34: 'smallint', 0x38: 'int', 0x7F: 'bigint', 0x3A: 'smalldatetime',
          0x3D: 'datetime', 0x3E: 'float', 0x3B: 'real', 0x3C: 'money', 0x7A: 'smallmoney', 0x6E: 'money',
-         0x6A: 'decimal', 0x6C: 'decimal', 0x1F: 'null', **CHARS, **BINS}
+         0x6A: 'decimal', 0x6C: 'decimal', 0x1F: 'null', 0x63: 'ntext', **CHARS, **BINS}
 
 
 def type_name(ti):
@@ -84,6 +84,8 @@ def read_ti(b, p):
     elif t in CHARS or t in BINS:
         size, p = struct.unpack_from('<H', b, p)[0], p + 2
         p += 5 if t in CHARS else 0
+    elif t == 0x63:                                      # NTEXT (a statement over 4000 chars): length, collation
+        size, p = struct.unpack_from('<I', b, p)[0], p + 9
     elif t != 0x28:
         raise SqlError(50000, 'stand-in: TDS type 0x%02x is not supported' % t)
     return (t, size, prec, scale), p
@@ -107,6 +109,11 @@ def read_val(ti, b, p):
     elif t in CHARS or t in BINS:
         n, p = struct.unpack_from('<H', b, p)[0], p + 2
         if n == 0xFFFF:
+            return None, p
+        raw, p = b[p:p + n], p + n
+    elif t == 0x63:
+        n, p = struct.unpack_from('<I', b, p)[0], p + 4
+        if n == 0xFFFFFFFF:
             return None, p
         raw, p = b[p:p + n], p + n
     else:
@@ -146,8 +153,8 @@ def decode(t, raw, scale):
         if t == 0x2B:
             v += dt.timedelta(minutes=struct.unpack('<h', raw[-2:])[0])
         return v.date() if t == 0x28 else v.time() if t == 0x29 else v
-    if t in CHARS:
-        return raw.decode('utf-16-le' if t in (0xE7, 0xEF) else 'cp1252')
+    if t in CHARS or t == 0x63:
+        return raw.decode('utf-16-le' if t in (0xE7, 0xEF, 0x63) else 'cp1252')
     return bytes(raw)
 
 
@@ -365,6 +372,10 @@ RULES = [(re.compile(a, re.I), b) for a, b in (
     (r'\bGETUTCDATE\s*\(\s*\)', "strftime('%Y-%m-%d %H:%M:%f','now')"),
     (r'\bISNULL\s*\(', 'IFNULL('),
     (r'\bLEN\s*\(', 'LENGTH('),
+    (r'\bRIGHT\s*\(([^()]*),\s*(\d+)\s*\)', r'SUBSTR(\1, -\2)'),
+    (r'(\0\d+\0)\s*\+', r'\1 ||'),                                                 # 'text' + x -> 'text' || x
+    (r'\+(\s*\0\d+\0)', r'||\1'),
+    (r'\bUPDATE\s+(\w+)\s+SET\s+([\s\S]*?)\s+FROM\s+(\w+)\s+(?:AS\s+)?\1\s+CROSS\s+JOIN\b', r'UPDATE \3 AS \1 SET \2 FROM'),
     (r'\b(?:SCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b)', 'last_insert_rowid()'),
     (r'\bN?VARCHAR\s*\(\s*MAX\s*\)', 'TEXT'),
     (r'\bVARBINARY\s*\(\s*MAX\s*\)', 'BLOB'),
@@ -372,6 +383,7 @@ RULES = [(re.compile(a, re.I), b) for a, b in (
      r'(?:\s+PRIMARY\s+KEY(?:\s+(?:NON)?CLUSTERED)?)?', 'INTEGER PRIMARY KEY AUTOINCREMENT'),
 )]
 TOP = re.compile(r'\bTOP\s*(?:\(\s*([^()]*?)\s*\)|(\d+))', re.I)
+BITCAST = re.compile(r'\bCAST\s*\([^()]*\bAS\s+BIT\s*\)\s*(?:END\s+)?(?:AS\s+)?(\w+)', re.I)      # a bit column's alias
 OUTPUT = re.compile(r'\bOUTPUT\s+((?:INSERTED|DELETED)\.(?:\w+|\*|"[^"]*")(?:\s*,\s*(?:INSERTED|DELETED)\.(?:\w+|\*|"[^"]*"))*)', re.I)
 
 
@@ -589,6 +601,8 @@ class Session:
             cur = self.db.execute(sql, {n: sent.get(n.lower()) for n in PARAM.findall(code)})
             if cur.description:
                 rows = cur.fetchall()
+                bits = [c[0].lower() in {a.lower() for a in BITCAST.findall(code)} for c in cur.description]
+                rows = [tuple(bool(v) if b and v in (0, 1) else v for b, v in zip(bits, r)) for r in rows]
                 parts += [guessed_result([c[0] for c in cur.description], rows), ('done', 0x10, cmd or 0xC1, len(rows))]
                 return dict(info, outcome='ran', rows=len(rows))
             n = max(cur.rowcount, 0)
@@ -709,6 +723,8 @@ def load_schema(dbfile, path):
     for st in split(masked):
         sql = re.sub(r'^\s*CREATE\s+(TABLE|(?:UNIQUE\s+)?INDEX)\s+(?!IF\s+NOT\s+EXISTS)', r'CREATE \1 IF NOT EXISTS ',
                      rewrite(st), flags=re.I)
+        if re.match(r'\s*CREATE\s+TABLE', sql, re.I):       # text compares ignoring case, as SQL Server's default collation
+            sql = re.sub(r'(\bN?(?:VAR)?CHAR\s*\(\s*\d+\s*\)|\bN?TEXT\b)', r'\1 COLLATE NOCASE', sql, flags=re.I)
         try:
             db.execute(unmask(sql, lits))
         except sqlite3.Error as e:
