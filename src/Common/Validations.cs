@@ -119,6 +119,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                                                                  new { dominio },
                                                                                                  transaction)
                                                                                                  .FirstOrDefault();
+                    transaction.Commit();
 
                     // Any matching allowed domain makes the result true, i.e. valid; the found
                     // domain is also written into the ref log string.
@@ -185,6 +186,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                             )",
                                                              new { login, matricula, email, documento = documentoNumerico, tipoDocumento = ObterTipoDocumento(tipoDocumento) },
                                                              transaction).FirstOrDefault() > 0;
+                    transaction.Commit();
                 }
                 return dadosDeIdentificacaoInvalido;
             }
@@ -215,6 +217,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                             )",
                                                     new { email, documento, tipoDocumento = ObterTipoDocumento(tipoDocumento) },
                                                     transaction).FirstOrDefault();
+                    transaction.Commit();
                     if (!string.IsNullOrEmpty(documentoUsuarioLog))
                     {
                         var documentoUsuario = documentoUsuarioLog;
@@ -291,6 +294,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                             AND ET.Nome = @empresa",
                                                     new { documento = documentoTratado, matricula, tipoDocumento = ObterTipoDocumento(tipoDocumento), empresa, idIdioma = idiomaId },
                                                     transaction).FirstOrDefault();
+                    transaction.Commit();
                     if (!string.IsNullOrEmpty(documentoUsuarioLog))
                     {
                         matriculaInvalida = true;
@@ -328,6 +332,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                             )",
                                                     new { documento = documentoTratado, login, tipoDocumento = ObterTipoDocumento(tipoDocumento) },
                                                     transaction).FirstOrDefault();
+                    transaction.Commit();
                     if (!string.IsNullOrEmpty(documentoUsuarioLog))
                     {
                         loginInvalido = true;
@@ -354,6 +359,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                         WHERE Sigla = @sigla",
                                                         new { sigla = siglaIdioma },
                                                         transaction).First();
+                transaction.Commit();
                 return !idioma;
             }
         }
@@ -383,6 +389,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                            AND IdIdioma = @idIdioma",
                                                     new { nomePais, idIdioma },
                                                     transaction).FirstOrDefault();
+                transaction.Commit();
                 if (!paisExiste)
                 {
                     paisInvalido = true;
@@ -432,6 +439,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                             ",
                                                         new { documento = ValorProcurado, tipoDocumento = ObterTipoDocumento(tipoDocumentoLider) },
                                                         transaction).FirstOrDefault();
+                        transaction.Commit();
                         // No user with that document type and number exists, so the leader cannot
                         // be resolved.
                         if (string.IsNullOrEmpty(documentoUsuarioLog))

@@ -25,11 +25,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 bool isComplete = (string)import.Tipo == ImportacaoUsuarioTipo.Completa.ToString();
                 bool allowNulls = (bool)import.PermiteCamposNulos;
 
-                // Each step receives the previous step's result, so order matters: staging is
-                // cleared before rows are loaded, and vocabulary and the inconsistency log run on
-                // the loaded rows.
+                // Each step receives the previous step's result, so order matters: the unconfirmed
+                // vocabulary is cleared before rows are loaded, and vocabulary and the
+                // inconsistency log run on the loaded rows.
                 Combinators.Compose<string, OperationListResult<ExcelDataRow>>((c) => Process(c, allowNulls, isComplete))
-                    .Compose((result) => CleanTemporaryTable(result, import.Tipo))
+                    .Compose((result) => CleanTemporaryTable(result, ImportacaoUsuarioTipo.ImportacaoUsuario.ToString()))
                     .Compose((result) => LoadSpreeadSheetData(import.Id, result))
                     .Compose((result) => LoadVocabulary(result, import))
                     .Compose((result) => CreateInconsistencyLog(result))
@@ -47,7 +47,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 _log.Error($"Ops! Alguma coisa deu errado no processamento da importacao: {import.Id}.", ex);
             },
 
-            log: false);
+            rethrow: false);
         }
     }
 }

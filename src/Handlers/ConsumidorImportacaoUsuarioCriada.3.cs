@@ -8,6 +8,7 @@ using OfficeOpenXml;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
@@ -36,6 +37,80 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
             // Always reports success. Row errors are carried on the rows themselves.
             return OperationListResult<ExcelDataRow>.Create(processedRows, true, "");
+        }
+
+        /// <summary>
+        /// Checks one row and returns its messages joined with ';', or an empty text when the row
+        /// is valid. Without allowNulls the CAMPOS_OBRIGATORIOS must be filled, and in a complete
+        /// import the CAMPOS_OBRIGATORIOS_COMPLETA too. The other checks run on filled columns
+        /// only: CPF, e-mail and its domain, repeats in the sheet (login, e-mail, registration,
+        /// document), login, e-mail and registration held by another user, language, country,
+        /// department list sizes and the leader. Validations reads the cell texts under the column
+        /// names, the language also as SiglaIdioma and the country as NomePais.
+        /// </summary>
+        private string Validate(dynamic dataRow, bool allowNulls, bool isComplete, ExcelWorksheet worksheet)
+        {
+            var cells = worksheet.Cells;
+            var ultimaLinha = worksheet.Dimension.End.Row;
+            string dominio = null, documentoLogin = null, documentoEmail = null, documentoMatricula = null, documentoLider = null;
+
+            var valor = new
+            {
+                Login = (string)dataRow.Login.Valor,
+                TipoDocumento = (string)dataRow.TipoDocumento.Valor,
+                Documento = (string)dataRow.Documento.Valor,
+                Email = (string)dataRow.Email.Valor,
+                Matricula = (string)dataRow.Matricula.Valor,
+                Empresa = (string)dataRow.Empresa.Valor,
+                Idioma = (string)dataRow.Idioma.Valor,
+                SiglaIdioma = (string)dataRow.Idioma.Valor,
+                NomePais = (string)dataRow.Pais.Valor,
+                Departamento = (string)dataRow.Departamento.Valor,
+                CodigoClienteDepartamento = (string)dataRow.CodigoClienteDepartamento.Valor,
+                TipoDocumentoLider = (string)dataRow.TipoDocumentoLider.Valor,
+                DocumentoLider = (string)dataRow.DocumentoLider.Valor
+            };
+
+            var details = GivenData<dynamic>.Validate(valor)
+                                            .When(c => ((object)c.TipoDocumento).ToString().SafeTrim() == "1" && ((object)c.Documento).IsNotNullOrEmpty() && !Validations.Cpf(c.Documento),
+                                                  _ => "O campo Documento não contém um CPF válido")
+                                            .When(c => ((object)c.TipoDocumentoLider).ToString().SafeTrim() == "1" && ((object)c.DocumentoLider).IsNotNullOrEmpty() && !Validations.Cpf(c.DocumentoLider),
+                                                  _ => "O campo DocumentoLider não contém um CPF válido")
+                                            .When(c => ((object)c.Email).IsNotNullOrEmpty() && !Validations.Email(c.Email),
+                                                  _ => "O campo Email não contém um e-mail válido")
+                                            .When(c => Validations.Email(c.Email) && !Validations.ValidarDominioEmail(_dbContext, (object)c, ref dominio),
+                                                  _ => "O domínio do campo Email não é permitido")
+                                            .When(c => ((object)c.Login).IsNotNullOrEmpty() && Validations.IsDuplicate(cells, $"B3:B{ultimaLinha}", c.Login),
+                                                  _ => "O campo Login está repetido na planilha")
+                                            .When(c => ((object)c.Email).IsNotNullOrEmpty() && Validations.IsDuplicate(cells, $"G3:G{ultimaLinha}", c.Email),
+                                                  _ => "O campo Email está repetido na planilha")
+                                            .When(c => ((object)c.Matricula).IsNotNullOrEmpty() && Validations.IsDuplicate(cells, $"L3:L{ultimaLinha}", c.Matricula),
+                                                  _ => "O campo Matricula está repetido na planilha")
+                                            .When(c => ((object)c.Documento).IsNotNullOrEmpty() && Validations.IsDocumentDuplicate(cells, "E", $"F3:F{ultimaLinha}", c.TipoDocumento + c.Documento),
+                                                  _ => "O campo Documento está repetido na planilha")
+                                            .When(c => Validations.LoginInvalido(_dbContext, (object)c, ref documentoLogin),
+                                                  _ => $"O campo Login já pertence ao usuário de documento {documentoLogin}")
+                                            .When(c => Validations.EmailInvalido(_dbContext, (object)c, ref documentoEmail, cells, $"F3:F{ultimaLinha}", "G"),
+                                                  _ => $"O campo Email já pertence ao usuário de documento {documentoEmail}")
+                                            .When(c => Validations.MatriculaInvalida(_dbContext, (object)c, ref documentoMatricula),
+                                                  _ => $"O campo Matricula já pertence ao usuário de documento {documentoMatricula} na mesma empresa")
+                                            .When(c => ((object)c.Idioma).IsNotNullOrEmpty() && Validations.IdiomaInvalido(_dbContext, (object)c),
+                                                  _ => "O campo Idioma contém um idioma inexistente")
+                                            .When(c => Validations.PaisInvalido(_dbContext, (object)c),
+                                                  _ => "O campo Pais contém um país inexistente")
+                                            .When(c => Validations.TamanhoInvalido((object)c),
+                                                  _ => "Os campos Departamento e CodigoClienteDepartamento não têm o mesmo número de itens")
+                                            .When(c => ((object)c.DocumentoLider).IsNotNullOrEmpty() && Validations.LiderInvalido(_dbContext, (object)c, cells, "E", $"F3:F{ultimaLinha}", (object)(c.TipoDocumentoLider + c.DocumentoLider), ref documentoLider),
+                                                  _ => "O líder não está na planilha nem entre os usuários");
+
+            if (!allowNulls)
+            {
+                (isComplete ? CAMPOS_OBRIGATORIOS.Concat(CAMPOS_OBRIGATORIOS_COMPLETA) : CAMPOS_OBRIGATORIOS)
+                    .Each(campo => details.When(_ => cells[((ExcelDataRow)dataRow).RowIndex, Array.IndexOf(SPREADSHEET_COLUMNS, campo) + 1].Text.IsNullOrEmpty(),
+                                                _ => $"O campo {campo} é obrigatório"));
+            }
+
+            return string.Join(";", details.Do());
         }
 
         private OperationListResult<ExcelDataRow> ImportErrorHandle(OperationListResult<ExcelDataRow> operation, dynamic import)

@@ -5,7 +5,6 @@ using Dapper;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
 using br.ixvanor.produto.core.dominio.Core.ObjetosValor;
 using br.ixvanor.produto.mensagens.consumidor.Common;
-using br.ixvanor.produto.core.dominio.Core.Dominio;
 using br.ixvanor.produto.core.dominio.Core.Extensions;
 
 /// <summary>

@@ -5,13 +5,7 @@ using System.Diagnostics;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
 using br.ixvanor.produto.mensagens.consumidor.Common;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
-using br.ixvanor.produto.mensagens.consumidor.DataAccess.Dao;
-using br.ixvanor.produto.mensagens.consumidor.Resources;
-using br.ixvanor.produto.core.dominio.Core.Interfaces;
-using Rebus.Bus;
 using br.ixvanor.produto.core.dominio.Core.Extensions;
-using br.ixvanor.produto.mensagens.consumidor.Common.Extensions;
-using br.ixvanor.produto.mensagens.consumidor.Servicos.ImportacaoExportacao;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
@@ -49,41 +43,41 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     // the transaction is still committed with the rows that did succeed.
                     try {
                         _dbContext.Execute(SqlInserirDadosImportacao, new {
-                            Id = idImportacao,
-                            IdLinha = ((ExcelDataRow)row).RowIndex,
-                            NomeCompleto = Convert.ToString((object)row.NomeCompleto.Texto).SafeTrim(),
-                            NomeCivilCompleto = Convert.ToString((object)row.NomeCivilCompleto.Texto).SafeTrim(),
-                            Login = Convert.ToString((object)row.Login.Texto).SafeTrim(),
-                            DataNascimento = Convert.ToString((object)row.DataNascimento.Texto).ToDateTime("d/M/yyyy"),
-                            Sexo = Convert.ToString((object)row.Sexo.Texto).SafeTrim(),
-                            TipoDocumento = ObterTipoDocumento(Convert.ToString((object)row.TipoDocumento.Texto).SafeTrim()),
-                            Documento = TrataCpf(Convert.ToString((object)row.Documento.Texto).SafeTrim(), ObterTipoDocumento(Convert.ToString((object)row.TipoDocumento.Texto).SafeTrim())),
-                            Email = Convert.ToString((object)row.Email.Texto).SafeTrim(),
-                            Pais = Convert.ToString((object)row.Pais.Texto).SafeTrim(),
-                            Idioma = Convert.ToString((object)row.Idioma.Texto).SafeTrim(),
-                            Perfil = Convert.ToString((object)row.Perfil.Texto).SafeTrim(),
-                            Status = CorrigeStatus(row.Status.Texto),
-                            Matricula = Convert.ToString((object)row.Matricula.Texto).SafeTrim(),
-                            Empresa = Convert.ToString((object)row.Empresa.Texto).SafeTrim(),
-                            CodigoClienteEmpresa = Convert.ToString((object)row.CodigoClienteEmpresa.Texto).SafeTrim(),
-                            Cargo = Convert.ToString((object)row.Cargo.Texto).SafeTrim(),
-                            CodigoClienteCargo = Convert.ToString((object)row.CodigoClienteCargo.Texto).SafeTrim(),
-                            CargoNivel = Convert.ToString((object)row.CargoNivel.Texto).SafeTrim(),
-                            CodigoClienteCargoNivel = Convert.ToString((object)row.CodigoClienteCargoNivel.Texto).SafeTrim(),
-                            Departamento = Convert.ToString((object)row.Departamento.Texto).SafeTrim(),
-                            CodigoClienteDepartamento = Convert.ToString((object)row.CodigoClienteDepartamento.Texto).SafeTrim(),
-                            Unidade = Convert.ToString((object)row.Unidade.Texto).SafeTrim(),
-                            CodigoClienteUnidade = Convert.ToString((object)row.CodigoClienteUnidade.Texto).SafeTrim(),
-                            TipoDocumentoLider = !string.IsNullOrEmpty(row.DocumentoLider.Texto) ? Convert.ToString((object)row.TipoDocumentoLider.Texto).SafeTrim() : null,
-                            DocumentoLider = TrataCpf(Convert.ToString((object)row.DocumentoLider.Texto).SafeTrim(), ObterTipoDocumento(Convert.ToString((object)row.TipoDocumentoLider.Texto).SafeTrim())),
-                            DataAdmissao = Convert.ToString((object)row.DataAdmissao.Texto).ToDateTime("d/M/yyyy"),
-                            DataDemissao = Convert.ToString((object)row.DataDemissao.Texto).ToDateTime("d/M/yyyy"),
-                            EhPeriodoDeExperiencia = Convert.ToString((object)row.EhPeriodoDeExperiencia.Texto).SafeTrim(),
-                            DataVencimentoExperiencia = Convert.ToString((object)row.DataVencimentoExperiencia.Texto).ToDateTime("d/M/yyyy"),
-                            DataInicioAcessoAoPerfilConsultor = !string.IsNullOrEmpty(row.PeriodoDeAcessoConsultorDataInicial.Texto) ? Convert.ToString((object)row.PeriodoDeAcessoConsultorDataInicial.Texto).ToDateTime("d/M/yyyy") : (DateTime?)null,
-                            DataFimAcessoAoPerfilConsultor = !string.IsNullOrEmpty(row.PeriodoDeAcessoConsultorDataFinal.Texto) ? Convert.ToString((object)row.PeriodoDeAcessoConsultorDataFinal.Texto).ToDateTime("d/M/yyyy") : (DateTime?)null,
-                            CentroCusto = Convert.ToString((object)row.CentroCusto.Texto).SafeTrim(),
-                            CodigoClienteCentroCusto = Convert.ToString((object)row.CodigoClienteCentroCusto.Texto).SafeTrim(),
+                            IdImportacao = idImportacao,
+                            NumeroLinha = ((ExcelDataRow)row).RowIndex,
+                            NomeCompleto = Convert.ToString((object)row.NomeCompleto.Valor).SafeTrim(),
+                            NomeCivilCompleto = Convert.ToString((object)row.NomeCivilCompleto.Valor).SafeTrim(),
+                            Login = Convert.ToString((object)row.Login.Valor).SafeTrim(),
+                            DataNascimento = Convert.ToString((object)row.DataNascimento.Valor).ToDateTime("d/M/yyyy"),
+                            Sexo = Convert.ToString((object)row.Sexo.Valor).SafeTrim(),
+                            TipoDocumento = ObterTipoDocumento(Convert.ToString((object)row.TipoDocumento.Valor).SafeTrim()),
+                            Documento = TrataCpf(Convert.ToString((object)row.Documento.Valor).SafeTrim(), ObterTipoDocumento(Convert.ToString((object)row.TipoDocumento.Valor).SafeTrim())),
+                            Email = Convert.ToString((object)row.Email.Valor).SafeTrim(),
+                            Pais = Convert.ToString((object)row.Pais.Valor).SafeTrim(),
+                            Idioma = Convert.ToString((object)row.Idioma.Valor).SafeTrim(),
+                            Perfil = Convert.ToString((object)row.Perfil.Valor).SafeTrim(),
+                            Status = CorrigeStatus(row.Status.Valor),
+                            Matricula = Convert.ToString((object)row.Matricula.Valor).SafeTrim(),
+                            Empresa = Convert.ToString((object)row.Empresa.Valor).SafeTrim(),
+                            CodigoClienteEmpresa = Convert.ToString((object)row.CodigoClienteEmpresa.Valor).SafeTrim(),
+                            Cargo = Convert.ToString((object)row.Cargo.Valor).SafeTrim(),
+                            CodigoClienteCargo = Convert.ToString((object)row.CodigoClienteCargo.Valor).SafeTrim(),
+                            CargoNivel = Convert.ToString((object)row.CargoNivel.Valor).SafeTrim(),
+                            CodigoClienteCargoNivel = Convert.ToString((object)row.CodigoClienteCargoNivel.Valor).SafeTrim(),
+                            Departamento = Convert.ToString((object)row.Departamento.Valor).SafeTrim(),
+                            CodigoClienteDepartamento = Convert.ToString((object)row.CodigoClienteDepartamento.Valor).SafeTrim(),
+                            Unidade = Convert.ToString((object)row.Unidade.Valor).SafeTrim(),
+                            CodigoClienteUnidade = Convert.ToString((object)row.CodigoClienteUnidade.Valor).SafeTrim(),
+                            TipoDocumentoLider = !string.IsNullOrEmpty(row.DocumentoLider.Valor) ? Convert.ToString((object)row.TipoDocumentoLider.Valor).SafeTrim() : null,
+                            DocumentoLider = TrataCpf(Convert.ToString((object)row.DocumentoLider.Valor).SafeTrim(), ObterTipoDocumento(Convert.ToString((object)row.TipoDocumentoLider.Valor).SafeTrim())),
+                            DataAdmissao = Convert.ToString((object)row.DataAdmissao.Valor).ToDateTime("d/M/yyyy"),
+                            DataDemissao = Convert.ToString((object)row.DataDemissao.Valor).ToDateTime("d/M/yyyy"),
+                            EhPeriodoDeExperiencia = Convert.ToString((object)row.EhPeriodoDeExperiencia.Valor).SafeTrim(),
+                            DataVencimentoExperiencia = Convert.ToString((object)row.DataVencimentoExperiencia.Valor).ToDateTime("d/M/yyyy"),
+                            PeriodoDeAcessoConsultorDataInicial = !string.IsNullOrEmpty(row.PeriodoDeAcessoConsultorDataInicial.Valor) ? Convert.ToString((object)row.PeriodoDeAcessoConsultorDataInicial.Valor).ToDateTime("d/M/yyyy") : (DateTime?)null,
+                            PeriodoDeAcessoConsultorDataFinal = !string.IsNullOrEmpty(row.PeriodoDeAcessoConsultorDataFinal.Valor) ? Convert.ToString((object)row.PeriodoDeAcessoConsultorDataFinal.Valor).ToDateTime("d/M/yyyy") : (DateTime?)null,
+                            CentroCusto = Convert.ToString((object)row.CentroCusto.Valor).SafeTrim(),
+                            CodigoClienteCentroCusto = Convert.ToString((object)row.CodigoClienteCentroCusto.Valor).SafeTrim(),
                         }, transaction, true);
                     } catch (Exception ex) {
                         // The exception message is stored on the row itself, which is how the

@@ -3,8 +3,6 @@ using br.ixvanor.produto.core.eventos.Produtos.Core;
 using br.ixvanor.produto.mensagens.consumidor.Common;
 using Dapper;
 using OfficeOpenXml;
-using Rebus.Bus;
-using Rebus.Pipeline;
 using System.Data.SqlClient;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers

@@ -1,6 +1,4 @@
-using br.ixvanor.produto.core.eventos.Default;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
-using br.ixvanor.produto.mensagens.consumidor.Utils;
 using Dapper;
 using log4net;
 using Newtonsoft.Json;
@@ -48,6 +46,20 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             "Matricula", "Empresa", "CodigoClienteEmpresa", "Cargo", "CodigoClienteCargo", "CargoNivel", "CodigoClienteCargoNivel", "Departamento", "CodigoClienteDepartamento",
             "Unidade", "CodigoClienteUnidade", "TipoDocumentoLider", "DocumentoLider", "DataAdmissao", "DataDemissao", "EhPeriodoDeExperiencia", "DataVencimentoExperiencia", "NomeCivilCompleto",
             "PeriodoDeAcessoConsultorDataInicial", "PeriodoDeAcessoConsultorDataFinal", "CentroCusto", "CodigoClienteCentroCusto"
+        };
+
+        /// <summary>
+        /// Columns that a row must fill when the import does not allow empty fields, and those that
+        /// a complete import also needs for its company, job, department and unit.
+        /// </summary>
+        private static readonly string[] CAMPOS_OBRIGATORIOS = new[]
+        {
+            "NomeCompleto", "Login", "DataNascimento", "Sexo", "TipoDocumento", "Documento", "Email", "Pais", "Idioma", "Perfil", "Status", "Matricula", "DataAdmissao"
+        };
+        private static readonly string[] CAMPOS_OBRIGATORIOS_COMPLETA = new[]
+        {
+            "Empresa", "CodigoClienteEmpresa", "Cargo", "CodigoClienteCargo", "CargoNivel", "CodigoClienteCargoNivel", "Departamento", "CodigoClienteDepartamento",
+            "Unidade", "CodigoClienteUnidade"
         };
 
         /// <summary>
