@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
 using OfficeOpenXml;
 using Xunit;
@@ -14,9 +15,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
         public ImportacaoUsuarioTests(Servico servico)
         {
             _servico = servico;
-            _servico.Execute("DELETE FROM Idioma; INSERT INTO Idioma (Id, Sigla) VALUES (1, 'pt-BR')");
-            _servico.Execute("DELETE FROM PaisTraducao; INSERT INTO PaisTraducao (IdIdioma, Nome) VALUES (1, 'Brasil')");
-            _servico.Execute("DELETE FROM DominiosValidos; INSERT INTO DominiosValidos (dominio) VALUES ('@acme.com')");
+            _servico.Execute("INSERT INTO Idioma (Id, Sigla) SELECT 1, 'pt-BR' WHERE NOT EXISTS (SELECT 1 FROM Idioma WHERE Sigla = 'pt-BR')");
+            _servico.Execute("INSERT INTO PaisTraducao (IdIdioma, Nome) SELECT 1, 'Brasil' WHERE NOT EXISTS (SELECT 1 FROM PaisTraducao WHERE Nome = 'Brasil')");
+            _servico.Execute("INSERT INTO DominiosValidos (dominio) SELECT '@acme.com' WHERE NOT EXISTS (SELECT 1 FROM DominiosValidos WHERE dominio = '@acme.com')");
         }
 
         [Fact]
@@ -53,6 +54,61 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             Assert.Equal("AguardandoRegrasSenha", _servico.Consulte<string>("SELECT Situacao FROM ImportacaoUsuario WHERE Id = 102").Single());
         }
 
+        [Fact]
+        public void Validacao_campos_obrigatorios_cpf_e_email()
+        {
+            Importacao(201, "Completa", false, "obrigatorios.xlsx",
+                Linha("eva", "93541134780", "eva@acme.com", "20"),
+                Linha("", "12345678909", "", "21"),
+                Linha("gil", "12345678900", "gil@acme.com", "22"),
+                Linha("hugo", "98765432100", "hugo@acme", "23"),
+                Linha("ivo", "24681357928", "ivo@outra.com", "24"));
+
+            _servico.Envie(new ImportacaoUsuarioCriada { Id = 201, NomeArquivoDados = "obrigatorios.xlsx" });
+
+            Assert.Equal(new[] { "eva" }, _servico.Consulte<string>("SELECT Login FROM ImportacaoUsuarioDados WHERE IdImportacao = 201"));
+            Assert.Equal(new[]
+            {
+                "4: O campo Login é obrigatório;O campo Email é obrigatório",
+                "5: O campo Documento não contém um CPF válido",
+                "6: O campo Email não contém um e-mail válido",
+                "7: O domínio do campo Email não é permitido"
+            }, Rejeitadas(_servico.Consulte<string>("SELECT NomeArquivoLog FROM ImportacaoUsuario WHERE Id = 201").Single()));
+
+            Importacao(202, "Completa", true, "nulos.xlsx", Linha("", "12345678909", "", "21"));
+
+            _servico.Envie(new ImportacaoUsuarioCriada { Id = 202, NomeArquivoDados = "nulos.xlsx" });
+
+            Assert.Equal(new long[] { 3 }, _servico.Consulte<long>("SELECT NumeroLinha FROM ImportacaoUsuarioDados WHERE IdImportacao = 202 AND Email IS NULL"));
+            Assert.Equal("AguardandoMapeamento", _servico.Consulte<string>("SELECT Situacao FROM ImportacaoUsuario WHERE Id = 202").Single());
+        }
+
+        [Fact]
+        public void Validacao_repetidos_na_planilha_e_dados_de_outro_usuario()
+        {
+            _servico.Execute("INSERT INTO Posicao (Id, IdEmpresa) VALUES (301, 31); INSERT INTO EmpresaTraducao (IdEmpresa, IdIdioma, Nome) VALUES (31, 1, 'Acme')");
+            _servico.Execute("INSERT INTO Usuario (Login, Matricula, Email, Documento, DocumentoTipo, IdPosicao) VALUES ('outro', '30', 'outro@acme.com', '86420975310', 'Cpf', 301), ('lia', '31', 'lia@acme.com', '00345678958', 'Cpf', 301)");
+            Importacao(301, "Completa", true, "outros.xlsx",
+                Linha("lia", "345678958", "lia@acme.com", "31"),
+                Linha("outro", "13579246828", "jon@acme.com", "40"),
+                Linha("mel", "24681357928", "outro@acme.com", "41"),
+                Linha("nei", "98765432100", "nei@acme.com", "30"),
+                Linha("rui", "12345678909", "rui@acme.com", "42"),
+                Linha("rui", "12345678909", "rui2@acme.com", "43"));
+
+            _servico.Envie(new ImportacaoUsuarioCriada { Id = 301, NomeArquivoDados = "outros.xlsx" });
+
+            Assert.Equal(new[] { "lia" }, _servico.Consulte<string>("SELECT Login FROM ImportacaoUsuarioDados WHERE IdImportacao = 301"));
+            Assert.Equal(new[]
+            {
+                "4: O campo Login já pertence ao usuário de documento 86420975310",
+                "5: O campo Email já pertence ao usuário de documento 86420975310",
+                "6: O campo Matricula já pertence ao usuário de documento 86420975310 na mesma empresa",
+                "7: O campo Login está repetido na planilha;O campo Documento está repetido na planilha",
+                "8: O campo Login está repetido na planilha;O campo Documento está repetido na planilha"
+            }, Rejeitadas(_servico.Consulte<string>("SELECT NomeArquivoLog FROM ImportacaoUsuario WHERE Id = 301").Single()));
+        }
+
         /// <summary>
         /// Seeds the import row and writes its spreadsheet into the upload folder, the rows from
         /// row 3 as the job reads them.
@@ -71,6 +127,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 }
                 pacote.SaveAs(new FileInfo(Path.Combine(_servico.Pasta, "DiretorioUploadPlanilhaImportacaoUsuario", arquivo)));
             }
+            // The rejected-rows spreadsheet is named to the second, and two in the same second would
+            // share one name.
+            Thread.Sleep(1000 - System.DateTime.Now.Millisecond);
         }
 
         /// <summary>

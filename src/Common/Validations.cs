@@ -197,6 +197,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
             string tipoDocumento = (valor.TipoDocumento != null) ? valor.TipoDocumento.ToString().Trim() : null;
             string email = (valor.Email != null) ? valor.Email.ToString() : null;
             string documento = (valor.Documento != null) ? valor.Documento.ToString() : null;
+            // A CPF is compared in its stored form, as LoginInvalido and MatriculaInvalida do.
+            documento = tipoDocumento == "1" ? br.ixvanor.produto.core.dominio.Core.ObjetosValor.Cpf.TratarCpf(documento) : documento;
 
             // Rows missing type, e-mail or document are not flagged here.
             if (string.IsNullOrEmpty(tipoDocumento) || string.IsNullOrEmpty(email) || string.IsNullOrEmpty(documento))
