@@ -34,6 +34,11 @@ CREATE TABLE DepartamentoTraducao (
     Nome NVARCHAR(200) NULL
 );
 
+-- DominiosValidos: the user import accepts an e-mail whose domain (from the '@' on) is listed here.
+CREATE TABLE DominiosValidos (
+    dominio NVARCHAR(200) NOT NULL
+);
+
 CREATE TABLE Empresa (
     Id INT IDENTITY(1,1) PRIMARY KEY,
     IdentificadorCliente VARCHAR(100) NULL
@@ -51,6 +56,7 @@ CREATE TABLE EmpresaCargoNivelTraducao (
     Nome NVARCHAR(200) NULL
 );
 
+-- EmpresaTraducao: the user import looks up a company by its name in the row's language.
 CREATE TABLE EmpresaTraducao (
     IdEmpresa INT NOT NULL,
     IdIdioma INT NULL,
@@ -75,17 +81,73 @@ CREATE TABLE Idioma (
     Sigla NVARCHAR(10) NOT NULL
 );
 
+-- ImportacaoUsuario: one user import (a spreadsheet), its settings and its stage (Situacao).
+CREATE TABLE ImportacaoUsuario (
+    Id INT NOT NULL PRIMARY KEY,
+    Tipo NVARCHAR(20) NULL,
+    CriadaEm DATETIME NULL,
+    CriadaPor NVARCHAR(200) NULL,
+    NomeArquivoDados NVARCHAR(260) NULL,
+    CanceladaEm DATETIME NULL,
+    CanceladaPor NVARCHAR(200) NULL,
+    Situacao NVARCHAR(50) NULL,
+    FinalizadaEm DATETIME NULL,
+    PermiteCamposNulos BIT NOT NULL,
+    RazaoCancelamento NVARCHAR(500) NULL,
+    RegraSenha NVARCHAR(50) NULL,
+    SenhaTemporaria NVARCHAR(200) NULL,
+    DeveTrocarSenha BIT NULL,
+    NomeArquivoLog NVARCHAR(260) NULL
+);
+
 -- ImportacaoUsuarioDados, ImportacaoUsuarioVocabulario: ConsumidorTermoVocabularioCriado finds the import's company.
 CREATE TABLE ImportacaoUsuarioDados (
     IdImportacao INT NOT NULL,
-    Empresa NVARCHAR(200) NULL
+    Empresa NVARCHAR(200) NULL,
+    NomeCompleto NVARCHAR(200) NULL,
+    NomeCivilCompleto NVARCHAR(200) NULL,
+    Login NVARCHAR(200) NULL,
+    DataNascimento DATETIME NULL,
+    Sexo NVARCHAR(20) NULL,
+    TipoDocumento NVARCHAR(20) NULL,
+    Documento NVARCHAR(50) NULL,
+    Email NVARCHAR(200) NULL,
+    Pais NVARCHAR(100) NULL,
+    Idioma NVARCHAR(10) NULL,
+    Perfil NVARCHAR(50) NULL,
+    Status NVARCHAR(50) NULL,
+    Matricula NVARCHAR(50) NULL,
+    CodigoClienteEmpresa NVARCHAR(100) NULL,
+    Cargo NVARCHAR(200) NULL,
+    CodigoClienteCargo NVARCHAR(100) NULL,
+    CargoNivel NVARCHAR(200) NULL,
+    CodigoClienteCargoNivel NVARCHAR(100) NULL,
+    Departamento NVARCHAR(1000) NULL,
+    CodigoClienteDepartamento NVARCHAR(1000) NULL,
+    Unidade NVARCHAR(200) NULL,
+    CodigoClienteUnidade NVARCHAR(100) NULL,
+    TipoDocumentoLider NVARCHAR(20) NULL,
+    DocumentoLider NVARCHAR(50) NULL,
+    DataAdmissao DATETIME NULL,
+    DataDemissao DATETIME NULL,
+    NumeroLinha INT NULL,
+    EhPeriodoDeExperiencia NVARCHAR(20) NULL,
+    DataVencimentoExperiencia DATETIME NULL,
+    PeriodoDeAcessoConsultorDataInicial DATETIME NULL,
+    PeriodoDeAcessoConsultorDataFinal DATETIME NULL,
+    CodigoClienteCentroCusto NVARCHAR(100) NULL,
+    CentroCusto NVARCHAR(200) NULL
 );
 
+-- ImportacaoUsuarioVocabulario: the company, department, job and unit names of the imports, and whether
+-- each is mapped (Situacao 'Confirmado') or waiting.
 CREATE TABLE ImportacaoUsuarioVocabulario (
     De NVARCHAR(400) NULL,
     Para NVARCHAR(400) NULL,
     Tipo NVARCHAR(50) NULL,
-    CodigoCliente VARCHAR(100) NULL
+    CodigoCliente VARCHAR(100) NULL,
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Situacao NVARCHAR(50) NULL
 );
 
 -- InscricaoAutomaticaConteudo, PublicoAlvo, Trilha, TrilhaEmpresa, TrilhaEmpresaIndicadoPara, UsuarioPublicoAlvo and
@@ -94,6 +156,12 @@ CREATE TABLE InscricaoAutomaticaConteudo (
     IdConteudo INT NOT NULL,
     TipoConteudo NVARCHAR(50) NOT NULL,
     IdPublicoAlvo INT NOT NULL
+);
+
+-- PaisTraducao: the country names per language.
+CREATE TABLE PaisTraducao (
+    IdIdioma INT NOT NULL,
+    Nome NVARCHAR(200) NOT NULL
 );
 
 -- Posicao: a user's company, department and role.
@@ -184,7 +252,10 @@ CREATE TABLE Usuario (
     IdEmpresaUnidade INT NULL,
     IdPosicao INT NULL,
     Matricula NVARCHAR(50) NULL,
-    Documento NVARCHAR(50) NULL
+    Documento NVARCHAR(50) NULL,
+    Login NVARCHAR(200) NULL,
+    Email NVARCHAR(200) NULL,
+    DocumentoTipo NVARCHAR(20) NULL
 );
 
 -- UsuarioPublicoAlvo: audience memberships, closed by DataFinal.

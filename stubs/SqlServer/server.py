@@ -372,9 +372,12 @@ RULES = [(re.compile(a, re.I), b) for a, b in (
     (r'\bGETDATE\s*\(\s*\)', "strftime('%Y-%m-%d %H:%M:%f','now','localtime')"),
     (r'\bGETUTCDATE\s*\(\s*\)', "strftime('%Y-%m-%d %H:%M:%f','now')"),
     (r'\bISNULL\s*\(', 'IFNULL('),
-    (r'([\w."]+)\s*\+\s*(?=\0\d+\0)', r'\1 || '),                                   # column + 'text' concatenates
     (r'\bLEN\s*\(', 'LENGTH('),
     (r'\bCONVERT\s*\(\s*(\w+(?:\s*\(\s*\d+\s*\))?)\s*,\s*(@?[\w.]+)\s*\)', r'CAST(\2 AS \1)'),  # CONVERT(type, x)
+    (r'\bRIGHT\s*\(([^()]*),\s*(\d+)\s*\)', r'SUBSTR(\1, -\2)'),
+    (r'(\0\d+\0)\s*\+', r'\1 ||'),                                                 # 'text' + x -> 'text' || x
+    (r'\+(\s*\0\d+\0)', r'||\1'),
+    (r'\bUPDATE\s+(\w+)\s+SET\s+([\s\S]*?)\s+FROM\s+(\w+)\s+(?:AS\s+)?\1\s+CROSS\s+JOIN\b', r'UPDATE \3 AS \1 SET \2 FROM'),
     (r'\b(?:SCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b)', 'last_insert_rowid()'),
     (r'\bN?VARCHAR\s*\(\s*MAX\s*\)', 'TEXT'),
     (r'\bVARBINARY\s*\(\s*MAX\s*\)', 'BLOB'),
@@ -382,6 +385,7 @@ RULES = [(re.compile(a, re.I), b) for a, b in (
      r'(?:\s+PRIMARY\s+KEY(?:\s+(?:NON)?CLUSTERED)?)?', 'INTEGER PRIMARY KEY AUTOINCREMENT'),
 )]
 TOP = re.compile(r'\bTOP\s*(?:\(\s*([^()]*?)\s*\)|(\d+))', re.I)
+BITCAST = re.compile(r'\bCAST\s*\([^()]*\bAS\s+BIT\s*\)\s*(?:END\s+)?(?:AS\s+)?(\w+)', re.I)      # a bit column's alias
 OUTPUT = re.compile(r'\bOUTPUT\s+((?:INSERTED|DELETED)\.(?:\w+|\*|"[^"]*")(?:\s*,\s*(?:INSERTED|DELETED)\.(?:\w+|\*|"[^"]*"))*)', re.I)
 
 
@@ -634,6 +638,8 @@ class Session:
             cur = self.db.execute(sql, {n: sent.get(n.lower()) for n in PARAM.findall(code)})
             if cur.description:
                 rows = cur.fetchall()
+                bits = [c[0].lower() in {a.lower() for a in BITCAST.findall(code)} for c in cur.description]
+                rows = [tuple(bool(v) if b and v in (0, 1) else v for b, v in zip(bits, r)) for r in rows]
                 parts += [guessed_result([c[0] for c in cur.description], rows), ('done', 0x10, cmd or 0xC1, len(rows))]
                 return dict(info, outcome='ran', rows=len(rows))
             n = max(cur.rowcount, 0)
@@ -754,6 +760,8 @@ def load_schema(dbfile, path):
     for st in split(masked):
         sql = re.sub(r'^\s*CREATE\s+(TABLE|(?:UNIQUE\s+)?INDEX)\s+(?!IF\s+NOT\s+EXISTS)', r'CREATE \1 IF NOT EXISTS ',
                      rewrite(st), flags=re.I)
+        if re.match(r'\s*CREATE\s+TABLE', sql, re.I):       # text compares ignoring case, as SQL Server's default collation
+            sql = re.sub(r'(\bN?(?:VAR)?CHAR\s*\(\s*\d+\s*\)|\bN?TEXT\b)', r'\1 COLLATE NOCASE', sql, flags=re.I)
         try:
             db.execute(unmask(sql, lits))
         except sqlite3.Error as e:
