@@ -247,7 +247,7 @@ CREATE TABLE TrilhaEmpresaIndicadoPara (
 
 -- Usuario: the audience rules match users by position, unit and profile, and by Matricula or Documento.
 CREATE TABLE Usuario (
-    IdPessoa INT NOT NULL,
+    IdPessoa INT NULL,
     Perfil NVARCHAR(50) NULL,
     IdEmpresaUnidade INT NULL,
     IdPosicao INT NULL,
