@@ -372,6 +372,7 @@ RULES = [(re.compile(a, re.I), b) for a, b in (
      r'(?:\s+PRIMARY\s+KEY(?:\s+(?:NON)?CLUSTERED)?)?', 'INTEGER PRIMARY KEY AUTOINCREMENT'),
 )]
 TOP = re.compile(r'\bTOP\s*(?:\(\s*([^()]*?)\s*\)|(\d+))', re.I)
+DELETE_JOIN = re.compile(r'\s*DELETE\s+(?:FROM\s+)?(\w+)\s+FROM\s+(.*)', re.I | re.S)
 OUTPUT = re.compile(r'\bOUTPUT\s+((?:INSERTED|DELETED)\.(?:\w+|\*|"[^"]*")(?:\s*,\s*(?:INSERTED|DELETED)\.(?:\w+|\*|"[^"]*"))*)', re.I)
 
 
@@ -391,6 +392,10 @@ def rewrite(s):
                 end = i
                 break
         s = s[:m.start()] + s[m.end():end].rstrip() + ' LIMIT ' + (m.group(1) or m.group(2)) + ' ' + s[end:]
+    m = DELETE_JOIN.match(s)      # DELETE a FROM t a JOIN ... -> DELETE FROM t WHERE rowid IN (SELECT a.rowid FROM t a JOIN ...)
+    if m:
+        t = re.search(r'(\w+)\s+(?:AS\s+)?%s(?![\w.])' % m.group(1), m.group(2), re.I)
+        s = 'DELETE FROM %s WHERE rowid IN (SELECT %s.rowid FROM %s)' % (t.group(1) if t else m.group(1), m.group(1), m.group(2))
     m = OUTPUT.search(s)          # OUTPUT INSERTED.x -> RETURNING x
     if m:
         s = s[:m.start()] + s[m.end():].rstrip() + ' RETURNING ' + re.sub(r'(?i)\b(?:INSERTED|DELETED)\.', '', m.group(1))
