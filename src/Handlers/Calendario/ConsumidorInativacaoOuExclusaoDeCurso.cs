@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
-using br.ixvanor.produto.infra.Logging;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using Rebus;
 

@@ -1,6 +1,5 @@
 using System;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
-using br.ixvanor.produto.infra.Logging;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using Rebus;
 
