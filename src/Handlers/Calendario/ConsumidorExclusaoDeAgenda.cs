@@ -21,12 +21,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         protected override void Process(AgendasExcluidas message)
         {
-            // The ids are joined into one string, for example 3,7 becomes "3,7". Bound as a single
-            // parameter, the IN list compares against that one string rather than each id.
-            var idsAgendas = string.Join(",", message.IdsAgendas);
-            _dbContext.Execute(sqlRemoveCursoDoCalendarioGeral, new { idCurso = message.IdCurso, idAgenda = idsAgendas });
+            // One parameter set per agenda: Dapper runs each statement once per set, so every id is
+            // bound on its own as an int.
+            var idsAgendas = message.IdsAgendas.Select(idAgenda => new { idCurso = message.IdCurso, idAgenda });
+            _dbContext.Execute(sqlRemoveCursoDoCalendarioGeral, idsAgendas);
 
-            _dbContext.Execute(sqlRemoveCursoDoCalendarioIndividual, new { idCurso = message.IdCurso, idAgenda = idsAgendas });
+            _dbContext.Execute(sqlRemoveCursoDoCalendarioIndividual, idsAgendas);
         }
     }
 }
