@@ -32,7 +32,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
             var possuiIntegracao = PossuiIntegracaoW3();
             if (possuiIntegracao)
             {
-                _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { idTeseConteudoDigital = default(int?), idConteudoExclusao = message.IdConteudo }, useTransaction: true);
+                _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { idTeseConteudoDigital = default(int?), IdDoCurso = default(int?), IdDoConteudo = message.IdConteudo }, useTransaction: true);
             }
             _dbContext.Execute(sqlRemoveConteudoDoCalendarioIndividual, new
             {
@@ -49,7 +49,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
             var possuiIntegracao = PossuiIntegracaoW3();
             if (possuiIntegracao)
             {
-                _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { idTeseConteudoDigital = default(int?), idConteudoExclusao = message.IdConteudo }, useTransaction: true);
+                _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { idTeseConteudoDigital = default(int?), IdDoCurso = default(int?), IdDoConteudo = message.IdConteudo }, useTransaction: true);
             }
             _dbContext.Execute(sqlRemoveConteudoDoCalendarioIndividual, new
             {

@@ -57,15 +57,16 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         {
             using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
             {
-                var possuiIntegracaoW3 = PossuiIntegracaoW3();
+                var possuiIntegracaoW3 = PossuiIntegracaoW3(transaction);
                 // The integration procedures run before the calendar rows are removed, inside the
                 // same transaction.
                 if (possuiIntegracaoW3)
                 {
                     _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new
                     {
-                        @IdCurso = idCurso,
-                        @IdTrilha = default(int?)
+                        @IdDoCurso = idCurso,
+                        @IdTrilha = default(int?),
+                        @IdDoConteudo = default(int?)
                     }, transaction);
                     _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3ListaDeCursos, null, transaction);
                 }
@@ -81,10 +82,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
             }
         }
 
-        protected bool PossuiIntegracaoW3()
+        protected bool PossuiIntegracaoW3(ITransactionWrapper transaction)
         {
             var possuiIntegracaoW3 = false;
-            var result = _dbContext.Query<string>(Queries.ObterFlagSePossuiIntegracaoW3, new { });
+            var result = _dbContext.Query<string>(Queries.ObterFlagSePossuiIntegracaoW3, new { }, transaction);
             // Only a first row exactly equal to "true" enables the integration; no rows, other
             // casing or any other value count as disabled.
             possuiIntegracaoW3 = result.Any() && result.First().Equals("true");
