@@ -1,12 +1,13 @@
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 {
     using System;
+    using System.Data;
     using br.ixvanor.produto.core.eventos.Produtos.LMS;
     using DataAccess.Contracts;
     using Dapper;
     
     /// <summary>
-    /// Process is empty, so this message is consumed with no effect.
+    /// Rebuilds the user's calendar entries for a course the user has taken.
     /// </summary>
     public class ConsumidorCursoRealizado : HandleMessageBase<CursoRealizado>
     {
@@ -14,11 +15,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         protected override void Process(CursoRealizado message)
         {
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
-        /// <summary>
-        /// This method is not called from Process.
-        /// </summary>
         private void AtualizarCalendarioDosUsuarios(CursoRealizado message, ITransactionWrapper transaction)
         {
             try

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using Rebus;
@@ -6,8 +7,8 @@ using Rebus;
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 {
     /// <summary>
-    /// Registered for created approval-flow requests; Process has an empty body, so the message is
-    /// consumed with no calendar change.
+    /// Rebuilds the approvers' pending-approval calendar entries when an approval-flow request is
+    /// created.
     /// </summary>
     public class ConsumidorSolicitacaoComFluxoDeAprovacaoCriada
         : HandleMessageBase<SolicitacaoComFluxoDeAprovacaoCriada>
@@ -16,6 +17,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         protected override void Process(SolicitacaoComFluxoDeAprovacaoCriada message)
         {
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using Rebus;
@@ -6,8 +7,8 @@ using Rebus;
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 {
     /// <summary>
-    /// Registered for deleted class enrolment requests; Process has an empty body, so the message
-    /// is consumed with no calendar change.
+    /// Rebuilds the pending-approval calendar entries of every possible approver when class
+    /// enrolment requests are deleted.
     /// </summary>
     public class ConsumidorSolicitacoesDeInscricaoDaTurmaExcluidas 
         : HandleMessageBase<SolicitacoesDeInscricaoDaTurmaExcluidas>
@@ -16,6 +17,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         protected override void Process(SolicitacoesDeInscricaoDaTurmaExcluidas message)
         {
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using Rebus;
@@ -6,8 +7,8 @@ using Rebus;
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 {
     /// <summary>
-    /// Registered for activated classroom classes; Process has an empty body, so the message is
-    /// consumed with no calendar change.
+    /// Rebuilds the general and individual calendars for the course of an activated classroom
+    /// class.
     /// </summary>
     public class ConsumidorTurmaPresencialAtivada : HandleMessageBase<TurmaPresencialAtivada>
     {
@@ -15,6 +16,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         protected override void Process(TurmaPresencialAtivada message)
         {
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         /// <summary>

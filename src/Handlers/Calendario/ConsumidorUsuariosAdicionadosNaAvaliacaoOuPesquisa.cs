@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using br.ixvanor.produto.core.eventos.Produtos.Survey;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using Rebus;
@@ -6,8 +7,7 @@ using Rebus;
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 {
     /// <summary>
-    /// Registered for users added to an assessment or survey; Process has an empty body, so the
-    /// message is consumed with no calendar change.
+    /// Rebuilds the listed users' calendar entries for an assessment or survey they were added to.
     /// </summary>
     public class ConsumidorUsuariosAdicionadosNaAvaliacaoOuPesquisa
         : HandleMessageBase<UsuariosAdicionadosNaAvaliacaoOuPesquisa>
@@ -16,6 +16,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         protected override void Process(UsuariosAdicionadosNaAvaliacaoOuPesquisa message)
         {
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         /// <summary>

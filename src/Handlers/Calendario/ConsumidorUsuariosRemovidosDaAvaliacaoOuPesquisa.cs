@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using br.ixvanor.produto.core.eventos.Produtos.Survey;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using Rebus;
@@ -6,8 +7,8 @@ using Rebus;
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 {
     /// <summary>
-    /// Registered for users removed from an assessment or survey; Process has an empty body, so the
-    /// message is consumed with no calendar change.
+    /// Removes the listed users' calendar entries for an assessment or survey they were removed
+    /// from.
     /// </summary>
     public class ConsumidorUsuariosRemovidosDaAvaliacaoOuPesquisa
         : HandleMessageBase<UsuariosRemovidosDaAvaliacaoOuPesquisa>
@@ -16,6 +17,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         protected override void Process(UsuariosRemovidosDaAvaliacaoOuPesquisa message)
         {
+            using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         /// <summary>
