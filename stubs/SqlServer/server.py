@@ -411,7 +411,7 @@ def rewrite(s):
     return aliased(s)
 
 
-ALIASED = re.compile(r'\s*(DELETE|UPDATE)\s+(\w+)\s+(?:(FROM)|SET)\b', re.I)
+ALIASED = re.compile(r'\s*(DELETE|UPDATE)\s+(?:FROM\s+)?(\w+)\s+(?:(FROM)|SET)\b', re.I)
 
 
 def outside_parens(s, rx):
@@ -425,7 +425,7 @@ def outside_parens(s, rx):
 
 
 def aliased(s):
-    """DELETE a FROM T a JOIN ... / UPDATE a SET c = e FROM T a JOIN ...: acts on the rows of T that the joined query finds."""
+    """DELETE [FROM] a FROM T a JOIN ... / UPDATE a SET c = e FROM T a JOIN ...: acts on the rows of T that the joined query finds."""
     m = ALIASED.match(s)
     start = m and (m.start(3) if m.group(3) else m.end())
     froms = m and outside_parens(s[start:], r'\bFROM\b')
