@@ -32,15 +32,18 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
     {
         private static readonly JsonSerializerSettings Json = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
         private readonly Process _sqlServer;
+        private readonly Process _webApi;
         private AppDomain _dominio;
         private Anfitriao _anfitriao;
         private readonly string _fila;
         private readonly string _filaDeErro;
         private readonly string _journal;
+        private readonly string _journalWebApi;
 
         public string Raiz { get; }
         public string Pasta { get; }
         public string StringDeConexao { get; }
+        public string UrlWebApi { get; }
 
         public Servico()
         {
@@ -54,30 +57,14 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             _fila = Path.Combine(Pasta, "fila");
             _filaDeErro = Path.Combine(Pasta, "fila.erro");
             _journal = Path.Combine(Pasta, "journal.jsonl");
+            _journalWebApi = Path.Combine(Pasta, "webapi.jsonl");
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var porta = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            _sqlServer = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\" \"{3}\" \"{4}\"",
-                Path.Combine(Raiz, "stubs", "SqlServer", "server.py"), porta, Path.Combine(Pasta, "produto.sqlite"), _journal,
-                Path.Combine(Raiz, "src", "Database", "schema.sql")))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            });
-            _sqlServer.ErrorDataReceived += (sender, e) => { };
-            _sqlServer.BeginErrorReadLine();
-            string linha;
-            while ((linha = _sqlServer.StandardOutput.ReadLine()) != "ready")
-            {
-                if (linha == null)
-                {
-                    throw new InvalidOperationException("The SQL Server stand-in did not start");
-                }
-            }
+            var porta = PortaLivre();
+            _sqlServer = Inicie("SqlServer", string.Format("{0} \"{1}\" \"{2}\" \"{3}\"", porta, Path.Combine(Pasta, "produto.sqlite"), _journal,
+                Path.Combine(Raiz, "src", "Database", "schema.sql")));
+            var portaWebApi = PortaLivre();
+            _webApi = Inicie("WebApi", string.Format("{0} {1} {2} \"{3}\"", portaWebApi, ClienteWebApi, SegredoWebApi, _journalWebApi));
+            UrlWebApi = string.Format("http://127.0.0.1:{0}/", portaWebApi);
 
             StringDeConexao = string.Format("Data Source=127.0.0.1,{0};Initial Catalog=produto;User ID=consumidor;Password=consumidor", porta);
             try
@@ -97,6 +84,42 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             }
         }
 
+        private const string ClienteWebApi = "consumidor-testes";
+        private const string SegredoWebApi = "segredo-testes";
+
+        private static int PortaLivre()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var porta = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return porta;
+        }
+
+        /// <summary>
+        /// Starts stubs/NAME/server.py and waits until it says it is ready.
+        /// </summary>
+        private Process Inicie(string standIn, string argumentos)
+        {
+            var processo = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1}", Path.Combine(Raiz, "stubs", standIn, "server.py"), argumentos))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            processo.ErrorDataReceived += (sender, e) => { };
+            processo.BeginErrorReadLine();
+            string linha;
+            while ((linha = processo.StandardOutput.ReadLine()) != "ready")
+            {
+                if (linha == null)
+                {
+                    throw new InvalidOperationException("The " + standIn + " stand-in did not start");
+                }
+            }
+            return processo;
+        }
+
         /// <summary>
         /// The tests' app config with the stand-in's port and this run's queue folders.
         /// </summary>
@@ -112,6 +135,17 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 appSettings.Add(new XElement("add", new XAttribute("key", pasta), new XAttribute("value", Directory.CreateDirectory(Path.Combine(Pasta, pasta)).FullName)));
             }
             appSettings.Add(new XElement("add", new XAttribute("key", "TemplateLogInconsistencia"), new XAttribute("value", Path.Combine(Raiz, "src", "Templates", "LogInconsistencia.xlsx"))));
+            // The Web API stand-in, one user per post (so a rejected user holds back no one else's batch).
+            appSettings.Elements("add").Single(e => (string)e.Attribute("key") == "UrlWebApi").SetAttributeValue("value", UrlWebApi);
+            foreach (var ajuste in new Dictionary<string, string>
+            {
+                { "WebApiClientId", ClienteWebApi }, { "WebApiClientSecret", SegredoWebApi }, { "TimeOutWebApi", "1" }, { "QuantidadeDeRegistrosPorEnvio", "1" },
+                { "DiretorioLogRetorno", Directory.CreateDirectory(Path.Combine(Pasta, "DiretorioLogRetorno")).FullName },
+                { "TemplateLogInconsistenciaErro", Path.Combine(Raiz, "src", "Templates", "LogInconsistenciaErro.xlsx") }
+            })
+            {
+                appSettings.Add(new XElement("add", new XAttribute("key", ajuste.Key), new XAttribute("value", ajuste.Value)));
+            }
             var caminho = Path.Combine(Pasta, "servico.config");
             config.Save(caminho);
             return caminho;
@@ -163,6 +197,18 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             }
         }
 
+        /// <summary>
+        /// The Web API stand-in's journal: one object per request (method, path, status, body).
+        /// </summary>
+        public List<JObject> PedidosDaWebApi()
+        {
+            using (var stream = new FileStream(_journalWebApi, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd().Split('\n').Where(l => l.Trim().Length > 0).Select(JObject.Parse).ToList();
+            }
+        }
+
         public int Execute(string sql, object param = null)
         {
             using (var conexao = new SqlConnection(StringDeConexao))
@@ -191,11 +237,14 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 AppDomain.Unload(_dominio);
                 _dominio = null;
             }
-            if (!_sqlServer.HasExited)
+            foreach (var processo in new[] { _sqlServer, _webApi }.Where(p => p != null))
             {
-                _sqlServer.Kill();
+                if (!processo.HasExited)
+                {
+                    processo.Kill();
+                }
+                processo.WaitForExit();
             }
-            _sqlServer.WaitForExit();
         }
     }
 

@@ -49,15 +49,15 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 usuario.Sexo = ObterSexo(Convert.ToString(item.Sexo));
                 usuario.Email = item.Email;
 
-                // The password rule applies to every row of the import. "Padrao" gives everyone
-                // the import's temporary password, "Documento" uses each user's document number,
-                // and any other value leaves Senha null.
+                // The password rule applies to every row of the import. "SenhaPadrao" gives
+                // everyone the import's temporary password, "NumeroDocumento" uses each user's
+                // document number, and any other value leaves Senha null.
                 switch ((string)import.RegraSenha)
                 {
-                    case "Padrao":
+                    case "SenhaPadrao":
                         usuario.Senha = import.SenhaTemporaria;
                         break;
-                    case "Documento":
+                    case "NumeroDocumento":
                         usuario.Senha = usuario.Documento.Numero;
                         break;
                     default:

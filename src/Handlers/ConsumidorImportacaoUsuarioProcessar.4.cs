@@ -1,15 +1,12 @@
 using br.ixvanor.produto.core.dominio.Core.DTO;
 using br.ixvanor.produto.core.dominio.Core.DTO.Integracao;
 using br.ixvanor.produto.core.dominio.Core.DTO.Integracao.Usuario;
-using br.ixvanor.produto.core.dominio.Core.Entidades;
 using br.ixvanor.produto.core.dominio.Core.Extensions;
 using br.ixvanor.produto.core.dominio.Core.ObjetosValor;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
-using br.ixvanor.produto.core.infra.Repositorios.Core;
 using br.ixvanor.produto.mensagens.consumidor.Common;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using br.ixvanor.produto.mensagens.consumidor.Models;
-using br.ixvanor.produto.mensagens.consumidor.Resources;
 using Dapper;
 using log4net;
 using Newtonsoft.Json;
@@ -131,7 +128,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             // The folder name has one-second resolution, so the request and response of one call
             // land in the same folder only if both writes fall in the same second; otherwise they
             // go to two sibling folders.
-            caminho = $"{caminho}\\{DateTime.Now.ToString("yyyyMMddHHmmss")}";
+            caminho = Path.Combine(caminho, DateTime.Now.ToString("yyyyMMddHHmmss"));
 
             if (!Directory.Exists(caminho))
                 Directory.CreateDirectory(caminho);
@@ -144,7 +141,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         private void RegistrarLogRetorno(string retorno)
         {
             string caminho = ConfigurationManager.AppSettings["DiretorioLogRetorno"];
-            caminho = $"{caminho}\\{DateTime.Now.ToString("yyyyMMddHHmmss")}";
+            caminho = Path.Combine(caminho, DateTime.Now.ToString("yyyyMMddHHmmss"));
 
             if (!Directory.Exists(caminho))
                 Directory.CreateDirectory(caminho);
@@ -283,8 +280,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
         /// <summary>
         /// Both inputs are semicolon lists ordered from root to leaf and must have the same length,
-        /// or indexing the codes throws. For "A;B;C" with "1;2;3", the result is C with parent B;
-        /// B's parent is a separate copy of A, not the list entry.
+        /// or indexing the codes throws. For "A;B;C" with "1;2;3", the result is C with parent B,
+        /// whose parent is A.
         /// </summary>
         private IntegrarUsuarioDepartamentoViewModel ObterArvoreDepartamento(string departamentos, string codigoClienteDepartamento)
         {
@@ -303,22 +300,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 });
             }
 
-            // Going from leaf to root links each node to a new copy of its predecessor, so after
-            // the loop the variable holds the entry at index 1, which is the second level, not the
-            // leaf.
+            // Going from leaf to root links each node to its predecessor in the list, and the
+            // leaf is returned.
             for (var i = arvoreDepartamentos.Length - 1; i > 0; i--)
             {
-                integrarUsuarioDepartamentoViewModel = IntegrarUsuarioDepartamento.FirstOrDefault(x
-                    => x.Nome == arvoreDepartamentos[i]
-                    && x.IdentificadorDoCliente == arvoreCodigoClienteDepartamento[i]);
-
-                // If two levels share the same name and code, FirstOrDefault finds the first one,
-                // so the parent is attached to that earlier entry instead.
-                integrarUsuarioDepartamentoViewModel.DepartamentoPai = new IntegrarUsuarioDepartamentoViewModel
-                {
-                    Nome = arvoreDepartamentos[i - 1],
-                    IdentificadorDoCliente = arvoreCodigoClienteDepartamento[i - 1]
-                };
+                IntegrarUsuarioDepartamento[i].DepartamentoPai = IntegrarUsuarioDepartamento[i - 1];
+                integrarUsuarioDepartamentoViewModel = IntegrarUsuarioDepartamento[arvoreDepartamentos.Length - 1];
             }
 
             // With a single level the loop above does not run, so the lone department is copied
@@ -414,8 +401,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             return OperationResult<object>.Create(new
             {
                 Id = id,
-                Arquivo = Path.GetFileName(path),
-                Situacao = ImportacaoUsuarioSituacao.Erro_Inesperado.ToString()
+                Log = Path.GetFileName(path),
+                Status = ImportacaoUsuarioSituacao.Erro_Inesperado.ToString()
             }, false);
         }
 

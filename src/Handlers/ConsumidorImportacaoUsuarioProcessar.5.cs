@@ -1,16 +1,13 @@
-using Rebus.Handlers;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using br.ixvanor.produto.mensagens.consumidor.Models;
 using System;
 using System.Linq;
 using System.Dynamic;
-using br.ixvanor.produto.core.dominio.Core.Entidades;
 using br.ixvanor.produto.mensagens.consumidor.Common;
 using OfficeOpenXml;
 using br.ixvanor.produto.core.dominio.Core.Extensions;
 using System.IO;
-using br.ixvanor.produto.mensagens.consumidor.CrossCutting.LoggingHandler;
 using log4net;
 using br.ixvanor.produto.core.dominio.Core.Infra;
 using br.ixvanor.produto.core.dominio.Core.DTO.Integracao.Usuario;
@@ -84,16 +81,16 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             }
         }
 
-        private int Finish(OperationResult<object> operation)
+        private int Finish(OperationResult<dynamic> operation)
         {
             _log.Debug($"[DEBUG] Executano 'Finish'.");
 
-            var logInfo = new { Id = operation.Data.Id, Status = operation.Data.Status, Log = Convert.ToString((object)operation.Data.LogName), FinalizadaEm = DateTime.Now };
+            var logInfo = new { Id = operation.Data.Id, Situacao = operation.Data.Status, Log = Convert.ToString((object)operation.Data.Log), FinalizadaEm = DateTime.Now };
 
             // A successful operation always stores a null log name, whatever the data carries.
             if (operation.Success)
             {
-                logInfo = new { Id = operation.Data.Id, Status = operation.Data.Status, Log = (string)null, FinalizadaEm = DateTime.Now };
+                logInfo = new { Id = operation.Data.Id, Situacao = operation.Data.Status, Log = (string)null, FinalizadaEm = DateTime.Now };
             }
 
             // Returns the number of rows updated. A result of 0 means no ImportacaoUsuario row has

@@ -1,9 +1,6 @@
-using br.ixvanor.produto.core.dominio.Core.Enums;
 using br.ixvanor.produto.core.dominio.Core.Infra;
 using br.ixvanor.produto.core.dominio.Core.DTO.Integracao.Usuario;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
-using br.ixvanor.produto.core.infra.BancoDeDados;
-using br.ixvanor.produto.core.infra.ConfiguracaoDaAplicacao;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess;
 using br.ixvanor.produto.mensagens.consumidor.Models;
 using Castle.Core;
@@ -11,8 +8,6 @@ using Dapper;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Rebus.Bus;
-using Rebus.Handlers;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -47,9 +42,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 _log.Debug("[DEBUG] Executando 'RotinasIntegracaoConsolidada.ExecutarProcedureAtualizarDadosDaPosicao'.");
 
-                // Null Id and empty Nome are passed to the position update with no single record
-                // filter.
-                _dbContext.Execute(Queries.ExecutarProcedureAtualizarDadosDaPosicao, new { Id = (int?)null, Nome = string.Empty });
+                // A null IdUsuario is passed to the position update, so no single record filters
+                // it.
+                _dbContext.Execute(Queries.ExecutarProcedureAtualizarDadosDaPosicao, new { IdUsuario = (int?)null, Nome = string.Empty });
 
                 _log.Debug("[DEBUG] 'RotinasIntegracaoConsolidada.ExecutarProcedureAtualizarDadosDaPosicao' finalizado.");
 
@@ -83,13 +78,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 _log.Debug("[DEBUG] Executando 'RotinasIntegracaoConsolidada.ExecutarProcedureAlgoritmoSelecaoParaUsuario'.");
 
-                // TipoExecucao follows the visibility flag: 1 when visibility is kept, 0
+                // SeguirVisibilidade follows the visibility flag: 1 when visibility is kept, 0
                 // otherwise. The command timeout comes from configuration in seconds, default 1800
                 // (30 minutes), because this routine can outlast the default timeout.
                 _dbContext.Execute(Queries.ExecutarProcedureAlgoritmoSelecaoParaUsuario, new
                 {
-                    Id = 0,
-                    TipoExecucao = integrarVisibilidade ? 1 : 0
+                    IdUsuario = 0,
+                    SeguirVisibilidade = integrarVisibilidade ? 1 : 0
                 },
                 true,
                 Int32.Parse(Configuracoes.ObterValorDaChaveComDefault("TimeOutAlgoritmoDeSelecao", "1800")));
@@ -105,7 +100,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
                 _dbContext.Execute(Queries.ExecutarProcedureAtualizarConteudosUsuarioW3AcervoPDI, new
                 {
-                    Id = (int?)null
+                    IdUsuario = (int?)null
                 });
 
                 _log.Debug("[DEBUG] 'RotinasIntegracaoConsolidada.ExecutarProcedureAtualizarConteudosUsuarioW3AcervoPDI' finalizado.");
@@ -118,8 +113,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 _log.Debug("[DEBUG] Executando 'RotinasIntegracaoConsolidada.ExecutarProcedureAtualizarSeguirVisibilidade'.");
                 _dbContext.Execute(Queries.ExecutarProcedureAtualizarSeguirVisibilidade, new
                 {
-                    Id = (int?)null,
-                    Nome = (string)null
+                    IdUsuario = (int?)null,
+                    IdsUsuario = (string)null
                 });
 
                 _log.Debug("[DEBUG] 'RotinasIntegracaoConsolidada.ExecutarProcedureAtualizarSeguirVisibilidade' finalizado.");
@@ -192,6 +187,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 HttpWebRequest httpRequest = WebRequest.Create(url) as HttpWebRequest;
                 HttpWebResponse httpResponse = httpRequest.GetResponse() as HttpWebResponse;
                 var teste = httpResponse.GetResponseStream();
+                httpResponse.Close();
 
             }
             catch (Exception ex)

@@ -1,21 +1,13 @@
-using br.ixvanor.produto.core.eventos.Produtos.Common.Languages;
 using br.ixvanor.produto.core.infra;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using System;
 using System.Net.Mail;
 using System.Reflection;
-using br.ixvanor.produto.core.dominio.Core.Dominio.Enumerados;
-using br.ixvanor.produto.core.dominio.Shared.Enumeradores;
-using br.ixvanor.produto.core.eventos.Produtos.Core.Enumeradores;
 using System.Configuration;
 using Dapper;
-using EPPlus.Core.Extensions;
 using OfficeOpenXml;
-using br.ixvanor.produto.mensagens.consumidor.Constants;
-using br.ixvanor.produto.core.eventos.Produtos.Core.Delegates;
 using br.ixvanor.produto.core.dominio.Core.Infra;
-using br.ixvanor.produto.core.dominio.Core.Dominio;
 using br.ixvanor.produto.mensagens.consumidor.Models;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers

@@ -1,7 +1,10 @@
+using br.ixvanor.produto.core.dominio.Core.Extensions;
+
 namespace br.ixvanor.produto.core.dominio.Core.ObjetosValor
 {
     public enum UsuarioStatus
     {
+        [StringValue("TrocaDeSenha")]
         TrocarSenha
     }
 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace br.ixvanor.produto.core.dominio.Core.DTO.Integracao
 {
     /// <summary>
@@ -5,5 +7,22 @@ namespace br.ixvanor.produto.core.dominio.Core.DTO.Integracao
     /// </summary>
     public class ResultadoDaIntegracaoDTO<T>
     {
+        public ResultadoDaIntegracaoDTO()
+        {
+            RegistrosCadastrados = new List<RegistroDaIntegracaoDTO<T>>();
+            RegistrosAlterados = new List<RegistroDaIntegracaoDTO<T>>();
+            RegistrosComErro = new List<RegistroComErroNaIntegracaoDTO<T>>();
+        }
+
+        /// <summary>
+        /// A failure of the whole request; null when the request itself went through.
+        /// </summary>
+        public ErroNaIntegracaoDTO ErroGeral { get; set; }
+
+        public List<RegistroDaIntegracaoDTO<T>> RegistrosCadastrados { get; set; }
+
+        public List<RegistroDaIntegracaoDTO<T>> RegistrosAlterados { get; set; }
+
+        public List<RegistroComErroNaIntegracaoDTO<T>> RegistrosComErro { get; set; }
     }
 }

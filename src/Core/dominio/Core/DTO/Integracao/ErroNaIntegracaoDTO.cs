@@ -1,0 +1,7 @@
+namespace br.ixvanor.produto.core.dominio.Core.DTO.Integracao
+{
+    public class ErroNaIntegracaoDTO
+    {
+        public string MensagemDeErro { get; set; }
+    }
+}

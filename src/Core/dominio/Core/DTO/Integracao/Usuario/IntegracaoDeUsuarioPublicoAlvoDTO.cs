@@ -1,0 +1,7 @@
+namespace br.ixvanor.produto.core.dominio.Core.DTO.Integracao.Usuario
+{
+    public class IntegracaoDeUsuarioPublicoAlvoDTO
+    {
+        public string IdentificadorDoCliente { get; set; }
+    }
+}
