@@ -6,6 +6,12 @@ CREATE TABLE Agenda (
     IdTurmaPresencial INT NULL
 );
 
+-- Aluno: the user import creates a student row for each role without one (Queries.SqlCriarAluno).
+CREATE TABLE Aluno (
+    IdPapel INT NULL,
+    IdUsuario INT NULL
+);
+
 CREATE TABLE CalendarioGeralConsolidado (
     IdCurso INT NOT NULL,
     IdTurma INT NULL,
@@ -44,6 +50,13 @@ CREATE TABLE Configuracao (
     Chave NVARCHAR(200) NOT NULL,
     Valor NVARCHAR(MAX) NULL,
     Descricao NVARCHAR(500) NULL
+);
+
+-- ConfiguracoesProduto: the user import reads the visibility flags and the portal's UrlBase.
+CREATE TABLE ConfiguracoesProduto (
+    PermitirManterVisibilidadeEmConteudosEmAndamento BIT NULL,
+    PermitirManterVisibilidadeNaImportacaoEIntegracao BIT NULL,
+    UrlBase NVARCHAR(500) NULL
 );
 
 -- CursoAvaliacaoPesquisa: the calendar handlers join it to find a course's survey rows.
@@ -122,7 +135,7 @@ CREATE TABLE ImportacaoUsuario (
     CanceladaPor NVARCHAR(200) NULL,
     Situacao NVARCHAR(50) NULL,
     FinalizadaEm DATETIME NULL,
-    PermiteCamposNulos BIT NOT NULL,
+    PermiteCamposNulos BIT NULL,
     RazaoCancelamento NVARCHAR(500) NULL,
     RegraSenha NVARCHAR(50) NULL,
     SenhaTemporaria NVARCHAR(200) NULL,
@@ -166,7 +179,8 @@ CREATE TABLE ImportacaoUsuarioDados (
     PeriodoDeAcessoConsultorDataInicial DATETIME NULL,
     PeriodoDeAcessoConsultorDataFinal DATETIME NULL,
     CodigoClienteCentroCusto NVARCHAR(100) NULL,
-    CentroCusto NVARCHAR(200) NULL
+    CentroCusto NVARCHAR(200) NULL,
+    Erros NVARCHAR(MAX) NULL
 );
 
 -- ImportacaoUsuarioVocabulario: the company, department, job and unit names of the imports, and whether
@@ -188,10 +202,23 @@ CREATE TABLE InscricaoAutomaticaConteudo (
     IdPublicoAlvo INT NOT NULL
 );
 
+-- Pais and PaisTraducao: the user import finds a country's ISO code by its translated name.
+CREATE TABLE Pais (
+    Id INT NOT NULL PRIMARY KEY,
+    CodigoIso NVARCHAR(10) NULL
+);
+
 -- PaisTraducao: the country names per language.
 CREATE TABLE PaisTraducao (
     IdIdioma INT NOT NULL,
-    Nome NVARCHAR(200) NOT NULL
+    Nome NVARCHAR(200) NULL,
+    IdPais INT NOT NULL
+);
+
+-- PapelUsuario: the user import creates a role for each user without one (Queries.SqlCriarPapel).
+CREATE TABLE PapelUsuario (
+    Id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    IdUsuario INT NULL
 );
 
 -- Posicao: a user's company, department and role.
@@ -285,7 +312,9 @@ CREATE TABLE Usuario (
     Documento NVARCHAR(50) NULL,
     Login NVARCHAR(200) NULL,
     Email NVARCHAR(200) NULL,
-    DocumentoTipo NVARCHAR(20) NULL
+    DocumentoTipo NVARCHAR(20) NULL,
+    Status NVARCHAR(50) NULL,
+    Senha NVARCHAR(200) NULL
 );
 
 -- UsuarioPublicoAlvo: audience memberships, closed by DataFinal.
