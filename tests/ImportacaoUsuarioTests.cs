@@ -16,7 +16,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
         {
             _servico = servico;
             _servico.Execute("INSERT INTO Idioma (Id, Sigla) SELECT 1, 'pt-BR' WHERE NOT EXISTS (SELECT 1 FROM Idioma WHERE Sigla = 'pt-BR')");
-            _servico.Execute("INSERT INTO PaisTraducao (IdIdioma, Nome) SELECT 1, 'Brasil' WHERE NOT EXISTS (SELECT 1 FROM PaisTraducao WHERE Nome = 'Brasil')");
+            _servico.Execute("INSERT INTO PaisTraducao (IdIdioma, Nome) SELECT 1, 'Brasil' WHERE NOT EXISTS (SELECT 1 FROM PaisTraducao WHERE Nome = 'Brasil' AND IdIdioma = 1)");
             _servico.Execute("INSERT INTO DominiosValidos (dominio) SELECT '@acme.com' WHERE NOT EXISTS (SELECT 1 FROM DominiosValidos WHERE dominio = '@acme.com')");
         }
 

@@ -2,7 +2,7 @@
 -- Agenda, CalendarioGeralConsolidado, CalendarioIndividualConsolidado: the calendar handlers (src/Handlers/Calendario)
 -- delete calendar rows by these columns.
 CREATE TABLE Agenda (
-    Id INT NOT NULL,
+    Id INT NULL,
     IdTurmaPresencial INT NULL
 );
 
@@ -13,16 +13,16 @@ CREATE TABLE Aluno (
 );
 
 CREATE TABLE CalendarioGeralConsolidado (
-    IdCurso INT NOT NULL,
+    IdCurso INT NULL,
     IdTurma INT NULL,
     IdAgenda INT NULL,
     IdAula INT NULL,
-    Tipo NVARCHAR(50) NOT NULL
+    Tipo NVARCHAR(50) NULL
 );
 
 CREATE TABLE CalendarioIndividualConsolidado (
-    IdUsuario INT NOT NULL,
-    TipoConteudo NVARCHAR(100) NOT NULL,
+    IdUsuario INT NULL,
+    TipoConteudo NVARCHAR(100) NULL,
     Identificador1 INT NULL,
     Identificador2 INT NULL,
     Identificador3 INT NULL,
@@ -39,7 +39,7 @@ CREATE TABLE Cargo (
 );
 
 CREATE TABLE CargoTraducao (
-    IdCargo INT NOT NULL,
+    IdCargo INT NULL,
     IdIdioma INT NULL,
     Nome NVARCHAR(200) NULL
 );
@@ -47,7 +47,7 @@ CREATE TABLE CargoTraducao (
 -- Configuracao: Utilitario.ConfiguraUrlWebAPI inserts without a column list ('Webapi','UrlWebApi',@Url,'Url da WebAPI.').
 CREATE TABLE Configuracao (
     Grupo NVARCHAR(100) NULL,
-    Chave NVARCHAR(200) NOT NULL,
+    Chave NVARCHAR(200) NULL,
     Valor NVARCHAR(MAX) NULL,
     Descricao NVARCHAR(500) NULL
 );
@@ -61,8 +61,8 @@ CREATE TABLE ConfiguracoesProduto (
 
 -- CursoAvaliacaoPesquisa: the calendar handlers join it to find a course's survey rows.
 CREATE TABLE CursoAvaliacaoPesquisa (
-    Id INT NOT NULL,
-    IdCurso INT NOT NULL
+    Id INT NULL,
+    IdCurso INT NULL
 );
 
 CREATE TABLE Departamento (
@@ -72,14 +72,14 @@ CREATE TABLE Departamento (
 );
 
 CREATE TABLE DepartamentoTraducao (
-    IdDepartamento INT NOT NULL,
+    IdDepartamento INT NULL,
     IdIdioma INT NULL,
     Nome NVARCHAR(200) NULL
 );
 
 -- DominiosValidos: the user import accepts an e-mail whose domain (from the '@' on) is listed here.
 CREATE TABLE DominiosValidos (
-    dominio NVARCHAR(200) NOT NULL
+    dominio NVARCHAR(200) NULL
 );
 
 CREATE TABLE Empresa (
@@ -94,14 +94,14 @@ CREATE TABLE EmpresaCargoNivel (
 );
 
 CREATE TABLE EmpresaCargoNivelTraducao (
-    IdEmpresaCargoNivel INT NOT NULL,
+    IdEmpresaCargoNivel INT NULL,
     IdIdioma INT NULL,
     Nome NVARCHAR(200) NULL
 );
 
 -- EmpresaTraducao: the user import looks up a company by its name in the row's language.
 CREATE TABLE EmpresaTraducao (
-    IdEmpresa INT NOT NULL,
+    IdEmpresa INT NULL,
     IdIdioma INT NULL,
     Nome NVARCHAR(200) NULL
 );
@@ -113,15 +113,15 @@ CREATE TABLE EmpresaUnidade (
 );
 
 CREATE TABLE EmpresaUnidadeTraducao (
-    IdEmpresaUnidade INT NOT NULL,
+    IdEmpresaUnidade INT NULL,
     IdIdioma INT NULL,
     Nome NVARCHAR(200) NULL
 );
 
 -- Idioma: ConsumidorTermoVocabularioCriado stores names in the pt-BR language.
 CREATE TABLE Idioma (
-    Id INT NOT NULL,
-    Sigla NVARCHAR(10) NOT NULL
+    Id INT NULL,
+    Sigla NVARCHAR(10) NULL
 );
 
 -- ImportacaoUsuario: one user import (a spreadsheet), its settings and its stage (Situacao).
@@ -145,7 +145,7 @@ CREATE TABLE ImportacaoUsuario (
 
 -- ImportacaoUsuarioDados, ImportacaoUsuarioVocabulario: ConsumidorTermoVocabularioCriado finds the import's company.
 CREATE TABLE ImportacaoUsuarioDados (
-    IdImportacao INT NOT NULL,
+    IdImportacao INT NULL,
     Empresa NVARCHAR(200) NULL,
     NomeCompleto NVARCHAR(200) NULL,
     NomeCivilCompleto NVARCHAR(200) NULL,
@@ -197,9 +197,9 @@ CREATE TABLE ImportacaoUsuarioVocabulario (
 -- InscricaoAutomaticaConteudo, PublicoAlvo, Trilha, TrilhaEmpresa, TrilhaEmpresaIndicadoPara, UsuarioPublicoAlvo and
 -- UsuariosTrilha: Queries.SqlInserirUsuariosTrilhaGeral enrols the audiences' users in the trails (ConsumidorTrilhaAlterada).
 CREATE TABLE InscricaoAutomaticaConteudo (
-    IdConteudo INT NOT NULL,
-    TipoConteudo NVARCHAR(50) NOT NULL,
-    IdPublicoAlvo INT NOT NULL
+    IdConteudo INT NULL,
+    TipoConteudo NVARCHAR(50) NULL,
+    IdPublicoAlvo INT NULL
 );
 
 -- Pais and PaisTraducao: the user import finds a country's ISO code by its translated name.
@@ -210,9 +210,9 @@ CREATE TABLE Pais (
 
 -- PaisTraducao: the country names per language.
 CREATE TABLE PaisTraducao (
-    IdIdioma INT NOT NULL,
+    IdIdioma INT NULL,
     Nome NVARCHAR(200) NULL,
-    IdPais INT NOT NULL
+    IdPais INT NULL
 );
 
 -- PapelUsuario: the user import creates a role for each user without one (Queries.SqlCriarPapel).
@@ -223,20 +223,20 @@ CREATE TABLE PapelUsuario (
 
 -- Posicao: a user's company, department and role.
 CREATE TABLE Posicao (
-    Id INT NOT NULL,
+    Id INT NULL,
     IdEmpresa INT NULL,
     IdDepartamento INT NULL,
     IdCargo INT NULL
 );
 
 CREATE TABLE PublicoAlvo (
-    Id INT NOT NULL,
+    Id INT NULL,
     Hierarquia NVARCHAR(500) NULL
 );
 
 -- RegraPublicoAlvo and its criteria: the audience rules (ConsumidorRegraPublico*).
 CREATE TABLE RegraPublicoAlvo (
-    Id INT NOT NULL,
+    Id INT NULL,
     Perfil NVARCHAR(50) NULL,
     Situacao NVARCHAR(20) NULL,
     ArquivoExcecoes NVARCHAR(260) NULL,
@@ -247,59 +247,59 @@ CREATE TABLE RegraPublicoAlvo (
 
 CREATE TABLE RegraPublicoAlvoCargo (
     Id INT IDENTITY(1,1) PRIMARY KEY,
-    IdRegra INT NOT NULL,
-    IdCargo INT NOT NULL
+    IdRegra INT NULL,
+    IdCargo INT NULL
 );
 
 CREATE TABLE RegraPublicoAlvoCargoNivel (
     Id INT IDENTITY(1,1) PRIMARY KEY,
-    IdRegra INT NOT NULL,
-    IdEmpresaCargoNivel INT NOT NULL
+    IdRegra INT NULL,
+    IdEmpresaCargoNivel INT NULL
 );
 
 CREATE TABLE RegraPublicoAlvoDepartamento (
     Id INT IDENTITY(1,1) PRIMARY KEY,
-    IdRegra INT NOT NULL,
-    IdDepartamento INT NOT NULL
+    IdRegra INT NULL,
+    IdDepartamento INT NULL
 );
 
 CREATE TABLE RegraPublicoAlvoEmpresa (
     Id INT IDENTITY(1,1) PRIMARY KEY,
-    IdRegra INT NOT NULL,
-    IdEmpresa INT NOT NULL
+    IdRegra INT NULL,
+    IdEmpresa INT NULL
 );
 
 CREATE TABLE RegraPublicoAlvoPublicos (
-    IdRegra INT NOT NULL,
-    IdPublicoAlvo INT NOT NULL
+    IdRegra INT NULL,
+    IdPublicoAlvo INT NULL
 );
 
 CREATE TABLE RegraPublicoAlvoUnidade (
     Id INT IDENTITY(1,1) PRIMARY KEY,
-    IdRegra INT NOT NULL,
-    IdEmpresaUnidade INT NOT NULL
+    IdRegra INT NULL,
+    IdEmpresaUnidade INT NULL
 );
 
 CREATE TABLE RegraPublicoAlvoUsuarioExcecao (
-    IdRegra INT NOT NULL,
-    IdUsuario INT NOT NULL
+    IdRegra INT NULL,
+    IdUsuario INT NULL
 );
 
 CREATE TABLE Trilha (
-    Id INT NOT NULL,
+    Id INT NULL,
     Tipo NVARCHAR(50) NULL,
     Status NVARCHAR(50) NULL,
     Visibilidade NVARCHAR(50) NULL
 );
 
 CREATE TABLE TrilhaEmpresa (
-    Id INT NOT NULL,
-    IdTrilha INT NOT NULL
+    Id INT NULL,
+    IdTrilha INT NULL
 );
 
 CREATE TABLE TrilhaEmpresaIndicadoPara (
-    IdTrilhaEmpresa INT NOT NULL,
-    IdPublicoAlvo INT NOT NULL
+    IdTrilhaEmpresa INT NULL,
+    IdPublicoAlvo INT NULL
 );
 
 -- Usuario: the audience rules match users by position, unit and profile, and by Matricula or Documento.
@@ -319,8 +319,8 @@ CREATE TABLE Usuario (
 
 -- UsuarioPublicoAlvo: audience memberships, closed by DataFinal.
 CREATE TABLE UsuarioPublicoAlvo (
-    IdPublicoAlvo INT NOT NULL,
-    IdUsuario INT NOT NULL,
+    IdPublicoAlvo INT NULL,
+    IdUsuario INT NULL,
     DataFinal DATETIME NULL,
     Id INT IDENTITY(1,1) PRIMARY KEY,
     DataInicial DATETIME NULL
@@ -328,10 +328,10 @@ CREATE TABLE UsuarioPublicoAlvo (
 
 CREATE TABLE UsuariosTrilha (
     Id INT IDENTITY(1,1) PRIMARY KEY,
-    Ativo BIT NOT NULL,
+    Ativo BIT NULL,
     InscritoEm DATETIME NULL,
-    IdUsuario INT NOT NULL,
-    IdTrilha INT NOT NULL,
+    IdUsuario INT NULL,
+    IdTrilha INT NULL,
     Status NVARCHAR(50) NULL,
     Progresso INT NULL,
     VinculadoAutomaticamente BIT NULL,
@@ -340,5 +340,5 @@ CREATE TABLE UsuariosTrilha (
 
 -- Versions: ModulosDAO reads SELECT Module FROM Versions GROUP BY Module.
 CREATE TABLE Versions (
-    Module NVARCHAR(50) NOT NULL
+    Module NVARCHAR(50) NULL
 );
