@@ -19,11 +19,14 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 // A null IdUsuario makes this a course-wide recompute rather than a per-user one.
                 _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = default(int?), IdCursoOnline = message.IdCurso });
             }
+
+            using (var transaction = _dbContext.GetCurrentTransaction())
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
-        /// <summary>
-        /// This method is not called from Process.
-        /// </summary>
         private void AtualizarCalendarioDosUsuarios(AlteradoRequisitoParaCertificadoNoCurso message, ITransactionWrapper transaction)
         {
             try

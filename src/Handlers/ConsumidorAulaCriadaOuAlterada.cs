@@ -1,5 +1,4 @@
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
-using br.ixvanor.produto.mensagens.consumidor.Dtos.AulaEvento;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
@@ -13,7 +12,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         protected override void Process(AulaCriadaOuAlterada message)
         {
             // Refreshes the in-person lesson translations for the created or changed lesson.
-            _dbContext.Execute(Queries.ExecutarProcedureTAulaPresencialTraducao, new { message.IdAula });
+            _dbContext.Execute(Queries.ExecutarProcedureTAulaPresencialTraducao, new { IdAulaPresencial = message.IdAula });
         }
     }
 }

@@ -22,6 +22,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 IdUsuario = message.IdUsuario,
                 IdCurso = message.IdCurso,
+                IdTrilha = new int?(),
                 IdSubTrilha = new int?()
             });
 

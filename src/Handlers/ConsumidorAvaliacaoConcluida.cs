@@ -21,7 +21,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 // Runs outside the transaction below, so it is not undone if the calendar update
                 // fails.
-                _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = message.IdUsuario, IdCurso = message.IdContexto });
+                _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = message.IdUsuario, IdCursoOnline = message.IdContexto });
             }
 
             // The calendar script and the commit share this transaction; an exception skips

@@ -23,6 +23,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 _dbContext.Execute("PROC_AtualizarUsuarioEmRelCursoOnlineUsuarios", new { IdCursoOnline = message.IdCurso }, CommandType.StoredProcedure, true);
             }
 
+            using (var transaction = _dbContext.GetCurrentTransaction())
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         private void AtualizarCalendarioDosUsuarios(AvaliacaoPesquisaAdicionadoNoCurso message, ITransactionWrapper transaction)

@@ -24,11 +24,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         }
 
         /// <summary>
-        /// Both events take the same path, keyed by the survey id passed as IdPesquisa.
+        /// Both events take the same path, keyed by the survey id passed as IdAvaliacaoPesquisa.
         /// </summary>
         public void ExecutarProcedureTraducoes(int idAvaliacaoPesquisa)
         {
-            _dbContext.Execute(Queries.ExecutarProcedureTAvaliacaoPesquisaTraducao, new { IdPesquisa = idAvaliacaoPesquisa });
+            _dbContext.Execute(Queries.ExecutarProcedureTAvaliacaoPesquisaTraducao, new { IdAvaliacaoPesquisa = idAvaliacaoPesquisa });
         }
     }
 }

@@ -1,7 +1,5 @@
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario;
-using br.ixvanor.produto.mensagens.consumidor.MessageBuilders.ConsumidorAvisoVaga;
-using br.ixvanor.produto.mensagens.consumidor.MessageBuilders.ConsumidorAvisoVaga.Helpers.IdentificadorAvisoVaga;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {

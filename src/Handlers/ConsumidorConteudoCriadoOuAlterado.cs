@@ -32,10 +32,15 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             ExecutarProcedureTraducoes(message.IdConteudo);
             ExecutarProcedureVisibilidadeDosUsuarios(message.IdConteudo);
 
+            using (var transaction = _dbContext.GetCurrentTransaction())
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         /// <summary>
-        /// The integration procedure runs only when PossuiIntegracaoW3 is true. IdCurso is null
+        /// The integration procedure runs only when PossuiIntegracaoW3 is true. IdDoCurso is null
         /// here so the procedure is scoped to the content.
         /// </summary>
         private void ExecutarProcedureDeAtualizacaoDaIntegracaoComAW3(int idConteudo)
@@ -44,14 +49,14 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
             if (possuiIntegracaoW3)
             {
-                _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { IdCurso = (int?)null, IdConteudo = idConteudo });
+                _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { IdDoCurso = (int?)null, IdDoConteudo = idConteudo });
             }
 
         }
 
         public void ExecutarProcedureTraducoes(int idConteudo)
         {
-            _dbContext.Execute(Queries.ExecutarProcedureTConteudoBaseTraducao, new { IdConteudo = idConteudo });
+            _dbContext.Execute(Queries.ExecutarProcedureTConteudoBaseTraducao, new { IdConteudoBase = idConteudo });
         }
 
         public void ExecutarProcedureAtualizarHierarquiaPublicoAlvo()

@@ -18,10 +18,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             bool possuiIntegracaoW3 = PossuiIntegracaoW3();
             if (possuiIntegracaoW3)
             {
-                _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { IdCurso = default(int?), message.IdConteudo });
+                _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { IdDoCurso = default(int?), IdDoConteudo = message.IdConteudo });
             }
 
-            _dbContext.Execute(Queries.ExecutarProcedureTConteudoBaseTraducao, new { message.IdConteudo });
+            _dbContext.Execute(Queries.ExecutarProcedureTConteudoBaseTraducao, new { IdConteudoBase = message.IdConteudo });
         }
     }
 }

@@ -15,13 +15,19 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
         protected override void Process(ConteudosDasTrilhasAlterados message)
         {
-            // Each path id is passed as IdCurso with user and edition left null, so every user of
-            // that path is covered. An empty list does nothing.
+            // Each path id is passed as IdTrilha with course, user and edition left null, so every
+            // user of that path is covered. An empty list does nothing.
             foreach (var id in message.IdsDasTrilhas)
             {
                 // Each call runs on its own. A failure part way through leaves earlier paths
                 // already updated.
-                _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdCurso = id, IdUsuario = (int?)null, IdEdicao = (int?)null });
+                _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdCurso = (int?)null, IdTrilha = id, IdUsuario = (int?)null, IdEdicao = (int?)null });
+            }
+
+            using (var transaction = _dbContext.GetCurrentTransaction())
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
             }
         }
 

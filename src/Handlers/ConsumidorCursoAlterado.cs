@@ -21,9 +21,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
             if (possuiIntegracaoW3)
             {
-                // IdConteudo is null so the procedure is scoped to the course. The course list is
+                // IdDoConteudo is null so the procedure is scoped to the course. The course list is
                 // then rebuilt with no parameters.
-                _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { IdCurso = message.IdCurso, IdConteudo = (int?)null });
+                _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { IdDoCurso = message.IdCurso, IdDoConteudo = (int?)null });
                 _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3ListaDeCursos, null);
             }
 
@@ -35,8 +35,14 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             // Both pending procedures get a null user, so they cover every user of the course.
             if (message.TipoCurso == 2 && message.IdCurso > 0)
             {
-                _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = (int?)null, IdCurso = message.IdCurso });
-                _dbContext.Execute(Queries.ExecutarProcedureRelCurOnUsuNaoInscrPend, new { IdUsuario = (int?)null, IdCurso = message.IdCurso });
+                _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = (int?)null, IdCursoOnline = message.IdCurso });
+                _dbContext.Execute(Queries.ExecutarProcedureRelCurOnUsuNaoInscrPend, new { IdUsuario = (int?)null, IdCursoOnline = message.IdCurso });
+            }
+
+            using (var transaction = _dbContext.GetCurrentTransaction())
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
             }
         }
 

@@ -1,7 +1,7 @@
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario;
-using br.ixvanor.produto.mensagens.consumidor.MessageBuilders.ConsumidorCursoConcluido.Helpers.VerificarTipoDeAcessoAoQuiz;
 using System;
+using System.Data;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
@@ -21,16 +21,18 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             using (var transaction = _dbContext.GetCurrentTransaction())
             {
                 // TipoCurso is fixed to "Online" whatever the course type in the message.
-                _dbContext.Execute("PROC_RecalcularExpiracaoCertificado", new { IdCurso = message.IdCurso, TipoCurso = "Online" }, transaction);
+                _dbContext.Execute("PROC_RecalcularExpiracaoCertificado", new { IdCurso = message.IdCurso, TipoCurso = "Online" }, transaction, CommandType.StoredProcedure);
 
-                _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = message.IdUsuario, IdCurso = message.IdCurso, IdEdicao = (int?)null }, transaction);
+                _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = message.IdUsuario, IdCurso = message.IdCurso, IdTrilha = (int?)null, IdEdicao = (int?)null }, transaction);
 
                 // The null check comes after the comparison. A null IdUsuario already makes "> 0"
                 // false, so .Value is reached only with a positive id.
                 if (message.TipoCurso == 2 && message.IdUsuario > 0 && message.IdUsuario != null)
                 {
-                    _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = message.IdUsuario.Value, IdCurso = message.IdCurso }, transaction);
+                    _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = message.IdUsuario.Value, IdCursoOnline = message.IdCurso }, transaction);
                 }
+
+                AtualizarCalendarioDosUsuarios(message, transaction);
 
                 transaction.Commit();
             }
@@ -42,6 +44,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             try
             {
                 string scriptCalendario = ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
+                _dbContext.Execute(scriptCalendario, null, transaction);
             }
             catch (Exception)
             { throw; }

@@ -24,8 +24,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 bool possuiIntegracaoW3 = PossuiIntegracaoW3();
                 if (possuiIntegracaoW3)
                 {
-                    // A null IdConteudo scopes the collection update to the course alone.
-                    _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { IdCurso = message.IdCurso, IdConteudo = default(int?) }, transaction: transaction);
+                    // A null IdDoConteudo scopes the collection update to the course alone.
+                    _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new { IdDoCurso = message.IdCurso, IdDoConteudo = default(int?) }, transaction: transaction);
                     _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3ListaDeCursos, transaction: transaction);
                 }
 
@@ -37,11 +37,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 // covering all users because IdUsuario is null.
                 if (message.TipoCurso == 2 && message.IdCurso > 0)
                 {
-                    _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = default(int?), message.IdCurso }, transaction: transaction);
-                    _dbContext.Execute(Queries.ExecutarProcedureRelCurOnUsuNaoInscrPend, new { IdUsuario = default(int?), message.IdCurso }, transaction: transaction);
+                    _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { IdUsuario = default(int?), IdCursoOnline = message.IdCurso }, transaction: transaction);
+                    _dbContext.Execute(Queries.ExecutarProcedureRelCurOnUsuNaoInscrPend, new { IdUsuario = default(int?), IdCursoOnline = message.IdCurso }, transaction: transaction);
                 }
 
                 _dbContext.Execute(Queries.ExecutarProcedureAjustaCargaHorariaNoCurso, new { message.IdCurso }, transaction: transaction);
+
+                AtualizarCalendarioDosUsuarios(message, transaction);
 
                 // Every step shares one transaction, so a failure in any procedure commits none of
                 // them.

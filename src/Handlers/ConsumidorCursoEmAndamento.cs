@@ -17,14 +17,20 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             // if a later one throws.
             foreach (var curso in message.CursosUsuariosAndamento)
             {
-                _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { curso.IdUsuario, curso.IdCurso, IdTurma = default(int?) });
+                _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { curso.IdUsuario, curso.IdCurso, IdTrilha = default(int?), IdTurma = default(int?) });
 
                 // Pending online enrolments are recomputed only for type-2 courses whose user and
                 // course ids are both positive.
                 if(curso.TipoCurso == 2 && curso.IdUsuario > 0 && curso.IdCurso > 0)
                 {
-                    _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { curso.IdUsuario, curso.IdCurso });
+                    _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new { curso.IdUsuario, IdCursoOnline = curso.IdCurso });
                 }
+            }
+
+            using (var transaction = _dbContext.GetCurrentTransaction())
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
             }
         }
 

@@ -24,8 +24,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 {
                     _dbContext.Execute(Queries.ExecutarProcedureAtualizarIntegracaoW3AcervoPDI, new
                     {
-                        IdCurso = message.IdCurso,
-                        IdUsuario = (int?) null
+                        IdDoCurso = message.IdCurso,
+                        IdDoConteudo = (int?) null
                     },
                         transaction, useStoredProcedure: true);
                 }

@@ -20,9 +20,16 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 IdUsuario = message.IdUsuario,
                 IdCurso = message.IdCurso,
+                IdTrilha = (int?)null,
                 IdIdioma = (int?)null
             },
             useStoredProcedure: true);
+
+            using (var transaction = _dbContext.GetCurrentTransaction())
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
         /// <summary>
