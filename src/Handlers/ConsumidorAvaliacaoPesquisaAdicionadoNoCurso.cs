@@ -15,8 +15,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
         protected override void Process(AvaliacaoPesquisaAdicionadoNoCurso message)
         {
-            // Only a TipoCurso of 2 with a positive course id triggers work. Anything else is
-            // acknowledged and does nothing.
+            // Only a TipoCurso of 2 with a positive course id refreshes the user links; the calendar
+            // is updated for every message.
             if (message.TipoCurso == 2 && message.IdCurso > 0)
             {
                 // No user id is passed, so the procedure is called for the whole course.

@@ -16,7 +16,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         protected override void Process(ConteudosDasTrilhasAlterados message)
         {
             // Each path id is passed as IdTrilha with course, user and edition left null, so every
-            // user of that path is covered. An empty list does nothing.
+            // user of that path is covered. An empty list skips this loop.
             foreach (var id in message.IdsDasTrilhas)
             {
                 // Each call runs on its own. A failure part way through leaves earlier paths
