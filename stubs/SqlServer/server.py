@@ -55,10 +55,11 @@ BYTELEN = {0x24, 0x26, 0x68, 0x6D, 0x6E, 0x6F}      # GUID, INTN, BITN, FLTN, MO
 SCALED = {0x29, 0x2A, 0x2B}                          # TIME, DATETIME2, DATETIMEOFFSET
 CHARS = {0xA7: 'varchar', 0xAF: 'char', 0xE7: 'nvarchar', 0xEF: 'nchar'}
 BINS = {0xA5: 'varbinary', 0xAD: 'binary'}
+LONGS = {0x23: 'text', 0x63: 'ntext', 0x22: 'image'}  # SqlClient sends an sp_executesql text over 4000 characters as ntext
 NAMES = {0x24: 'uniqueidentifier', 0x28: 'date', 0x29: 'time', 0x2A: 'datetime2', 0x2B: 'datetimeoffset',
          0x30: 'tinyint', 0x32: 'bit', 0x68: 'bit', 0x34: 'smallint', 0x38: 'int', 0x7F: 'bigint', 0x3A: 'smalldatetime',
          0x3D: 'datetime', 0x3E: 'float', 0x3B: 'real', 0x3C: 'money', 0x7A: 'smallmoney', 0x6E: 'money',
-         0x6A: 'decimal', 0x6C: 'decimal', 0x1F: 'null', **CHARS, **BINS}
+         0x6A: 'decimal', 0x6C: 'decimal', 0x1F: 'null', **CHARS, **BINS, **LONGS}
 
 
 def type_name(ti):
@@ -84,6 +85,8 @@ def read_ti(b, p):
     elif t in CHARS or t in BINS:
         size, p = struct.unpack_from('<H', b, p)[0], p + 2
         p += 5 if t in CHARS else 0
+    elif t in LONGS:
+        size, p = struct.unpack_from('<i', b, p)[0], p + 4 + (5 if t != 0x22 else 0)
     elif t != 0x28:
         raise SqlError(50000, 'stand-in: TDS type 0x%02x is not supported' % t)
     return (t, size, prec, scale), p
@@ -107,6 +110,11 @@ def read_val(ti, b, p):
     elif t in CHARS or t in BINS:
         n, p = struct.unpack_from('<H', b, p)[0], p + 2
         if n == 0xFFFF:
+            return None, p
+        raw, p = b[p:p + n], p + n
+    elif t in LONGS:
+        n, p = struct.unpack_from('<i', b, p)[0], p + 4
+        if n == -1:
             return None, p
         raw, p = b[p:p + n], p + n
     else:
@@ -146,8 +154,8 @@ def decode(t, raw, scale):
         if t == 0x2B:
             v += dt.timedelta(minutes=struct.unpack('<h', raw[-2:])[0])
         return v.date() if t == 0x28 else v.time() if t == 0x29 else v
-    if t in CHARS:
-        return raw.decode('utf-16-le' if t in (0xE7, 0xEF) else 'cp1252')
+    if t in CHARS or t in (0x23, 0x63):
+        return raw.decode('utf-16-le' if t in (0xE7, 0xEF, 0x63) else 'cp1252')
     return bytes(raw)
 
 
@@ -316,8 +324,25 @@ def unmask(s, lits, keep_n=False):
     return re.sub(r'\0(\d+)\0', lambda m: lits[int(m.group(1))] if keep_n else lits[int(m.group(1))].lstrip('Nn'), s)
 
 
+def top(s, rx, start=0):
+    """The matches of rx in s from start on that lie at the parenthesis depth of start."""
+    level, d = [], 0
+    for c in s:
+        d += (c == '(') - (c == ')')
+        level.append(d)
+    base = level[start - 1] if start else 0
+    return [m for m in re.compile(rx, re.I | re.M).finditer(s, start) if level[m.start()] == base]
+
+
 def split(masked):
-    return [s for s in re.split(r';|^\s*GO\s*$', masked, flags=re.M | re.I) if s.strip()]
+    """Statements end at ';' or GO, and an UPDATE also ends where a line starts an INSERT/UPDATE/DELETE."""
+    out = []
+    for s in re.split(r';|^\s*GO\s*$', masked, flags=re.M | re.I):
+        first = re.match(r'\s*', s).end()
+        cuts = [m.start() for m in top(s, r'^[ \t]*(?:INSERT|UPDATE|DELETE)\b') if m.start() > first] \
+            if re.match(r'\s*UPDATE\b', s, re.I) else []
+        out += [s[a:b] for a, b in zip([0] + cuts, cuts + [len(s)])]
+    return [s for s in out if s.strip()]
 
 
 PARAM = re.compile(r'(?<![@\w])@(\w+)')
@@ -370,14 +395,58 @@ RULES = [(re.compile(a, re.I), b) for a, b in (
     (r'\bVARBINARY\s*\(\s*MAX\s*\)', 'BLOB'),
     (r'\b(?:BIG)?INT(?:EGER)?\s+(?:NOT\s+NULL\s+)?IDENTITY\s*(?:\(\s*\d+\s*,\s*\d+\s*\))?(?:\s+NOT\s+NULL)?'
      r'(?:\s+PRIMARY\s+KEY(?:\s+(?:NON)?CLUSTERED)?)?', 'INTEGER PRIMARY KEY AUTOINCREMENT'),
+    (r'\+\s*(?=\0\d+\0)', '|| '), (r'(\0\d+\0)\s*\+', r'\1 ||'),                   # 'a' + x: string concatenation
+    (r'\bSELECT\s+Item\s+FROM\s+Split\s*\(\s*([^,()]+?)\s*,\s*(\0\d+\0)\s*\)',        # the Split(@list, ',') function
+     r'''SELECT value AS Item FROM json_each('["' || replace(\1, \2, '","') || '"]')'''),
 )]
+FOR_XML = re.compile(r'\s*\bFOR\s+XML\s+PATH\s*\(\s*\0\d+\0\s*\)', re.I)
+UPDATE_FROM = re.compile(r'\s*UPDATE\s+("[^"]+"|\w+)\s+SET\s', re.I)
 TOP = re.compile(r'\bTOP\s*(?:\(\s*([^()]*?)\s*\)|(\d+))', re.I)
 OUTPUT = re.compile(r'\bOUTPUT\s+((?:INSERTED|DELETED)\.(?:\w+|\*|"[^"]*")(?:\s*,\s*(?:INSERTED|DELETED)\.(?:\w+|\*|"[^"]*"))*)', re.I)
+
+
+def for_xml(s):
+    """(SELECT a || ', ' FROM .. FOR XML PATH('')) -> (SELECT group_concat(a || ', ', '') FROM ..)."""
+    m = FOR_XML.search(s)
+    while m:
+        i, d = m.start() - 1, 0
+        while i >= 0 and (s[i] != '(' or d):
+            d += (s[i] == ')') - (s[i] == '(')
+            i -= 1
+        sub = s[i + 1:m.start()]
+        sel = re.match(r'\s*SELECT\s+', sub, re.I)
+        frm = top(sub, r'\bFROM\b', sel.end())[0].start()
+        s = s[:i + 1] + sub[:sel.end()] + 'group_concat(' + sub[sel.end():frm].rstrip() + ", '') " + sub[frm:] + s[m.end():]
+        m = FOR_XML.search(s)
+    return s
+
+
+def update_from(s):
+    """UPDATE a SET a.x = .. FROM T a JOIN .. WHERE w
+    -> UPDATE T AS __u SET x = .. FROM (SELECT rowid AS __r, * FROM T) a JOIN .. WHERE __u.rowid = a.__r AND (w)."""
+    m = UPDATE_FROM.match(s)
+    f = m and top(s, r'\bFROM\b', m.end())
+    if not f:
+        return s
+    a, sets, frm = m.group(1), s[m.end():f[0].start()], s[f[0].end():]
+    t = re.search(r'(?:^|\bJOIN\b)\s*(("[^"]+"|\w+)\s+(?:AS\s+)?)%s(?!\w)' % re.escape(a), frm, re.I) or \
+        re.search(r'(?:^|\bJOIN\b)\s*(()%s)(?!\w)' % re.escape(a), frm, re.I)
+    if not t:
+        return s                  # the target is not in FROM: SQLite takes it as it is
+    table = t.group(2) or a
+    frm = frm[:t.start(1)] + '(SELECT rowid AS __r, * FROM %s) ' % table + frm[t.end(1):]
+    cuts = [0] + [c.end() for c in top(sets, ',')]
+    sets = ''.join(re.sub(r'^(\s*)%s\s*\.\s*' % re.escape(a), r'\1', sets[i:j], flags=re.I) for i, j in zip(cuts, cuts[1:] + [len(sets)]))
+    w = top(frm, r'\bWHERE\b')
+    on = ' __u.rowid = %s.__r' % a
+    frm = frm[:w[0].end()] + on + ' AND (' + frm[w[0].end():] + ')' if w else frm + ' WHERE' + on
+    return 'UPDATE %s AS __u SET %s FROM%s' % (table, sets, frm)
 
 
 def rewrite(s):
     for rx, to in RULES:
         s = rx.sub(to, s)
+    s = update_from(for_xml(s))
     if 'AUTOINCREMENT' in s:      # an IDENTITY column is the key; drop a separate table-level primary key
         s = re.sub(r',\s*(?:CONSTRAINT\s+\S+\s+)?PRIMARY\s+KEY\s*(?:(?:NON)?CLUSTERED\s*)?\([^)]*\)', '', s, flags=re.I)
     while True:                   # TOP n -> LIMIT n at the end of the (sub)query
