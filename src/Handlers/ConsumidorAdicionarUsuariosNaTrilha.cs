@@ -28,14 +28,18 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 {
                     IdTrilha = message.IdTrilha,
                     IdSubTrilha = new int?(),
-                    IdUsuario = idUsuario
+                    IdUsuario = idUsuario,
+                    IdCurso = new int?()
                 });
+            }
+
+            using (var transaction = _dbContext.GetCurrentTransaction())
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
             }
         }
 
-        /// <summary>
-        /// Not called from Process.
-        /// </summary>
         private void AtualizarCalendarioDosUsuarios(AdicionarUsuariosNaTrilhaEvento message, ITransactionWrapper transaction)
         {
             try

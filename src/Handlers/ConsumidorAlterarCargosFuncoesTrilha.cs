@@ -24,13 +24,17 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 IdTrilha = message.IdTrilha,
                 IdSubTrilha = new int?(),
-                IdUsuario = new int?()
+                IdUsuario = new int?(),
+                IdCurso = new int?()
             });
+
+            using (var transaction = _dbContext.GetCurrentTransaction())
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
+            }
         }
 
-        /// <summary>
-        /// Not called from Process.
-        /// </summary>
         private void AtualizarCalendarioDosUsuarios(AlterarCargosFuncoesEvento message, ITransactionWrapper transaction)
         {
             try

@@ -10,7 +10,6 @@ using br.ixvanor.produto.core.dominio.Core.DTO;
 using System.Data;
 using System.Reflection;
 using System.Globalization;
-using br.ixvanor.produto.core.dominio.Core.Enums;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {

@@ -14,7 +14,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         protected override void Process(ClonarTrilhaIndividual message)
         {
             // Uses local server time for the enrollment date.
-            _dbContext.Execute(Queries.ExecutarProcedureInscreverUsuariosTrilha, new { message.IdTrilha, message.IdUsuario, DataInscricao = DateTime.Now });
+            _dbContext.Execute(Queries.ExecutarProcedureInscreverUsuariosTrilha, new { message.IdTrilha, message.IdUsuario, InscritoEm = DateTime.Now });
             _dbContext.Execute(Queries.ExecutarProcedureClonarTrilhaIndividual, new { message.IdTrilha, message.IdUsuario});
             _dbContext.Execute(Queries.ExecutarProcedureAtualizarUsuariosTrilha, new { message.IdTrilha, message.IdUsuario});
         }

@@ -5,8 +5,8 @@ using System.Data;
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
     /// <summary>
-    /// On a new content version, archives learner records, resets them, and rolls back path
-    /// progress, all in one transaction.
+    /// On a new content version, archives learner records, rolls back path progress, and resets
+    /// the records, all in one transaction.
     /// </summary>
     public class ConsumidorConteudoNovaVersao : HandleMessageBase<ConteudoNovaVersao>
     {
@@ -24,14 +24,14 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                         // History is copied before the reset so the previous round's values are
                         // kept; swapping these would archive the reset values.
                         _dbContext.Execute(InserirConteudoHistoricoQueFoiAtualizado, new { message.IdConteudo }, transaction);
-                        _dbContext.Execute(AtualizarStatusConteudoQueFoiAtualizadoSomenteNovos, new { message.IdConteudo, message.NovaVersao }, transaction);
                         _dbContext.Execute(AtualizarStatusTrilhasQueContemConteudoAtualizadoSomenteNovos, new { message.IdConteudo }, transaction);
+                        _dbContext.Execute(AtualizarStatusConteudoQueFoiAtualizadoSomenteNovos, new { message.IdConteudo, message.NovaVersao }, transaction);
                     }
                     else
                     {
                         _dbContext.Execute(InserirConteudoHistoricoQueFoiAtualizado, new { message.IdConteudo }, transaction);
-                        _dbContext.Execute(AtualizarStatusConteudoQueFoiAtualizado, new { message.IdConteudo, message.NovaVersao }, transaction);
                         _dbContext.Execute(AtualizarStatusTrilhasQueContemConteudoAtualizado, new { message.IdConteudo }, transaction);
+                        _dbContext.Execute(AtualizarStatusConteudoQueFoiAtualizado, new { message.IdConteudo, message.NovaVersao }, transaction);
                     }
 
 

@@ -32,7 +32,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     {
                         IdUsuario = id,
                         IdCurso = (int?) null,
-                        IdIdioma = (int?) null
+                        IdIdioma = (int?) null,
+                        IdTrilha = (int?) null
                     },
                         useStoredProcedure: true);
                 }

@@ -1,6 +1,5 @@
 using br.ixvanor.produto.core.dominio.Core.Infra;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
-using br.ixvanor.produto.mensagens.consumidor.Base;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess;
 using System.Linq;
 
@@ -38,7 +37,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     {
                         idUsuario = idDoUsuario,
                         idCurso = (int?)null,
-                        idTurma = (int?)null
+                        idTurma = (int?)null,
+                        idTrilha = (int?)null
                     }); 
                 }
             }

@@ -25,9 +25,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     // IdStatusPublicoAlvo is always sent as 0, on both branches.
                     _dbContext.Execute(Queries.ExecutarProcedureAtualizarUsuarioEmRelCursoOnlineUsuarios, new
                     {
-                        IdCursoOnline = message.IdCurso,
+                        IdCurso = message.IdCurso,
                         IdUsuario = idUsuario,
-                        IdStatusPublicoAlvo = 0
+                        IdStatusPublicoAlvo = 0,
+                        ExecProc = (int?)null
                     });
                 }
             }
@@ -35,9 +36,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 _dbContext.Execute(Queries.ExecutarProcedureAtualizarUsuarioEmRelCursoOnlineUsuarios, new
                 {
-                    IdCursoOnline = message.IdCurso,
+                    IdCurso = message.IdCurso,
                     IdUsuario = message.IdUsuario,
-                    IdStatusPublicoAlvo = 0
+                    IdStatusPublicoAlvo = 0,
+                    ExecProc = (int?)null
                 });
             }
         }

@@ -22,7 +22,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             // becomes "3,8,15". An empty list gives an empty string.
             var idsPublicosConvertidos = string.Join(",", message.IdsPublicosAlvos);
             _dbContext.Execute(Queries.ExecutarProcedureAlgoritmoSelecaoSelecionarPAhPorPublicosAlvos,
-            new { IdsPublicosAlvos = idsPublicosConvertidos, IdPublicoAlvo = (int?)null });
+            new { IdsPublicoAlvo = idsPublicosConvertidos, IdPublicoAlvo = (int?)null, SeguirVisibilidade = (int?)null });
         }
     }
 }

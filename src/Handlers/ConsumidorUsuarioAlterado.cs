@@ -4,8 +4,6 @@ using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using br.ixvanor.produto.mensagens.consumidor.Common;
 using log4net;
 using Newtonsoft.Json;
-using Rebus.Bus;
-using Rebus.Bus.Advanced;
 using System;
 using System.Data;
 using System.Linq;
@@ -54,9 +52,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                         _dbContext.Execute(Queries.ExecutarProcedureUsuarioHierarquiaLMS);
                     }
 
-                    // Calcular is 1 only when the event asks to follow visibility, and 0
+                    // SeguirVisibilidade is 1 only when the event asks to follow visibility, and 0
                     // otherwise.
-                    _dbContext.Execute(Queries.ExecutarProcedureAlgoritmoSelecaoParaUsuario, new { IdUsuario = idUsuario, Calcular = message.SeguirVisibilidade ? 1 : 0 });
+                    _dbContext.Execute(Queries.ExecutarProcedureAlgoritmoSelecaoParaUsuario, new { IdUsuario = idUsuario, SeguirVisibilidade = message.SeguirVisibilidade ? 1 : 0 });
                     _dbContext.Execute(Queries.ExecutarProcedureGerarUsuariosTrilhaInscricaoAutomatica, new { IdUsuario = idUsuario });
 
                     // This check is evaluated again on every iteration, not once per message.
@@ -84,7 +82,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                         // ********************************************************************************************************************
 
                         //inclui os vínculos da trilha por perfil
-                        _dbContext.Execute(Queries.SqlInserirIndividualUsuariosTrilha, new { IdUsuario = idUsuario, AlteradoEm = message.AlteradoEm });
+                        _dbContext.Execute(Queries.SqlInserirIndividualUsuariosTrilha, new { IdUsuario = idUsuario, InscritoEm = message.AlteradoEm });
                                                 
                         //atualiza o historico
                         _dbContext.Execute(Queries.ExecutarProcedureAtualizarHistoricoUsuariosTrilhaPorUsuario, new { IdUsuario = idUsuario });
@@ -97,17 +95,17 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
                         // The parameter names are lower-case here. The nulls leave the company
                         // filters open so that only the user narrows the call.
-                        _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { idUsuario = idUsuario, idEmpresa = (int?)null, idEmpresaBase = (int?)null });
+                        _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { idUsuario = idUsuario, idEmpresa = (int?)null, idEmpresaBase = (int?)null, idCurso = (int?)null, idTrilha = (int?)null });
 
                         // Esta procedure atualizar todas as inscrições automáticas do curso com o agendamento como Sim,
                         // tanto para novas inscrições quanto para inscrições que o curso já é existente.
-                        _dbContext.Execute(Queries.ExecutarProcedureRelCurOnUsuNaoInscrPend, new { IdUsuario = idUsuario, IdEmpresa = (int?)null });
+                        _dbContext.Execute(Queries.ExecutarProcedureRelCurOnUsuNaoInscrPend, new { IdUsuario = idUsuario, IdEmpresa = (int?)null, IdCursoOnline = (int?)null });
 
                         #endregion Trilhas individuais por perfil
                     }
 
                     //Inserir o usuario historico
-                    SaveUserHistory(message);
+                    SaveUserHistory(message, idUsuario);
 
                     // atualizar nome do líder caso tenha alteração do líder
                     if (message.LiderAlterado)
@@ -121,8 +119,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 // Cálculo de Pertencimento
                 if (message.SeguirVisibilidade)
                 {
-                    // This is the only step run inside an explicit transaction. Everything in the
-                    // loop above executes without one.
+                    // Everything in the loop above executes without a transaction.
                     using (var transaction = _dbContext.GetCurrentTransaction(IsolationLevel.ReadCommitted))
                     {
                         // IdUsuario 0 together with the joined id list makes the procedure work on
@@ -130,7 +127,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                         var atributos = new
                         {
                             IdUsuario = 0, 
-                            Usuarios = idsUsuarios
+                            IdsUsuario = idsUsuarios
                         };
                         _dbContext.Execute(Queries.ExecutarProcedureAtualizarSeguirVisibilidade, atributos, transaction);
                         // If Execute throws, Commit is skipped and the transaction is disposed
@@ -138,14 +135,19 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                         transaction.Commit();
                     }
                 }
+
+                using (var transaction = _dbContext.GetCurrentTransaction())
+                {
+                    AtualizarCalendarioDosUsuarios(message, transaction);
+                    transaction.Commit();
+                }
             }
         }
 
         /// <summary>
-        /// Writes one 'Edição' history row. It is always keyed to the first id in the event, even
-        /// when the event carries several ids.
+        /// Writes one 'Edição' history row for the given user.
         /// </summary>
-        private int SaveUserHistory(UsuarioAlteradoEvento evento)
+        private int SaveUserHistory(UsuarioAlteradoEvento evento, int idUsuario)
         {
             _log.Debug("Iniciado processamento do historico do usuario.");
             // The error callback logs the user id and the serialized event. What Watcher.Run
@@ -271,8 +273,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     StatusHasChanged = evento.StatusAlterado,
                     StatusStart = evento.StatusAlterado ? evento.InicioStatus : (DateTime?)null,
                     StatusEnd = evento.StatusAlterado ? DateTime.Now : (DateTime?)null,
-                    IdUsuario = evento.IdsDosUsuarios.First()
-,
+                    IdUsuario = idUsuario,
                     IdUsuarioLogado = evento.IdUsuarioLogado,
                     Origin = evento.Origem
                 });
@@ -281,7 +282,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 // The whole event is serialized into the log so a failed history insert can be
                 // replayed from the log entry.
-                _log.Error($"Algo deu errado na criacao do historico do usuário: {evento.IdsDosUsuarios.First()} com o evento: {JsonConvert.SerializeObject(evento)}");
+                _log.Error($"Algo deu errado na criacao do historico do usuário: {idUsuario} com o evento: {JsonConvert.SerializeObject(evento)}");
             });
         }
 

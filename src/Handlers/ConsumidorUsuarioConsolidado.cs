@@ -60,7 +60,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 // Order matters here: positions are deactivated and position data refreshed before
                 // the LMS hierarchy is rebuilt from them.
                 _dbContext.Execute(Queries.ExecutarProcedureInativarCargos);
-                this._dbContext.Execute(Queries.ExecutarProcedureAtualizarDadosDaPosicaoConsolidado, new { IdUsuarios = idsUsuarios });
+                this._dbContext.Execute(Queries.ExecutarProcedureAtualizarDadosDaPosicaoConsolidado, new { IdsUsuario = idsUsuarios });
                 this._dbContext.Execute(Queries.ExecutarProcedureUsuarioHierarquiaLMS);
             }
 
@@ -68,7 +68,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             // An empty id list skips this loop.
             foreach (int idUsuario in message.IdsUsuarios)
             {
-                this._dbContext.Execute(Queries.ExecutarProcedureRelCurOnUsuNaoInscrPend, new { IdUsuario = idUsuario, IdConteudoTraducaoIdioma = default(int?) });
+                this._dbContext.Execute(Queries.ExecutarProcedureRelCurOnUsuNaoInscrPend, new { IdUsuario = idUsuario, IdConteudoTraducaoIdioma = default(int?), IdCursoOnline = default(int?) });
             }
 
             // History is written last so it captures the position, company and leader data as left

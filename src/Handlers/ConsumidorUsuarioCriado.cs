@@ -61,19 +61,19 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                         // The LMS hierarchy procedure takes no user parameter, yet it runs once
                         // per user. A batch of N users rebuilds it N times.
                         this._dbContext.Execute(Queries.ExecutarProcedureUsuarioHierarquiaLMS);
-                        this._dbContext.Execute(Queries.ExecutarProcedureRelCurOnUsuNaoInscrPend, new { IdUsuario = idUsuario, IdConteudoTraducaoIdioma = default(int?) });
+                        this._dbContext.Execute(Queries.ExecutarProcedureRelCurOnUsuNaoInscrPend, new { IdUsuario = idUsuario, IdConteudoTraducaoIdioma = default(int?), IdCursoOnline = default(int?) });
                     }
                 }
 
                 // Runs for every user, including integration events and when lms is off, with no
                 // course given.
-                this._dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = idUsuario, IdCurso = default(int?), IdCursoOnlineTraducaoIdioma = default(int?) });
+                this._dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = idUsuario, IdCurso = default(int?), IdCursoOnlineTraducaoIdioma = default(int?), IdTrilha = default(int?) });
 
                 if (!message.EhIntegracao)
                 {
                     // Selection runs with removal of non-matching non-managers off (0), so a new
                     // user only gains audiences here.
-                    this._dbContext.Execute(Queries.ExecutarProcedureAlgoritmoSelecaoParaUsuario, new { IdUsuario = idUsuario, PodeRemoverQuemNaoDeuMatchMaisNaoEhGestor = 0 });
+                    this._dbContext.Execute(Queries.ExecutarProcedureAlgoritmoSelecaoParaUsuario, new { IdUsuario = idUsuario, SeguirVisibilidade = 0 });
 
                     this._dbContext.Execute(Queries.ExecutarProcedureGerarUsuariosTrilhaInscricaoAutomatica, new { IdUsuario = idUsuario });
 
@@ -92,14 +92,18 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     this._dbContext.Execute(Queries.ExecutarProcedureAtualizarIdsTrilhasVisiveis, new { IdUsuario = idUsuario });
                     // Stamps individual trail enrolment with the event's CriadoEm, not the current
                     // time.
-                    this._dbContext.Execute(Queries.SqlInserirIndividualUsuariosTrilha, new { IdUsuario = idUsuario, DataReferencia = message.CriadoEm });
+                    this._dbContext.Execute(Queries.SqlInserirIndividualUsuariosTrilha, new { IdUsuario = idUsuario, InscritoEm = message.CriadoEm });
                     this._dbContext.Execute(Queries.ExecutarProcedureClonarTrilhaIndividual, new { IdTrilha = default(int?), IdUsuario = idUsuario });
                     this._dbContext.Execute(Queries.AtualizarRegistrosDeInscricaoAutomaticaDosConteudosDoUsuario, new { IdUsuario = idUsuario });
                 }
 
-                // Called once per loop pass. The insert always targets IdsDosUsuarios.First(), so
-                // an event with N users writes N rows for the first user and none for the others.
-                SaveUserHistory(message);
+                SaveUserHistory(message, idUsuario);
+            }
+
+            using (var transaction = _dbContext.GetCurrentTransaction())
+            {
+                AtualizarCalendarioDosUsuarios(message, transaction);
+                transaction.Commit();
             }
         }
 
@@ -108,7 +112,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         /// record and the latest one, with every "changed" flag false. Errors are logged and
         /// swallowed (the final false passed to Watcher.Run).
         /// </summary>
-        private int SaveUserHistory(UsuarioCriadoEvento evento)
+        private int SaveUserHistory(UsuarioCriadoEvento evento, int idUsuario)
         {
             _log.Debug("Iniciado processamento do historico do usuario.");
 
@@ -229,15 +233,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                                     StatusHasChanged = false,
                                                     StatusStart = DateTime.Now,
                                                     StatusEnd = (DateTime?)null,
-                                                    IdUsuario = evento.IdsDosUsuarios.First(),
+                                                    IdUsuario = idUsuario,
                                                     Origin = evento.Origem,
                                                     IdUsuarioLogado = evento.IdUsuarioLogado
                                                 }, true);
             }, (ex) =>
             {
-                // First() throws on an empty id list, so an empty event never reaches this line
-                // from Process.
-                _log.Error(string.Format("Algo deu errado na criacao do historico do usuário: {0} com o evento: {1}", evento.IdsDosUsuarios.First(), JsonConvert.SerializeObject(evento)));
+                _log.Error(string.Format("Algo deu errado na criacao do historico do usuário: {0} com o evento: {1}", idUsuario, JsonConvert.SerializeObject(evento)));
             }, false);
         }
 
