@@ -13,8 +13,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
     /// <summary>
     /// Consumes the user-created event. For each user it refreshes position, hierarchy, course
-    /// status, visibility and automatic enrolments, then records history. Integration events skip
-    /// most of these steps and keep only course status and history.
+    /// status, visibility and automatic enrolments, then records history; the calendar is refreshed
+    /// last. Integration events skip most of these steps and keep only course status, history and
+    /// the calendar.
     /// </summary>
     public class ConsumidorUsuarioCriado : HandleMessageBase<UsuarioCriadoEvento>
     {
