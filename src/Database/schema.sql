@@ -12,6 +12,18 @@ CREATE TABLE Aluno (
     IdUsuario INT NULL
 );
 
+-- AtributoAfetado: ConsumidorAuditoria writes it with SqlBulkCopy, which maps the columns by ordinal: keep this order.
+CREATE TABLE AtributoAfetado (
+    IdRegistro INT NOT NULL,
+    IdUsuarioLogado INT NOT NULL,
+    NomeDoAtributo NVARCHAR(200) NOT NULL,
+    Valor NVARCHAR(MAX) NULL,
+    Funcionalidade NVARCHAR(200) NOT NULL,
+    OperacaoTipo NVARCHAR(50) NOT NULL,
+    DataCadastro DATETIME NOT NULL,
+    MesAno NVARCHAR(10) NOT NULL
+);
+
 CREATE TABLE CalendarioGeralConsolidado (
     IdCurso INT NULL,
     IdTurma INT NULL,
@@ -38,6 +50,7 @@ CREATE TABLE Cargo (
     IdEmpresaCargoNivel INT NULL
 );
 
+-- CargoTraducao: the user history reads the role name.
 CREATE TABLE CargoTraducao (
     IdCargo INT NULL,
     IdIdioma INT NULL,
@@ -59,6 +72,66 @@ CREATE TABLE ConfiguracoesProduto (
     UrlBase NVARCHAR(500) NULL
 );
 
+-- ConteudoAluno: a learner's record of a content; ConsumidorConteudoNovaVersao archives and resets it.
+CREATE TABLE ConteudoAluno (
+    Id INT NOT NULL,
+    TempoDecorridoMinutos INT NULL,
+    PorcentagemDeConclusao INT NULL,
+    DataInicio DATETIME NULL,
+    DataFim DATETIME NULL,
+    DataUltimoAcesso DATETIME NULL,
+    QuantidadeDeAcessos INT NULL,
+    Status NVARCHAR(50) NULL,
+    Origem NVARCHAR(50) NULL,
+    IdConteudo INT NOT NULL,
+    DataPrazoConclusao DATETIME NULL,
+    Rodada INT NULL,
+    DataInscricao DATETIME NULL,
+    DataConclusaoPendencias DATETIME NULL,
+    MotivoReprovacao NVARCHAR(500) NULL,
+    DataExpiracaoCertificado DATETIME NULL,
+    DataLiberacaoRenovacaoCertificado DATETIME NULL,
+    IdUsuario INT NOT NULL,
+    IdUsuarioLogado INT NULL,
+    Versao INT NULL
+);
+
+-- ConteudoAlunoHistorico: ConsumidorConteudoNovaVersao archives the learners' records here.
+CREATE TABLE ConteudoAlunoHistorico (
+    TempoDecorridoMinutos INT NULL,
+    PorcentagemDeConclusao INT NULL,
+    DataInicio DATETIME NULL,
+    DataFim DATETIME NULL,
+    DataUltimoAcesso DATETIME NULL,
+    QuantidadeDeAcessos INT NULL,
+    Status NVARCHAR(50) NULL,
+    Origem NVARCHAR(50) NULL,
+    IdConteudo INT NOT NULL,
+    DataPrazoConclusao DATETIME NULL,
+    Rodada INT NULL,
+    DataInscricao DATETIME NULL,
+    DataConclusaoPendencias DATETIME NULL,
+    MotivoReprovacao NVARCHAR(500) NULL,
+    DataExpiracaoCertificado DATETIME NULL,
+    DataLiberacaoRenovacaoCertificado DATETIME NULL,
+    IdUsuario INT NOT NULL,
+    IdConteudoAluno INT NOT NULL,
+    IdUsuarioLogado INT NULL,
+    Versao INT NULL
+);
+
+-- ConteudoBase: the contents, with their type.
+CREATE TABLE ConteudoBase (
+    Id INT NOT NULL,
+    Tipo NVARCHAR(50) NULL
+);
+
+-- Curso: the automatic-enrolment routines read the active courses.
+CREATE TABLE Curso (
+    Id INT NOT NULL,
+    Status NVARCHAR(50) NULL
+);
+
 -- CursoAvaliacaoPesquisa: the calendar handlers join it to find a course's survey rows.
 CREATE TABLE CursoAvaliacaoPesquisa (
     Id INT NULL,
@@ -71,6 +144,7 @@ CREATE TABLE Departamento (
     IdEmpresa INT NULL
 );
 
+-- DepartamentoTraducao: the user history reads the name.
 CREATE TABLE DepartamentoTraducao (
     IdDepartamento INT NULL,
     IdIdioma INT NULL,
@@ -93,6 +167,7 @@ CREATE TABLE EmpresaCargoNivel (
     IdEmpresa INT NULL
 );
 
+-- EmpresaCargoNivelTraducao: the user history reads the name.
 CREATE TABLE EmpresaCargoNivelTraducao (
     IdEmpresaCargoNivel INT NULL,
     IdIdioma INT NULL,
@@ -116,6 +191,20 @@ CREATE TABLE EmpresaUnidadeTraducao (
     IdEmpresaUnidade INT NULL,
     IdIdioma INT NULL,
     Nome NVARCHAR(200) NULL
+);
+
+-- GrupoAcessoTraducao: the user history reads the name.
+CREATE TABLE GrupoAcessoTraducao (
+    IdGrupoAcesso INT NOT NULL,
+    IdIdioma INT NOT NULL,
+    Nome NVARCHAR(200) NULL
+);
+
+-- HistoricoLider: the leaders of a position history.
+CREATE TABLE HistoricoLider (
+    IdPosicaoUsuarioHistorico INT NOT NULL,
+    IdUsuario INT NOT NULL,
+    Fim DATETIME NULL
 );
 
 -- Idioma: ConsumidorTermoVocabularioCriado stores names in the pt-BR language.
@@ -229,9 +318,22 @@ CREATE TABLE Posicao (
     IdCargo INT NULL
 );
 
+-- PosicaoUsuarioHistorico: a user's positions over time, with the leader's name.
+CREATE TABLE PosicaoUsuarioHistorico (
+    Id INT NOT NULL,
+    IdPosicao INT NULL,
+    IdUsuario INT NULL,
+    DataTermino DATETIME NULL,
+    Gestor NVARCHAR(200) NULL
+);
+
+-- PublicoAlvo: the audiences.
 CREATE TABLE PublicoAlvo (
     Id INT NULL,
-    Hierarquia NVARCHAR(500) NULL
+    Hierarquia NVARCHAR(500) NULL,
+    Tipo INT NULL,
+    TipoDeConteudo INT NULL,
+    ConteudoId INT NULL
 );
 
 -- RegraPublicoAlvo and its criteria: the audience rules (ConsumidorRegraPublico*).
@@ -285,6 +387,31 @@ CREATE TABLE RegraPublicoAlvoUsuarioExcecao (
     IdUsuario INT NULL
 );
 
+-- RotinasParametrosDeExecucaoOperacao: the queued automatic-enrolment routines.
+CREATE TABLE RotinasParametrosDeExecucaoOperacao (
+    Id INT IDENTITY(1,1) NOT NULL,
+    TipoDeOperacao INT NOT NULL,
+    TipoDeConteudo INT NULL,
+    IdDoConteudo INT NULL,
+    Observacao NVARCHAR(500) NULL,
+    Estado NVARCHAR(50) NULL,
+    Url NVARCHAR(500) NULL,
+    NumeroDeTentativas INT NULL,
+    LimiteDeTentativas INT NULL,
+    MensagemDeExecucao NVARCHAR(MAX) NULL,
+    DataCriacao DATETIME NULL,
+    DataUltimaAtualizacao DATETIME NULL
+);
+
+-- TentativaReconhecimentoFacial: ConsumidorReconhecimentoFacialTentativa records each attempt.
+CREATE TABLE TentativaReconhecimentoFacial (
+    IdCurso INT NOT NULL,
+    Sucesso BIT NOT NULL,
+    Mensagem NVARCHAR(MAX) NULL,
+    StatusCode INT NOT NULL
+);
+
+-- Trilha: the trails.
 CREATE TABLE Trilha (
     Id INT NULL,
     Tipo NVARCHAR(50) NULL,
@@ -292,14 +419,30 @@ CREATE TABLE Trilha (
     Visibilidade NVARCHAR(50) NULL
 );
 
+-- TrilhaEmpresa: a trail in a company.
 CREATE TABLE TrilhaEmpresa (
     Id INT NULL,
     IdTrilha INT NULL
 );
 
+-- TrilhaEmpresaIndicadoPara: the audiences a trail in a company is meant for.
 CREATE TABLE TrilhaEmpresaIndicadoPara (
     IdTrilhaEmpresa INT NULL,
     IdPublicoAlvo INT NULL
+);
+
+-- TrilhaIndiv: a user's individual copy of a trail.
+CREATE TABLE TrilhaIndiv (
+    Id INT NOT NULL,
+    IdTrilha INT NOT NULL,
+    IdUsuario INT NOT NULL
+);
+
+-- TrilhaIndivItem: the contents of an individual trail.
+CREATE TABLE TrilhaIndivItem (
+    IdTrilhaIndiv INT NOT NULL,
+    IdConteudo INT NOT NULL,
+    TipoConteudoTrilha NVARCHAR(50) NULL
 );
 
 -- Usuario: the audience rules match users by position, unit and profile, and by Matricula or Documento.
@@ -314,7 +457,61 @@ CREATE TABLE Usuario (
     Email NVARCHAR(200) NULL,
     DocumentoTipo NVARCHAR(20) NULL,
     Status NVARCHAR(50) NULL,
-    Senha NVARCHAR(200) NULL
+    Senha NVARCHAR(200) NULL,
+    Nome NVARCHAR(200) NULL,
+    DataNascimento DATETIME NULL,
+    DataAdmissao DATETIME NULL,
+    DataDemissao DATETIME NULL,
+    DataCadastro DATETIME NULL,
+    IdIdioma INT NULL
+);
+
+-- UsuarioGruposDeAcesso: the access groups of a user.
+CREATE TABLE UsuarioGruposDeAcesso (
+    IdUsuario INT NOT NULL,
+    IdGrupoAcesso INT NOT NULL
+);
+
+-- UsuarioHistorico: the user jobs write one row per user on each creation or change.
+CREATE TABLE UsuarioHistorico (
+    IdUsuario INT NOT NULL,
+    Nome NVARCHAR(200) NULL,
+    Login NVARCHAR(100) NULL,
+    DataNascimento DATETIME NULL,
+    Email NVARCHAR(200) NULL,
+    DataAdmissao DATETIME NULL,
+    DataDemissao DATETIME NULL,
+    DataCadastro DATETIME NULL,
+    Perfil NVARCHAR(50) NULL,
+    Status NVARCHAR(50) NULL,
+    Matricula NVARCHAR(50) NULL,
+    GruposAcesso NVARCHAR(MAX) NULL,
+    IdEmpresa INT NULL,
+    NomeEmpresa NVARCHAR(200) NULL,
+    IdDepartamento INT NULL,
+    NomeDepartamento NVARCHAR(200) NULL,
+    IdCargo INT NULL,
+    NomeCargo NVARCHAR(200) NULL,
+    IdNivelCargo INT NULL,
+    NomeNivelCargo NVARCHAR(200) NULL,
+    NomeLider NVARCHAR(200) NULL,
+    InicioStatus DATETIME NULL,
+    TerminoStatus DATETIME NULL,
+    IdIdioma INT NULL,
+    Acao NVARCHAR(50) NULL,
+    Origem NVARCHAR(100) NULL,
+    IdOrigem INT NULL,
+    DataExecucao DATETIME NULL,
+    MudouPosicao BIT NULL,
+    MudouLider BIT NULL,
+    MudouStatus BIT NULL,
+    NovoCadastro BIT NULL,
+    EhUltimo BIT NULL,
+    Documento NVARCHAR(50) NULL,
+    TipoDocumento NVARCHAR(20) NULL,
+    DocumentoLider NVARCHAR(50) NULL,
+    TipoDocumentoLider NVARCHAR(20) NULL,
+    Responsavel NVARCHAR(200) NULL
 );
 
 -- UsuarioPublicoAlvo: audience memberships, closed by DataFinal.
@@ -326,6 +523,7 @@ CREATE TABLE UsuarioPublicoAlvo (
     DataInicial DATETIME NULL
 );
 
+-- UsuariosTrilha: the users enrolled in a trail.
 CREATE TABLE UsuariosTrilha (
     Id INT IDENTITY(1,1) PRIMARY KEY,
     Ativo BIT NULL,

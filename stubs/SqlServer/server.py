@@ -324,8 +324,25 @@ def unmask(s, lits, keep_n=False):
     return re.sub(r'\0(\d+)\0', lambda m: lits[int(m.group(1))] if keep_n else lits[int(m.group(1))].lstrip('Nn'), s)
 
 
+def top(s, rx, start=0):
+    """The matches of rx in s from start on that lie at the parenthesis depth of start."""
+    level, d = [], 0
+    for c in s:
+        d += (c == '(') - (c == ')')
+        level.append(d)
+    base = level[start - 1] if start else 0
+    return [m for m in re.compile(rx, re.I | re.M).finditer(s, start) if level[m.start()] == base]
+
+
 def split(masked):
-    return [s for s in re.split(r';|^\s*GO\s*$', masked, flags=re.M | re.I) if s.strip()]
+    """Statements end at ';' or GO, and an UPDATE also ends where a line starts an INSERT/UPDATE/DELETE."""
+    out = []
+    for s in re.split(r';|^\s*GO\s*$', masked, flags=re.M | re.I):
+        first = re.match(r'\s*', s).end()
+        cuts = [m.start() for m in top(s, r'^[ \t]*(?:INSERT|UPDATE|DELETE)\b') if m.start() > first] \
+            if re.match(r'\s*UPDATE\b', s, re.I) else []
+        out += [s[a:b] for a, b in zip([0] + cuts, cuts + [len(s)])]
+    return [s for s in out if s.strip()]
 
 
 PARAM = re.compile(r'(?<![@\w])@(\w+)')
@@ -383,15 +400,58 @@ RULES = [(re.compile(a, re.I), b) for a, b in (
     (r'\bVARBINARY\s*\(\s*MAX\s*\)', 'BLOB'),
     (r'\b(?:BIG)?INT(?:EGER)?\s+(?:NOT\s+NULL\s+)?IDENTITY\s*(?:\(\s*\d+\s*,\s*\d+\s*\))?(?:\s+NOT\s+NULL)?'
      r'(?:\s+PRIMARY\s+KEY(?:\s+(?:NON)?CLUSTERED)?)?', 'INTEGER PRIMARY KEY AUTOINCREMENT'),
+    (r'\bSELECT\s+Item\s+FROM\s+Split\s*\(\s*([^,()]+?)\s*,\s*(\0\d+\0)\s*\)',        # the Split(@list, ',') function
+     r'''SELECT value AS Item FROM json_each('["' || replace(\1, \2, '","') || '"]')'''),
 )]
+FOR_XML = re.compile(r'\s*\bFOR\s+XML\s+PATH\s*\(\s*\0\d+\0\s*\)', re.I)
+UPDATE_FROM = re.compile(r'\s*UPDATE\s+("[^"]+"|\w+)\s+SET\s', re.I)
 TOP = re.compile(r'\bTOP\s*(?:\(\s*([^()]*?)\s*\)|(\d+))', re.I)
 BITCAST = re.compile(r'\bCAST\s*\([^()]*\bAS\s+BIT\s*\)\s*(?:END\s+)?(?:AS\s+)?(\w+)', re.I)      # a bit column's alias
 OUTPUT = re.compile(r'\bOUTPUT\s+((?:INSERTED|DELETED)\.(?:\w+|\*|"[^"]*")(?:\s*,\s*(?:INSERTED|DELETED)\.(?:\w+|\*|"[^"]*"))*)', re.I)
 
 
+def for_xml(s):
+    """(SELECT a || ', ' FROM .. FOR XML PATH('')) -> (SELECT group_concat(a || ', ', '') FROM ..)."""
+    m = FOR_XML.search(s)
+    while m:
+        i, d = m.start() - 1, 0
+        while i >= 0 and (s[i] != '(' or d):
+            d += (s[i] == ')') - (s[i] == '(')
+            i -= 1
+        sub = s[i + 1:m.start()]
+        sel = re.match(r'\s*SELECT\s+', sub, re.I)
+        frm = top(sub, r'\bFROM\b', sel.end())[0].start()
+        s = s[:i + 1] + sub[:sel.end()] + 'group_concat(' + sub[sel.end():frm].rstrip() + ", '') " + sub[frm:] + s[m.end():]
+        m = FOR_XML.search(s)
+    return s
+
+
+def update_from(s):
+    """UPDATE a SET a.x = .. FROM T a JOIN .. WHERE w
+    -> UPDATE T AS __u SET x = .. FROM (SELECT rowid AS __r, * FROM T) a JOIN .. WHERE __u.rowid = a.__r AND (w)."""
+    m = UPDATE_FROM.match(s)
+    f = m and top(s, r'\bFROM\b', m.end())
+    if not f:
+        return s
+    a, sets, frm = m.group(1), s[m.end():f[0].start()], s[f[0].end():]
+    t = re.search(r'(?:^|\bJOIN\b)\s*(("[^"]+"|\w+)\s+(?:AS\s+)?)%s(?!\w)' % re.escape(a), frm, re.I) or \
+        re.search(r'(?:^|\bJOIN\b)\s*(()%s)(?!\w)' % re.escape(a), frm, re.I)
+    if not t:
+        return s                  # the target is not in FROM: SQLite takes it as it is
+    table = t.group(2) or a
+    frm = frm[:t.start(1)] + '(SELECT rowid AS __r, * FROM %s) ' % table + frm[t.end(1):]
+    cuts = [0] + [c.end() for c in top(sets, ',')]
+    sets = ''.join(re.sub(r'^(\s*)%s\s*\.\s*' % re.escape(a), r'\1', sets[i:j], flags=re.I) for i, j in zip(cuts, cuts[1:] + [len(sets)]))
+    w = top(frm, r'\bWHERE\b')
+    on = ' __u.rowid = %s.__r' % a
+    frm = frm[:w[0].end()] + on + ' AND (' + frm[w[0].end():] + ')' if w else frm + ' WHERE' + on
+    return 'UPDATE %s AS __u SET %s FROM%s' % (table, sets, frm)
+
+
 def rewrite(s):
     for rx, to in RULES:
         s = rx.sub(to, s)
+    s = update_from(for_xml(s))
     if 'AUTOINCREMENT' in s:      # an IDENTITY column is the key; drop a separate table-level primary key
         s = re.sub(r',\s*(?:CONSTRAINT\s+\S+\s+)?PRIMARY\s+KEY\s*(?:(?:NON)?CLUSTERED\s*)?\([^)]*\)', '', s, flags=re.I)
     while True:                   # TOP n -> LIMIT n at the end of the (sub)query
@@ -411,39 +471,19 @@ def rewrite(s):
     return aliased(s)
 
 
-ALIASED = re.compile(r'\s*(DELETE|UPDATE)\s+(?:FROM\s+)?(\w+)\s+(?:(FROM)|SET)\b', re.I)
-
-
-def outside_parens(s, rx):
-    """The matches of rx in s that are not inside parentheses."""
-    depth, out = 0, []
-    for m in re.finditer(r'[()]|' + rx, s, re.I):
-        depth += {'(': 1, ')': -1}.get(m.group(0), 0)
-        if depth == 0 and m.group(0) not in ('(', ')'):
-            out.append(m)
-    return out
+ALIASED = re.compile(r'\s*DELETE\s+(?:FROM\s+)?(\w+)\s+(FROM)\b', re.I)
 
 
 def aliased(s):
-    """DELETE [FROM] a FROM T a JOIN ... / UPDATE a SET c = e FROM T a JOIN ...: acts on the rows of T that the joined query finds."""
+    """DELETE [FROM] a FROM T a JOIN ...: deletes the rows of T that the joined query finds."""
     m = ALIASED.match(s)
-    start = m and (m.start(3) if m.group(3) else m.end())
-    froms = m and outside_parens(s[start:], r'\bFROM\b')
-    if not froms:
+    if not m:
         return s
-    alias, query = m.group(2), s[start + froms[0].start():]
+    alias, query = m.group(1), s[m.start(2):]
     t = re.search(r'\b(?:FROM|JOIN)\s+(\w+)(?:\s+AS)?\s+%s\b' % alias, query, re.I)
     if not t and not re.search(r'\b(?:FROM|JOIN)\s+%s\b' % alias, query, re.I):
         return s                  # the target is not among the joined tables: leave the statement as it is
-    table = t.group(1) if t else alias
-    if m.group(3):
-        return 'DELETE FROM %s WHERE rowid IN (SELECT %s.rowid %s)' % (table, alias, query)
-    body = s[m.end():start + froms[0].start()]
-    cuts = [0] + [c.end() for c in outside_parens(body, ',')] + [len(body) + 1]
-    sets = [re.match(r'\s*(?:\w+\.)?(\w+)\s*=(.*)', body[a:b - 1], re.S).groups() for a, b in zip(cuts, cuts[1:])]
-    return 'UPDATE %s SET %s FROM (SELECT %s.rowid AS rowid__, %s %s) AS set__ WHERE %s.rowid = set__.rowid__' % (
-        table, ', '.join('%s = set__.v%d__' % (c, i) for i, (c, _) in enumerate(sets)), alias,
-        ', '.join('%s AS v%d__' % (e.strip(), i) for i, (_, e) in enumerate(sets)), query, table)
+    return 'DELETE FROM %s WHERE rowid IN (SELECT %s.rowid %s)' % (t.group(1) if t else alias, alias, query)
 
 
 PROC = re.compile(r'\s*EXEC(?:UTE)?\s+(?:@\w+\s*=\s*)?((?:"[^"]+"|\[[^\]]+\]|[\w#$]+)(?:\s*\.\s*(?:"[^"]+"|\[[^\]]+\]|[\w#$]+))*)', re.I)
