@@ -32,8 +32,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 INSERT INTO GrupoAcessoTraducao VALUES (8007, 1, 'Gestores'); INSERT INTO UsuarioGruposDeAcesso VALUES (8001, 8007);
                 INSERT INTO Trilha (Id, Tipo, Status) VALUES (8010, 'Carreira', 'Ativo'); INSERT INTO TrilhaEmpresa VALUES (8010, 8010); INSERT INTO TrilhaEmpresaIndicadoPara VALUES (8010, 8011);
                 INSERT INTO PublicoAlvo (Id, Hierarquia, Tipo, TipoDeConteudo, ConteudoId) VALUES (8011, '80.', 1, NULL, NULL), (8012, '80.1.', 4, 1, 8013);
-                INSERT INTO UsuarioPublicoAlvo VALUES (8001, 8011, NULL), (8002, 8012, NULL); INSERT INTO Curso VALUES (8013, 'Ativo');
-                DELETE FROM ConfiguracoesProduto; INSERT INTO ConfiguracoesProduto VALUES ('http://localhost/produto')");
+                INSERT INTO UsuarioPublicoAlvo (IdUsuario, IdPublicoAlvo, DataFinal) VALUES (8001, 8011, NULL), (8002, 8012, NULL); INSERT INTO Curso VALUES (8013, 'Ativo');
+                DELETE FROM ConfiguracoesProduto; INSERT INTO ConfiguracoesProduto (UrlBase) VALUES ('http://localhost/produto')");
             var criadoEm = new DateTime(2024, 5, 1, 8, 30, 0);
             _servico.Modulos("pdi", "lms");
             IntegracaoW3(true);
@@ -73,7 +73,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             _servico.Execute(@"INSERT INTO Usuario (IdPessoa, Nome, IdIdioma, IdPosicao) VALUES (8020, 'Admin', 1, NULL), (8021, 'Ana', 1, 8027), (8022, 'Bruno', 1, NULL), (8023, 'Carla', 1, NULL), (8025, 'Lider', 1, NULL);
                 INSERT INTO Posicao (Id) VALUES (8027); INSERT INTO PosicaoUsuarioHistorico (Id, IdPosicao, IdUsuario) VALUES (8026, 8027, 8021); INSERT INTO HistoricoLider VALUES (8026, 8025, NULL);
                 INSERT INTO Trilha (Id, Tipo, Status) VALUES (8028, 'Carreira', 'Ativo'); INSERT INTO TrilhaEmpresa VALUES (8028, 8028); INSERT INTO TrilhaEmpresaIndicadoPara VALUES (8028, 8029);
-                INSERT INTO PublicoAlvo (Id, Hierarquia) VALUES (8029, '802.'); INSERT INTO UsuarioPublicoAlvo VALUES (8021, 8029, NULL), (8022, 8029, NULL)");
+                INSERT INTO PublicoAlvo (Id, Hierarquia) VALUES (8029, '802.'); INSERT INTO UsuarioPublicoAlvo (IdUsuario, IdPublicoAlvo, DataFinal) VALUES (8021, 8029, NULL), (8022, 8029, NULL)");
             var alteradoEm = new DateTime(2024, 6, 2, 10, 0, 0);
             _servico.Modulos("pdi", "lms");
             IntegracaoW3(true);
