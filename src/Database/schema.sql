@@ -42,7 +42,8 @@ CREATE TABLE CalendarioIndividualConsolidado (
 );
 
 -- Cargo, Departamento, Empresa, EmpresaCargoNivel, EmpresaUnidade and their Traducao tables: the audience rules look
--- them up by translated name within a company; ConsumidorTermoVocabularioCriado inserts them with output INSERTED.Id.
+-- them up by translated name within a company; ConsumidorTermoVocabularioCriado inserts them with output INSERTED.Id;
+-- the user jobs read their names.
 CREATE TABLE Cargo (
     Id INT IDENTITY(1,1) PRIMARY KEY,
     IdentificadorCliente VARCHAR(100) NULL,
@@ -50,7 +51,6 @@ CREATE TABLE Cargo (
     IdEmpresaCargoNivel INT NULL
 );
 
--- CargoTraducao: the user history reads the role name.
 CREATE TABLE CargoTraducao (
     IdCargo INT NULL,
     IdIdioma INT NULL,
@@ -174,7 +174,6 @@ CREATE TABLE EmpresaCargoNivelTraducao (
     Nome NVARCHAR(200) NULL
 );
 
--- EmpresaTraducao: the user import looks up a company by its name in the row's language.
 CREATE TABLE EmpresaTraducao (
     IdEmpresa INT NULL,
     IdIdioma INT NULL,
@@ -207,7 +206,7 @@ CREATE TABLE HistoricoLider (
     Fim DATETIME NULL
 );
 
--- Idioma: ConsumidorTermoVocabularioCriado stores names in the pt-BR language.
+-- Idioma: the languages, by Sigla (e.g. pt-BR).
 CREATE TABLE Idioma (
     Id INT NULL,
     Sigla NVARCHAR(10) NULL
@@ -232,7 +231,7 @@ CREATE TABLE ImportacaoUsuario (
     NomeArquivoLog NVARCHAR(260) NULL
 );
 
--- ImportacaoUsuarioDados, ImportacaoUsuarioVocabulario: ConsumidorTermoVocabularioCriado finds the import's company.
+-- ImportacaoUsuarioDados: the staged rows of a user import.
 CREATE TABLE ImportacaoUsuarioDados (
     IdImportacao INT NULL,
     Empresa NVARCHAR(200) NULL,
@@ -283,15 +282,14 @@ CREATE TABLE ImportacaoUsuarioVocabulario (
     Situacao NVARCHAR(50) NULL
 );
 
--- InscricaoAutomaticaConteudo, PublicoAlvo, Trilha, TrilhaEmpresa, TrilhaEmpresaIndicadoPara, UsuarioPublicoAlvo and
--- UsuariosTrilha: Queries.SqlInserirUsuariosTrilhaGeral enrols the audiences' users in the trails (ConsumidorTrilhaAlterada).
+-- InscricaoAutomaticaConteudo: the audiences whose users a content enrols automatically.
 CREATE TABLE InscricaoAutomaticaConteudo (
     IdConteudo INT NULL,
     TipoConteudo NVARCHAR(50) NULL,
     IdPublicoAlvo INT NULL
 );
 
--- Pais and PaisTraducao: the user import finds a country's ISO code by its translated name.
+-- Pais: the user import finds a country's ISO code by its translated name.
 CREATE TABLE Pais (
     Id INT NOT NULL PRIMARY KEY,
     CodigoIso NVARCHAR(10) NULL
@@ -445,7 +443,7 @@ CREATE TABLE TrilhaIndivItem (
     TipoConteudoTrilha NVARCHAR(50) NULL
 );
 
--- Usuario: the audience rules match users by position, unit and profile, and by Matricula or Documento.
+-- Usuario: the users (IdPessoa is the user's id).
 CREATE TABLE Usuario (
     IdPessoa INT NULL,
     Perfil NVARCHAR(50) NULL,
