@@ -119,7 +119,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                                                                  new { dominio },
                                                                                                  transaction)
                                                                                                  .FirstOrDefault();
-                    transaction.Commit();
 
                     // Any matching allowed domain makes the result true, i.e. valid; the found
                     // domain is also written into the ref log string.
@@ -186,7 +185,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                             )",
                                                              new { login, matricula, email, documento = documentoNumerico, tipoDocumento = ObterTipoDocumento(tipoDocumento) },
                                                              transaction).FirstOrDefault() > 0;
-                    transaction.Commit();
                 }
                 return dadosDeIdentificacaoInvalido;
             }
@@ -219,7 +217,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                             )",
                                                     new { email, documento, tipoDocumento = ObterTipoDocumento(tipoDocumento) },
                                                     transaction).FirstOrDefault();
-                    transaction.Commit();
                     if (!string.IsNullOrEmpty(documentoUsuarioLog))
                     {
                         var documentoUsuario = documentoUsuarioLog;
@@ -296,7 +293,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                             AND ET.Nome = @empresa",
                                                     new { documento = documentoTratado, matricula, tipoDocumento = ObterTipoDocumento(tipoDocumento), empresa, idIdioma = idiomaId },
                                                     transaction).FirstOrDefault();
-                    transaction.Commit();
                     if (!string.IsNullOrEmpty(documentoUsuarioLog))
                     {
                         matriculaInvalida = true;
@@ -334,7 +330,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                             )",
                                                     new { documento = documentoTratado, login, tipoDocumento = ObterTipoDocumento(tipoDocumento) },
                                                     transaction).FirstOrDefault();
-                    transaction.Commit();
                     if (!string.IsNullOrEmpty(documentoUsuarioLog))
                     {
                         loginInvalido = true;
@@ -361,7 +356,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                         WHERE Sigla = @sigla",
                                                         new { sigla = siglaIdioma },
                                                         transaction).First();
-                transaction.Commit();
                 return !idioma;
             }
         }
@@ -391,7 +385,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                            AND IdIdioma = @idIdioma",
                                                     new { nomePais, idIdioma },
                                                     transaction).FirstOrDefault();
-                transaction.Commit();
                 if (!paisExiste)
                 {
                     paisInvalido = true;
@@ -441,7 +434,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                                                             ",
                                                         new { documento = ValorProcurado, tipoDocumento = ObterTipoDocumento(tipoDocumentoLider) },
                                                         transaction).FirstOrDefault();
-                        transaction.Commit();
                         // No user with that document type and number exists, so the leader cannot
                         // be resolved.
                         if (string.IsNullOrEmpty(documentoUsuarioLog))

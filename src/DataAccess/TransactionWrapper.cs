@@ -5,8 +5,8 @@ using System.Data;
 namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
 {
     /// <summary>
-    /// Exposes the ConnectionManager's shared transaction; disposing releases it from the manager
-    /// without rolling it back.
+    /// Exposes the ConnectionManager's shared transaction; disposing ends it (rolled back unless
+    /// committed) and releases it from the manager.
     /// </summary>
     public class TransactionWrapper : ITransactionWrapper, IDbTransaction, IDisposable
     {
@@ -64,8 +64,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
 
             if (disposing)
             {
-                // Only the manager's reference is cleared; the provider transaction is not
-                // disposed here, so uncommitted work stays pending on the open connection.
+                // The provider transaction ends here (rolled back unless committed), so the
+                // connection takes plain commands and new transactions again.
+                _transaction.Dispose();
                 _connectionManager.DestroyTransaction();
             }
 
