@@ -394,7 +394,6 @@ RULES = [(re.compile(a, re.I), b) for a, b in (
     (r'\bRIGHT\s*\(([^()]*),\s*(\d+)\s*\)', r'SUBSTR(\1, -\2)'),
     (r'(\0\d+\0)\s*\+', r'\1 ||'),                                                 # 'text' + x -> 'text' || x
     (r'\+(\s*\0\d+\0)', r'||\1'),
-    (r'\bUPDATE\s+(\w+)\s+SET\s+([\s\S]*?)\s+FROM\s+(\w+)\s+(?:AS\s+)?\1\s+CROSS\s+JOIN\b', r'UPDATE \3 AS \1 SET \2 FROM'),
     (r'\b(?:SCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b)', 'last_insert_rowid()'),
     (r'\bN?VARCHAR\s*\(\s*MAX\s*\)', 'TEXT'),
     (r'\bVARBINARY\s*\(\s*MAX\s*\)', 'BLOB'),
