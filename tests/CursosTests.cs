@@ -212,6 +212,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
         }
 
         [Fact]
+        public void ConteudosDasTrilhasAlterados_com_lista_vazia_nada_envia()
+        {
+            Assert.Empty(_servico.Envie(new ConteudosDasTrilhasAlterados { IdsDasTrilhas = new int[0] }));
+        }
+
+        [Fact]
         public void CursoAlterado_atualiza_curso_e_o_calendario()
         {
             IntegracaoW3("true");
@@ -241,6 +247,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             Chamada(online, Pendencias, new { IdUsuario = 530L, IdCursoOnline = 529L });
             Assert.All(online, p => Assert.Equal(transacao, p.Transacao));
             Assert.DoesNotContain(presencial, p => p.Sql == Pendencias);
+            Chamada(presencial, ExpiracaoCertificado, new { IdCurso = 531L, TipoCurso = "Presencial" });
             CalendarioConfirmado(presencial, "c.Id in (531)", "al.IdUsuario in (530)");
         }
 

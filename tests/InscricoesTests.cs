@@ -183,6 +183,17 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
         }
 
         [Fact]
+        public void TurmaCriadaOuAlterada_de_outro_tipo_confirma_a_traducao_presencial_sem_script()
+        {
+            var pedidos = _servico.Envie(new TurmaCadastradaOuAlterada { IdCurso = 630, IdTurma = 30, TipoCurso = 3 });
+
+            var traducao = pedidos.Single(p => p.Sql == "EXEC PROC_T_TurmaPresencialTraducao @IdTurmaPresencial");
+            Assert.Equal(30L, traducao["IdTurmaPresencial"]);
+            Assert.Equal(new[] { "BEGIN TRANSACTION", traducao.Sql, "COMMIT TRANSACTION" }, pedidos.Select(p => p.Sql));
+            Assert.Equal(traducao.Transacao, pedidos.Last().Transacao);
+        }
+
+        [Fact]
         public void UsuariosAdicionadosACursoOnline_atualiza_status_pendencias_e_calendario_numa_transacao()
         {
             var pedidos = _servico.Envie(new UsuariosAdicionadosACursoOnline { IdCursoOnline = 610, IdsDosUsuarios = new[] { 7, 8 } });

@@ -50,7 +50,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             Assert.Equal("http://localhost/produto/infra/operacoes/execute", _servico.Consulte<string>("SELECT Url FROM RotinasParametrosDeExecucaoOperacao WHERE IdDoConteudo = 8013 AND Observacao = '8012'").Single());
             Assert.Equal(new[] { "8001 Cadastro Portal Admin Gestores,  Ixvanor", "8002 Cadastro Portal Admin  " },
                 Linhas("SELECT IdUsuario, Acao, Origem, Responsavel, GruposAcesso, NomeEmpresa FROM UsuarioHistorico WHERE IdUsuario IN (8001, 8002) ORDER BY IdUsuario"));
-            Calendario(pedidos, "where IdUsuario in (8001)");
+            Calendario(pedidos, "where IdUsuario in (8001, 8002)");
 
             _servico.Modulos();
             IntegracaoW3(false);
@@ -95,7 +95,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             var visibilidade = pedidos.Single(p => p.Sql == "EXEC PROC_AtualizarSeguirVisibilidade @IdUsuario, NULL, @IdsUsuario");
             Assert.Equal(new object[] { 0L, "8021,8022" }, new[] { visibilidade["IdUsuario"], visibilidade["IdsUsuario"] });
             Assert.Contains(pedidos, p => p.Tipo == "commit" && p.Transacao == visibilidade.Transacao);
-            Calendario(pedidos, "where IdUsuario in (8021)");
+            Calendario(pedidos, "where IdUsuario in (8021, 8022)");
 
             _servico.Modulos();
             IntegracaoW3(false);
@@ -169,7 +169,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             var sozinho = _servico.Envie(new PublicoAlvoDoUsuarioOuCursoAlterado { IdCurso = 8080, IdUsuario = 8083, IdsDosUsuarios = new List<int>() });
 
             Assert.All(pedidos.Concat(sozinho), p => Assert.Equal("EXEC PROC_AtualizarUsuarioEmRelCursoOnlineUsuarios @IdCurso, @IdUsuario, @ExecProc", p.Sql));
-            Assert.Equal(new object[] { 8080L, 8081L, null, 8080L, 8082L, null, 8080L, 8083L, null }, pedidos.Concat(sozinho).SelectMany(p => new[] { p["IdCurso"], p["IdUsuario"], p["ExecProc"] }));
+            Assert.Equal(new object[] { 8080L, 8081L, 0L, 8080L, 8082L, 0L, 8080L, 8083L, 0L }, pedidos.Concat(sozinho).SelectMany(p => new[] { p["IdCurso"], p["IdUsuario"], p["ExecProc"] }));
         }
 
         [Fact]

@@ -31,7 +31,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {
             try
             {
-                _dbContext.Execute(Calendario.ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message), transaction: transaction);
+                var script = Calendario.ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
+                if (!string.IsNullOrEmpty(script)) _dbContext.Execute(script, transaction: transaction);
             }
             catch (Exception)
             {

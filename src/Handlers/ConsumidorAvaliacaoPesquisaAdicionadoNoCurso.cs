@@ -16,7 +16,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         protected override void Process(AvaliacaoPesquisaAdicionadoNoCurso message)
         {
             // Only a TipoCurso of 2 with a positive course id refreshes the user links; the calendar
-            // is updated for every message.
+            // is updated for course types 1 and 2.
             if (message.TipoCurso == 2 && message.IdCurso > 0)
             {
                 // No user id is passed, so the procedure is called for the whole course.
@@ -34,7 +34,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {
             try
             {
-                _dbContext.Execute(Calendario.ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message), transaction: transaction);
+                var script = Calendario.ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
+                if (!string.IsNullOrEmpty(script)) _dbContext.Execute(script, transaction: transaction);
             }
             catch (Exception)
             {

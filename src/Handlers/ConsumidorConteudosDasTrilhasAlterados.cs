@@ -1,6 +1,7 @@
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario;
 using System;
+using System.Linq;
 
 namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 {
@@ -16,7 +17,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         protected override void Process(ConteudosDasTrilhasAlterados message)
         {
             // Each path id is passed as IdTrilha with course, user and edition left null, so every
-            // user of that path is covered. An empty list skips this loop.
+            // user of that path is covered. An empty list does nothing.
             foreach (var id in message.IdsDasTrilhas)
             {
                 // Each call runs on its own. A failure part way through leaves earlier paths
@@ -24,10 +25,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdCurso = (int?)null, IdTrilha = id, IdUsuario = (int?)null, IdEdicao = (int?)null });
             }
 
-            using (var transaction = _dbContext.GetCurrentTransaction())
+            if (message.IdsDasTrilhas.Any())
             {
-                AtualizarCalendarioDosUsuarios(message, transaction);
-                transaction.Commit();
+                using (var transaction = _dbContext.GetCurrentTransaction())
+                {
+                    AtualizarCalendarioDosUsuarios(message, transaction);
+                    transaction.Commit();
+                }
             }
         }
 

@@ -51,7 +51,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             try
             {
                 var script = ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
-                _dbContext.Execute(script, null, transaction);
+                if (!string.IsNullOrEmpty(script)) _dbContext.Execute(script, null, transaction);
             }
             catch (Exception)
             {

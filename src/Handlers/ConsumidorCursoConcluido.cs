@@ -20,8 +20,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             // committed.
             using (var transaction = _dbContext.GetCurrentTransaction())
             {
-                // TipoCurso is fixed to "Online" whatever the course type in the message.
-                _dbContext.Execute("PROC_RecalcularExpiracaoCertificado", new { IdCurso = message.IdCurso, TipoCurso = "Online" }, transaction, CommandType.StoredProcedure);
+                // TipoCurso 1 is "Presencial"; every other type is "Online".
+                _dbContext.Execute("PROC_RecalcularExpiracaoCertificado", new { IdCurso = message.IdCurso, TipoCurso = message.TipoCurso == 1 ? "Presencial" : "Online" }, transaction, CommandType.StoredProcedure);
 
                 _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new { IdUsuario = message.IdUsuario, IdCurso = message.IdCurso, IdTrilha = (int?)null, IdEdicao = (int?)null }, transaction);
 
@@ -44,7 +44,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             try
             {
                 string scriptCalendario = ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
-                _dbContext.Execute(scriptCalendario, null, transaction);
+                if (!string.IsNullOrEmpty(scriptCalendario)) _dbContext.Execute(scriptCalendario, null, transaction);
             }
             catch (Exception)
             { throw; }

@@ -56,7 +56,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             try
             {
                 var script = ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
-                _dbContext.Execute(script, transaction: transaction);
+                if (!string.IsNullOrEmpty(script)) _dbContext.Execute(script, transaction: transaction);
             }
             catch (Exception)
             {

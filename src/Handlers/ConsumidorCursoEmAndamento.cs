@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts;
 using br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario;
@@ -27,10 +28,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 }
             }
 
-            using (var transaction = _dbContext.GetCurrentTransaction())
+            if (message.CursosUsuariosAndamento.Any())
             {
-                AtualizarCalendarioDosUsuarios(message, transaction);
-                transaction.Commit();
+                using (var transaction = _dbContext.GetCurrentTransaction())
+                {
+                    AtualizarCalendarioDosUsuarios(message, transaction);
+                    transaction.Commit();
+                }
             }
         }
 

@@ -22,13 +22,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             {
                 foreach (var idUsuario in message.IdsDosUsuarios)
                 {
-                    // IdStatusPublicoAlvo is always sent as 0, on both branches.
+                    // ExecProc is always sent as 0, on both branches.
                     _dbContext.Execute(Queries.ExecutarProcedureAtualizarUsuarioEmRelCursoOnlineUsuarios, new
                     {
                         IdCurso = message.IdCurso,
                         IdUsuario = idUsuario,
-                        IdStatusPublicoAlvo = 0,
-                        ExecProc = (int?)null
+                        ExecProc = 0
                     });
                 }
             }
@@ -38,8 +37,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 {
                     IdCurso = message.IdCurso,
                     IdUsuario = message.IdUsuario,
-                    IdStatusPublicoAlvo = 0,
-                    ExecProc = (int?)null
+                    ExecProc = 0
                 });
             }
         }

@@ -46,8 +46,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {
             try
             {
-                _dbContext.Execute(Handlers.Calendario.ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message),
-                    null, transaction);
+                var script = Handlers.Calendario.ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
+                if (!string.IsNullOrEmpty(script)) _dbContext.Execute(script, null, transaction);
             }
             catch (System.Exception)
             {

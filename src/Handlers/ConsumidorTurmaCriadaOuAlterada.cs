@@ -38,7 +38,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             try
             {
                 string scriptCalendario = ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
-                _dbContext.Execute(scriptCalendario, transaction: transaction);
+                if (!string.IsNullOrEmpty(scriptCalendario)) _dbContext.Execute(scriptCalendario, transaction: transaction);
             }
             catch (Exception)
             {

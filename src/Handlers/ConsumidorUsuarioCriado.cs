@@ -245,7 +245,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         }
 
         /// <summary>
-        /// Runs the calendar script as a stored procedure within the caller's transaction.
+        /// Runs the calendar script as text within the caller's transaction.
         /// Exceptions are rethrown unchanged.
         /// </summary>
         private void AtualizarCalendarioDosUsuarios(UsuarioCriadoEvento message, ITransactionWrapper transaction)

@@ -21,7 +21,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
         /// <summary>
         /// All users share one ReadCommitted transaction. A failure for any user leaves the whole
-        /// batch uncommitted, and an empty list commits nothing.
+        /// batch uncommitted, and an empty list rebuilds the calendar of the course's users.
         /// </summary>
         protected override void Process(UsuariosAdicionadosACursoOnline message)
         {

@@ -8,8 +8,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
     using br.ixvanor.produto.mensagens.consumidor.Helpers;
 
     /// <summary>
-    /// Handles a removal of users from a classroom course. Only the course status is recomputed
-    /// here. Pending records and course links are not touched, unlike the online case.
+    /// Handles a removal of users from a classroom course. The course status and the calendar are
+    /// recomputed here. Pending records and course links are not touched, unlike the online case.
     /// </summary>
     public class ConsumidorUsuariosRemovidosDeCursoPresencial : HandleMessageBase<UsuariosRemovidosDeCursoPresencial>
     {

@@ -26,7 +26,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         {
             try
             {
-                _dbContext.Execute(ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message), transaction: transaction);
+                var script = ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
+                if (!string.IsNullOrEmpty(script)) _dbContext.Execute(script, transaction: transaction);
             }
             catch (Exception)
             {

@@ -947,12 +947,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         public static string MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(UsuarioCriadoEvento message)
         {
-            // Only the first id is used. Enumerable.First throws on an empty list, so the message
-            // must carry at least one user.
-            var idUsuario = message.IdsDosUsuarios.First().ToString();
+            // Every user of the message is rebuilt in one batch; an empty list drops the user
+            // filter.
+            var idUsuario = string.Join(", ", message.IdsDosUsuarios);
             var stringDeScript = new StringBuilder();
 
-            // No course filter: every course is evaluated for this user.
+            // No course filter: every course is evaluated for these users.
             stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(null, idUsuario));
             stringDeScript.AppendLine();
 
@@ -962,7 +962,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
             stringDeScript.AppendLine(MontarScriptCursosOnlineDoCatalogoDoCalendarioGeral(null, idUsuario));
             stringDeScript.AppendLine();
 
-            // The course ids are null, so all of this user's general calendar rows are replaced.
+            // The course ids are null, so all of these users' general calendar rows are replaced.
             stringDeScript.AppendLine(MontarScriptDeExclusaoDosItensDoCursoDoCalendarioGeral(null, idUsuario));
             stringDeScript.AppendLine();
 
@@ -973,9 +973,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         }
         public static string MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(UsuarioAlteradoEvento message)
         {
-            // Only the first id is used, and an empty list throws. A change in profile can alter
-            // target groups, so every course is re-evaluated.
-            var idUsuario = message.IdsDosUsuarios.First().ToString();
+            // Every user of the message is rebuilt. A change in profile can alter target groups, so
+            // every course is re-evaluated.
+            var idUsuario = string.Join(", ", message.IdsDosUsuarios);
             var stringDeScript = new StringBuilder();
 
             stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(null, idUsuario));
