@@ -74,7 +74,7 @@ namespace br.ixvanor.produto.mensagens.consumidor
 						   (SELECT UrlBase + '/infra/operacoes/execute' FROM ConfiguracoesProduto (NOLOCK)) Url, 0 NumeroDeTentativas, 5 LimiteDeTentativas
 					FROM PublicoAlvo PA (NOLOCK)
 					 join curso cu on cu.Id = pa.ConteudoId and (pa.TipoDeConteudo =1 or  pa.TipoDeConteudo =2)   and cu.Status = 'Ativo'
-					where PA.Tipo = 4 
+					where PA.Tipo = 4 AND EXISTS (SELECT 1 FROM UsuarioPublicoAlvo UPA_Recente (NOLOCK) WHERE UPA_Recente.IdPublicoAlvo = PA.Id AND UPA_Recente.DataFinal IS NULL{0})
 
 					union all
 
@@ -82,7 +82,7 @@ namespace br.ixvanor.produto.mensagens.consumidor
 						   (SELECT UrlBase + '/infra/operacoes/execute' FROM ConfiguracoesProduto (NOLOCK)) Url, 0 NumeroDeTentativas, 5 LimiteDeTentativas
 					FROM PublicoAlvo PA (NOLOCK)
 					 join Trilha ti on ti.Id = pa.ConteudoId and (pa.TipoDeConteudo =14)   and ti.Status = 'Ativo'
-					where PA.Tipo = 4 
+					where PA.Tipo = 4 AND EXISTS (SELECT 1 FROM UsuarioPublicoAlvo UPA_Recente (NOLOCK) WHERE UPA_Recente.IdPublicoAlvo = PA.Id AND UPA_Recente.DataFinal IS NULL{0})
             ) DadosInscricao ON RPEO.TipoDeOperacao = DadosInscricao.TipoDeOperacao AND 
 				                RPEO.TipoDeConteudo = DadosInscricao.TipoDeConteudo AND 
 				                RPEO.IdDoConteudo = DadosInscricao.IdDoConteudo AND 
@@ -98,7 +98,7 @@ namespace br.ixvanor.produto.mensagens.consumidor
 						   (SELECT UrlBase + '/infra/operacoes/execute' FROM ConfiguracoesProduto (NOLOCK)) Url, 0 NumeroDeTentativas, 5 LimiteDeTentativas
 					FROM PublicoAlvo PA (NOLOCK)
 					 join curso cu on cu.Id = pa.ConteudoId and (pa.TipoDeConteudo =1 or  pa.TipoDeConteudo =2)   and cu.Status = 'Ativo'
-					where PA.Tipo = 4 
+					where PA.Tipo = 4 AND EXISTS (SELECT 1 FROM UsuarioPublicoAlvo UPA_Recente (NOLOCK) WHERE UPA_Recente.IdPublicoAlvo = PA.Id AND UPA_Recente.DataFinal IS NULL{0})
 
 					union all
 
@@ -106,7 +106,7 @@ namespace br.ixvanor.produto.mensagens.consumidor
 						   (SELECT UrlBase + '/infra/operacoes/execute' FROM ConfiguracoesProduto (NOLOCK)) Url, 0 NumeroDeTentativas, 5 LimiteDeTentativas
 					FROM PublicoAlvo PA (NOLOCK)
 					 join Trilha ti on ti.Id = pa.ConteudoId and (pa.TipoDeConteudo =14)   and ti.Status = 'Ativo'
-					where PA.Tipo = 4 
+					where PA.Tipo = 4 AND EXISTS (SELECT 1 FROM UsuarioPublicoAlvo UPA_Recente (NOLOCK) WHERE UPA_Recente.IdPublicoAlvo = PA.Id AND UPA_Recente.DataFinal IS NULL{0})
             ) DadosInscricao
             LEFT JOIN RotinasParametrosDeExecucaoOperacao RPEO (NOLOCK) ON RPEO.TipoDeOperacao = DadosInscricao.TipoDeOperacao AND 
 											               RPEO.TipoDeConteudo = DadosInscricao.TipoDeConteudo AND 
@@ -116,8 +116,8 @@ namespace br.ixvanor.produto.mensagens.consumidor
         ";
 
         /// <summary>
-        /// The base text holds no {0} placeholder, so String.Format returns it unchanged and the
-        /// user filter argument is never placed into the SQL.
+        /// The user filter goes into each audience branch, on the users' current memberships
+        /// (UPA_Recente), so only the contents of those users' audiences are reset and inserted.
         /// </summary>
         public static readonly String AtualizarRegistrosDeInscricaoAutomaticaDosConteudosDoUsuario = String.Format(AtualizarRegistrosDeInscricaoAutomaticaDosConteudosDoUsuarioSemFiltros, " AND UPA_Recente.IdUsuario = @IdUsuario");
 

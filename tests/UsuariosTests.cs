@@ -31,8 +31,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 INSERT INTO Posicao (Id, IdEmpresa) VALUES (8005, 8006); INSERT INTO EmpresaTraducao VALUES (8006, 1, 'Ixvanor');
                 INSERT INTO GrupoAcessoTraducao VALUES (8007, 1, 'Gestores'); INSERT INTO UsuarioGruposDeAcesso VALUES (8001, 8007);
                 INSERT INTO Trilha (Id, Tipo, Status) VALUES (8010, 'Carreira', 'Ativo'); INSERT INTO TrilhaEmpresa VALUES (8010, 8010); INSERT INTO TrilhaEmpresaIndicadoPara VALUES (8010, 8011);
-                INSERT INTO PublicoAlvo (Id, Hierarquia, Tipo, TipoDeConteudo, ConteudoId) VALUES (8011, '80.', 1, NULL, NULL), (8012, '80.1.', 4, 1, 8013);
-                INSERT INTO UsuarioPublicoAlvo (IdUsuario, IdPublicoAlvo, DataFinal) VALUES (8001, 8011, NULL), (8002, 8012, NULL); INSERT INTO Curso VALUES (8013, 'Ativo');
+                INSERT INTO PublicoAlvo (Id, Hierarquia, Tipo, TipoDeConteudo, ConteudoId) VALUES (8011, '80.', 1, NULL, NULL), (8012, '80.1.', 4, 1, 8013), (8014, '80.2.', 4, 1, 8015);
+                INSERT INTO UsuarioPublicoAlvo (IdUsuario, IdPublicoAlvo, DataFinal) VALUES (8001, 8011, NULL), (8002, 8012, NULL), (8000, 8014, NULL); INSERT INTO Curso VALUES (8013, 'Ativo'), (8015, 'Ativo');
                 DELETE FROM ConfiguracoesProduto; INSERT INTO ConfiguracoesProduto (UrlBase) VALUES ('http://localhost/produto')");
             var criadoEm = new DateTime(2024, 5, 1, 8, 30, 0);
             _servico.Modulos("pdi", "lms");
@@ -47,17 +47,20 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             Assert.Equal(new object[] { null, null }, Valores(pedidos, StatusProg, "IdTrilha"));
             Assert.Equal(new object[] { null, null }, Valores(pedidos, RelCurOn, "IdCursoOnline"));
             Assert.Equal(new[] { 8001, 8002 }, _servico.Consulte<int>("SELECT IdUsuario FROM UsuariosTrilha WHERE IdTrilha = 8010 AND InscritoEm = @criadoEm ORDER BY IdUsuario", new { criadoEm }));
-            Assert.Equal("http://localhost/produto/infra/operacoes/execute", _servico.Consulte<string>("SELECT Url FROM RotinasParametrosDeExecucaoOperacao WHERE IdDoConteudo = 8013 AND Observacao = '8012'").Single());
+            // Only the automatic enrolments of the created users' audiences: not 8014, whose member 8000 was not created.
+            Assert.Equal("http://localhost/produto/infra/operacoes/execute", _servico.Consulte<string>("SELECT Url FROM RotinasParametrosDeExecucaoOperacao WHERE IdDoConteudo IN (8013, 8015)").Single());
             Assert.Equal(new[] { "8001 Cadastro Portal Admin Gestores,  Ixvanor", "8002 Cadastro Portal Admin  " },
                 Linhas("SELECT IdUsuario, Acao, Origem, Responsavel, GruposAcesso, NomeEmpresa FROM UsuarioHistorico WHERE IdUsuario IN (8001, 8002) ORDER BY IdUsuario"));
             Calendario(pedidos, "where IdUsuario in (8001, 8002)");
 
             _servico.Modulos();
             IntegracaoW3(false);
+            _servico.Execute("UPDATE RotinasParametrosDeExecucaoOperacao SET Estado = 'Executado' WHERE Observacao = '8012'");
             pedidos = _servico.Envie(new UsuarioCriadoEvento { IdsDosUsuarios = new List<int> { 8003 }, CriadoEm = criadoEm, Origem = "Portal" });
 
             Assert.DoesNotContain(pedidos, p => p.Sql.StartsWith("EXEC PROC_UsuarioHierarquia") || p.Sql.StartsWith("EXEC PROC_DadosDaPosicao") || p.Sql == W3);
             Assert.Equal(new object[] { 8003L }, Valores(pedidos, Selecao, "IdUsuario"));
+            Assert.Equal("Executado", _servico.Consulte<string>("SELECT Estado FROM RotinasParametrosDeExecucaoOperacao WHERE Observacao = '8012'").Single());
 
             _servico.Modulos("lms");
             pedidos = _servico.Envie(new UsuarioCriadoEvento { IdsDosUsuarios = new List<int> { 8004 }, EhIntegracao = true, CriadoEm = criadoEm, Origem = "Integracao" });
