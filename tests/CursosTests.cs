@@ -112,11 +112,14 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
         {
             var curso = _servico.Envie(new AvaliacaoConcluida { IdAvaliacaoPesquisa = 507, IdContexto = 508, TipoContexto = 1, IdUsuario = 509 });
             var trilha = _servico.Envie(new AvaliacaoConcluida { IdAvaliacaoPesquisa = 507, IdContexto = 510, TipoContexto = 3, IdUsuario = 509 });
+            var presencial = _servico.Envie(new AvaliacaoConcluida { IdAvaliacaoPesquisa = 507, IdContexto = 511, TipoContexto = 2, IdUsuario = 509 });
 
             Chamada(curso, Pendencias, new { IdUsuario = 509L, IdCursoOnline = 508L });
             CalendarioConfirmado(curso, "Identificador2 = 508");
             Assert.DoesNotContain(trilha, p => p.Sql == Pendencias);
             CalendarioConfirmado(trilha, "Identificador2 = 510");
+            // An evaluation of the whole in-person course has no class in the row nor in its link.
+            CalendarioConfirmado(presencial, "and ISNULL(Identificador3, 0) = ISNULL((select IdAulaPresencial from CursoAvaliacaoPesquisa where Id = 511), 0)", "Identificador2 = 511");
         }
 
         [Fact]

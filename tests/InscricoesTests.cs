@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using br.ixvanor.produto.core.eventos.Produtos.LMS;
 using br.ixvanor.produto.core.eventos.Produtos.Survey;
 using Xunit;
@@ -145,6 +146,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
 
             AssertStatus(pedidos, null, 606L, (long?)null);
             AssertCalendario(pedidos, "and t.Id in (606)");
+            // The end-of-trail and end-of-subtrail evaluations carry the trail id that the trail
+            // delete matches in Identificador3, so a rebuild replaces them.
+            var script = pedidos.Single(p => p.Sql.Contains("delete from CalendarioIndividualConsolidado")).Sql;
+            Assert.Equal(2, Regex.Matches(script, @"'AvaliacaoPesquisaFinal(Sub)?Trilha' as TipoConteudo,(\s+\S+ as \w+,){5}\s+ut\.IdTrilha as Identificador3,").Count);
         }
 
         [Fact]

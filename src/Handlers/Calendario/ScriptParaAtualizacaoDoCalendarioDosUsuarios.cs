@@ -2335,8 +2335,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         /// <summary>
         /// End-of-trail evaluations are undated (all dates null) and stay until the answer is
-        /// 'Aprovado' or 'Reprovado'. The trail id is not written to Identificador3 here; the
-        /// filters below use ut.IdTrilha and ut.IdUsuario.
+        /// 'Aprovado' or 'Reprovado'. The trail id goes in Identificador3, where the trail delete
+        /// matches it; the filters below use ut.IdTrilha and ut.IdUsuario.
         /// </summary>
         private static string MontarScriptDasAvaliacoesFinaisDaTrilha(string idsDasTrilhas = null, string idsDosUsuarios = null)
         {
@@ -2358,7 +2358,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 		tt.Titulo as TituloIdentificador1,
 		ap.Id as Identificador1,
 		tap.Id as Identificador2,
-		null as Identificador3,
+		ut.IdTrilha as Identificador3,
 		null as Identificador4,
 		null as HorarioInicial,
 		null as horarioFinal,
@@ -2406,7 +2406,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 		stt.Titulo as TituloIdentificador1,
 		ap.Id as Identificador1,
 		stap.Id as Identificador2,
-		null as Identificador3,
+		ut.IdTrilha as Identificador3,
 		null as Identificador4,
 		null as HorarioInicial,
 		null as horarioFinal,
@@ -2758,8 +2758,9 @@ select distinct
 
                         // For the in-person course context, the delete is also narrowed by class.
                         // Identificador3 of these rows holds
-                        // CursoAvaliacaoPesquisa.IdAulaPresencial, looked up from the context id.
-                        stringDeScript.AppendLine($"and Identificador3 = (select IdAulaPresencial from CursoAvaliacaoPesquisa where Id = {idDoContexto})");
+                        // CursoAvaliacaoPesquisa.IdAulaPresencial, looked up from the context id;
+                        // both are null for an evaluation of the whole course.
+                        stringDeScript.AppendLine($"and ISNULL(Identificador3, 0) = ISNULL((select IdAulaPresencial from CursoAvaliacaoPesquisa where Id = {idDoContexto}), 0)");
                         break;
                     }
                 //trilha
