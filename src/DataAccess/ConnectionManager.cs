@@ -96,15 +96,16 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
 
         private void EnsureInitialized()
         {
-            if (_connection != null)
+            if (_connection?.State == ConnectionState.Open)
             {
                 return;
             }
 
-            // The same double check keeps only one connection being created and opened.
+            // The same double check keeps only one connection being created and opened; one that
+            // failed to open, or that a reader closed, is replaced by a new one.
             lock (thisLock)
             {
-                if (_connection != null)
+                if (_connection?.State == ConnectionState.Open)
                 {
                     return;
                 }

@@ -158,8 +158,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
         }
 
         /// <summary>
-        /// With persistConnection false the connection is closed before the caller reads, so the
-        /// returned reader can no longer be used.
+        /// With persistConnection false the reader closes the connection when the caller closes
+        /// it; the next call opens a new one.
         /// </summary>
         public IDataReader ExecuteReader(string sql, object param, bool persistConnection = true)
         {
@@ -169,7 +169,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
                 commandTimeout: ConnectionManager.DbCommandTimeout);
 
             OnExecutingCommand(command);
-            return DoExecute(connection => connection.ExecuteReader(command), persistConnection);
+            return DoExecute(connection => connection.ExecuteReader(command, persistConnection ? CommandBehavior.Default : CommandBehavior.CloseConnection));
         }
 
         public IDataReader ExecuteReader(string sql, object param, IDbTransaction transaction, bool persistConnection = true)
@@ -187,7 +187,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
                 commandTimeout: ConnectionManager.DbCommandTimeout);
 
             OnExecutingCommand(command);
-            return DoExecute(connection => connection.ExecuteReader(command), persistConnection);
+            return DoExecute(connection => connection.ExecuteReader(command, persistConnection ? CommandBehavior.Default : CommandBehavior.CloseConnection));
         }
 
         public IDataReader ExecuteReader(string sql, object param, CommandType commandType, bool persistConnection = true)
@@ -199,7 +199,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
                 commandTimeout: ConnectionManager.DbCommandTimeout);
 
             OnExecutingCommand(command);
-            return DoExecute(connection => connection.ExecuteReader(command), persistConnection);
+            return DoExecute(connection => connection.ExecuteReader(command, persistConnection ? CommandBehavior.Default : CommandBehavior.CloseConnection));
         }
 
         public IDataReader ExecuteReader(string sql, object param, IDbTransaction transaction, CommandType commandType, bool persistConnection = true)
@@ -218,7 +218,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
                 commandType: commandType);
 
             OnExecutingCommand(command);
-            return DoExecute(connection => connection.ExecuteReader(command), persistConnection);
+            return DoExecute(connection => connection.ExecuteReader(command, persistConnection ? CommandBehavior.Default : CommandBehavior.CloseConnection));
         }
 
         /// <summary>
