@@ -59,8 +59,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Helpers
 
         public static string SmtpEmail
         {
-            // Every string setting from here on is lowercased, including passwords and the cookie
-            // name.
+            // Every string setting from here on is lowercased, the cookie name included, except
+            // the passwords.
             get { return GetString(ConfigurationManager.AppSettings["SmtpEmail"], "smtp.mailgun.org").ToLower(); }
         }
 
@@ -81,7 +81,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Helpers
 
         public static string SmtpEnvioSenha
         {
-            get { return GetString(ConfigurationManager.AppSettings["SmtpEnvioSenha"], "<smtp-senha>").ToLower(); }
+            get { return GetString(ConfigurationManager.AppSettings["SmtpEnvioSenha"], "<smtp-senha>"); }
         }
 
         public static List<string> Destinatarios
@@ -122,7 +122,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Helpers
 
         public static string SenhaPortalWeb
         {
-            get { return GetString(ConfigurationManager.AppSettings["SenhaPortalWeb"], "<portal-senha>").ToLower(); }
+            get { return GetString(ConfigurationManager.AppSettings["SenhaPortalWeb"], "<portal-senha>"); }
         }
 
         public static string FormsCookieNamePortalWeb
@@ -146,12 +146,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Helpers
         //########## Helpers ##########
         private static int GetInt(string value, int def)
         {
-            // Only a missing key falls back to the default. A present value that fails to parse
-            // gives 0, so "abc" for TimeoutProcedure becomes 0 rather than 21600.
+            // A missing key or a value that fails to parse falls back to the default.
             if (value == null) return def;
             int num;
-            int.TryParse(value, out num);
-            return num;
+            return int.TryParse(value, out num) ? num : def;
         }
 
         private static bool GetBool(string value, bool def)
