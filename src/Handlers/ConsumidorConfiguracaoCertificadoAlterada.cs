@@ -34,8 +34,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             }
             catch (Exception ex)
             {
-                // Exceptions are written to the console and not rethrown.
+                // Exceptions are written to the console and rethrown, so the bus retries the
+                // message.
                 Console.WriteLine(ex.Message);
+                throw;
             }
 
         }
