@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Threading;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
 using OfficeOpenXml;
 using Xunit;
@@ -27,6 +26,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 Linha("ana", "1234567890", "ana@acme.com", "10"),
                 Linha("bia", "11144477735", "bia@acme.com", "11"),
                 Linha("caio", "11144477700", "caio@acme.com", "12"));
+            // Files of an earlier run already sit where this run writes its rejected rows.
+            var inicio = System.DateTime.Now;
+            foreach (var segundo in Enumerable.Range(0, 30))
+            {
+                File.WriteAllText(Path.Combine(_servico.Pasta, "DiretorioLogsImportacaoUsuario",
+                    "log_inconsistencias_de_dados_101_" + inicio.AddSeconds(segundo).ToString("ddMMyyyy_HHmmss") + ".xlsx"), "log anterior");
+            }
 
             var pedidos = _servico.Envie(new ImportacaoUsuarioCriada { Id = 101, NomeArquivoDados = "completa.xlsx" });
 
@@ -107,6 +113,27 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 "7: O campo Login está repetido na planilha;O campo Documento está repetido na planilha",
                 "8: O campo Login está repetido na planilha;O campo Documento está repetido na planilha"
             }, Rejeitadas(_servico.Consulte<string>("SELECT NomeArquivoLog FROM ImportacaoUsuario WHERE Id = 301").Single()));
+
+            // A row whose document type cell is empty, and a leader found in the sheet.
+            var semTipo = Linha("val", "30200000250", "val@acme.com", "52");
+            semTipo[4] = null;
+            var liderado = Linha("xuxa", "30200000330", "xuxa@acme.com", "53");
+            liderado[22] = "1";
+            liderado[23] = "30200000179";
+            Importacao(302, "Completa", true, "sem-tipo.xlsx",
+                Linha("tia", "30200000179", "tia@acme.com", "50"),
+                Linha("ugo", "30200000179", "ugo@acme.com", "51"),
+                semTipo,
+                liderado);
+
+            _servico.Envie(new ImportacaoUsuarioCriada { Id = 302, NomeArquivoDados = "sem-tipo.xlsx" });
+
+            Assert.Equal(new[] { "val", "xuxa" }, _servico.Consulte<string>("SELECT Login FROM ImportacaoUsuarioDados WHERE IdImportacao = 302 ORDER BY NumeroLinha"));
+            Assert.Equal(new[]
+            {
+                "3: O campo Documento está repetido na planilha",
+                "4: O campo Documento está repetido na planilha"
+            }, Rejeitadas(_servico.Consulte<string>("SELECT NomeArquivoLog FROM ImportacaoUsuario WHERE Id = 302").Single()));
         }
 
         /// <summary>
@@ -127,9 +154,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 }
                 pacote.SaveAs(new FileInfo(Path.Combine(_servico.Pasta, "DiretorioUploadPlanilhaImportacaoUsuario", arquivo)));
             }
-            // The rejected-rows spreadsheet is named to the second, and two in the same second would
-            // share one name.
-            Thread.Sleep(1000 - System.DateTime.Now.Millisecond);
         }
 
         /// <summary>

@@ -34,8 +34,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
             {
                 // Builds each row's key as type-column text followed by the document, e.g. type
                 // "1" and document "12345678900" gives "112345678900", compared case-insensitively
-                // with value.
-                int cellsDocumento = cells[rangeDoc].Where(cell => cell.Value != null && (cells[colTypeDoc + RemoverLetters(cell.Address).ToString()].Value.ToString() + cell.Value.ToString()).ToLower() == value.ToString().ToLower()).Count();
+                // with value. An empty type cell adds no text.
+                int cellsDocumento = cells[rangeDoc].Where(cell => cell.Value != null && (Convert.ToString(cells[colTypeDoc + RemoverLetters(cell.Address).ToString()].Value) + cell.Value.ToString()).ToLower() == value.ToString().ToLower()).Count();
 
                 return cellsDocumento > 1;
             }
@@ -168,6 +168,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                 string matricula = (valor.Matricula != null) ? valor.Matricula.ToString().Trim() : null;
                 string email = (valor.Email != null) ? valor.Email.ToString().Trim() : null;
                 string documentoNumerico = (valor.Documento != null) ? valor.Documento.ToString().Trim() : null;
+                // A CPF is compared in its stored form, as LoginInvalido and MatriculaInvalida do.
+                documentoNumerico = tipoDocumento == "1" ? br.ixvanor.produto.core.dominio.Core.ObjetosValor.Cpf.TratarCpf(documentoNumerico) : documentoNumerico;
 
                 bool dadosDeIdentificacaoInvalido = false;
                 using (var transaction = dbContext.GetCurrentTransaction(IsolationLevel.ReadUncommitted))
@@ -408,7 +410,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
             // Counts sheet rows whose type-plus-number key matches the leader's key; any match
             // means the leader is being imported in the same sheet, so the database lookup is
             // skipped and the row passes.
-            int cellsLider = cells[rangeDoc].Where(cell => cell.Value != null && (((object)((ExcelRangeBase)cells[colTypeDoc + RemoverLetters(((ExcelAddress)cell).Address).ToString()]).Value).ToString() + ((object)cell.Value).ToString()).ToLower() == value.ToString().ToLower()).Count();
+            int cellsLider = cells[rangeDoc].Where(cell => cell.Value != null && (Convert.ToString(((ExcelRangeBase)cells[colTypeDoc + RemoverLetters(((ExcelAddress)cell).Address).ToString()]).Value) + ((object)cell.Value).ToString()).ToLower() == value.ToString().ToLower()).Count();
             string tipoDocumentoLider = (valor.TipoDocumentoLider != null) ? valor.TipoDocumentoLider.ToString().Trim() : null;
             string documentoLider = (valor.DocumentoLider != null) ? valor.DocumentoLider.ToString() : null;
             var ValorProcurado = tipoDocumentoLider == "1" ? br.ixvanor.produto.core.dominio.Core.ObjetosValor.Cpf.TratarCpf(documentoLider) : documentoLider;

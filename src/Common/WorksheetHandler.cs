@@ -7,14 +7,14 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
   public class WorksheetHandler
   {
     /// <summary>
-    /// The template file is opened read-write and must exist; the output file is created if
-    /// missing, and EPPlus saves the filled template into it.
+    /// The template file is opened read-write and must exist; the output file is created, or
+    /// emptied when it exists, and EPPlus saves the filled template into it.
     /// </summary>
     public static void Write(string templatePath, string path, Action<ExcelWorksheets> action)
     {
       using (FileStream stream = new FileStream(templatePath, FileMode.Open, FileAccess.ReadWrite))
       {
-        using (FileStream stream2 = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+        using (FileStream stream2 = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
         {
           using (ExcelPackage excelPackage = new ExcelPackage(stream2, stream))
           {

@@ -32,7 +32,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     .Compose((result) => CleanTemporaryTable(result, ImportacaoUsuarioTipo.ImportacaoUsuario.ToString()))
                     .Compose((result) => LoadSpreeadSheetData(import.Id, result))
                     .Compose((result) => LoadVocabulary(result, import))
-                    .Compose((result) => CreateInconsistencyLog(result))
+                    .Compose((result) => CreateInconsistencyLog(result, import.Id))
                     .Compose((result) => UpdateImportData(result, import))
                     .Compose((result) => ImportErrorHandle(result, import))
                     (path);

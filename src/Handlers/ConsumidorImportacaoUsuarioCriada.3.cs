@@ -147,10 +147,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
         private OperationListResult<ExcelDataRow> GenerateUnexpectedErrorLog(int id, Exception exception)
         {
-            // The second-level timestamp keeps log names distinct, for example 05032024_142501.
-            // Two failures within the same second would produce the same name.
+            // The import's id and the second-level timestamp keep log names distinct, for example
+            // 12_05032024_142501, so two imports failing within the same second get two logs.
             var time = DateTime.Now.ToString("ddMMyyyy_HHmmss");
-            var logPath = $"{LOG_DIRECTORY}\\log_erro_inesperado_{time}.xlsx";
+            var logPath = $"{LOG_DIRECTORY}\\log_erro_inesperado_{id}_{time}.xlsx";
             var templateLog = $"{TEMPLATE_INCONSISTENCY_LOG}";
 
             _log.Debug("[DEBUG] Gerando log erro inesperado...");

@@ -73,9 +73,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             }
             catch (Exception e)
             {
-                // Errors are only logged, and the operation is returned unchanged, so the import
-                // goes on without its vocabulary.
+                // The error is logged and the operation is returned as failed, so the import is
+                // marked as an error instead of going on without its vocabulary.
                 _log.Error("Erro na carga do vocabulario", e);
+                return OperationListResult<ExcelDataRow>.Create(operation.Items, false, "");
             }
 
             _log.Debug("[DEBUG] Inseridos dados no vocabulario.");

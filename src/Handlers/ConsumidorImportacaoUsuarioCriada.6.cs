@@ -42,16 +42,17 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         /// Ex.: email faltando, unidadeid faltando, ...
         /// </summary>
         /// <param name="operation">Resultado da operação com os erros</param>
-        OperationListResult<ExcelDataRow> CreateInconsistencyLog(OperationListResult<ExcelDataRow> operation)
+        /// <param name="id">Id da importação</param>
+        OperationListResult<ExcelDataRow> CreateInconsistencyLog(OperationListResult<ExcelDataRow> operation, int id)
         {
-            // The file name has a timestamp to the second, so two reports made within the same
-            // second get the same path.
+            // The file name has the import's id and a timestamp to the second, so two imports
+            // reported within the same second get different paths.
             _log.Debug($"[DEBUG] Executando 'CreateInconsistencyLog'.");
 
-            // Exemplo: log_inconsistencias_de_dados_29032019_173439
+            // Exemplo: log_inconsistencias_de_dados_12_29032019_173439
             var timeStamp = System.DateTime.Now.ToString(format: "ddMMyyyy_HHmmss");
-            // Exemplo: <LOG_DIRECTORY>\log_inconsistencias_de_dados_29032019_173439.xlsx
-            var fileNameWithPath = $@"{LOG_DIRECTORY}\log_inconsistencias_de_dados_{timeStamp}.xlsx";
+            // Exemplo: <LOG_DIRECTORY>\log_inconsistencias_de_dados_12_29032019_173439.xlsx
+            var fileNameWithPath = $@"{LOG_DIRECTORY}\log_inconsistencias_de_dados_{id}_{timeStamp}.xlsx";
 
             var templatePath = $@"{TEMPLATE_INCONSISTENCY_LOG}";
 
