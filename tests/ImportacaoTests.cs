@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -49,7 +50,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             var pedidos = _servico.Envie(new ImportacaoUsuarioProcessar { Id = 1101 });
 
             var web = _servico.PedidosDaWebApi().Skip(antes).ToList();
-            var postados = web.Where(p => ((string)p["path"]).EndsWith("/api/integrar/importacaoEmMassa")).Select(p => (JObject)p["body"]["Dados"].Single()).ToList();
+            var postados = Postados(web);
             Assert.Equal(new[] { "Carla", "Ana", "Bruno" }, postados.Select(u => (string)u["Nome"]));
             Assert.Equal("11010000002", (string)postados[2]["Lider"]["Documento"]["Numero"]);
             Assert.Equal("Varejo/Vendas/Diretoria", string.Join("/", ((JObject)postados[2]["Departamento"]).DescendantsAndSelf().OfType<JObject>().Select(d => (string)d["Nome"])));
@@ -83,7 +84,28 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             var finalizada = _servico.Consulte<Importacao>("SELECT Situacao, NomeArquivoLog FROM ImportacaoUsuario WHERE Id = 1102").Single();
             Assert.Equal("Finalizado", finalizada.Situacao);
             Assert.Null(finalizada.NomeArquivoLog);
+
+            // Users whose leaders lead each other are sent too.
+            _servico.Execute("INSERT INTO ImportacaoUsuario (Id, Tipo, Situacao, RegraSenha, DeveTrocarSenha) VALUES (1103, 'completa', 'AguardandoRegrasSenha', 'NumeroDocumento', 1)");
+            _servico.Execute(@"INSERT INTO ImportacaoUsuarioDados (IdImportacao, NomeCompleto, Login, Sexo, TipoDocumento, Documento, Pais, Idioma, Perfil, Status,
+                Departamento, CodigoClienteDepartamento, TipoDocumentoLider, DocumentoLider)
+                VALUES (1103, @Nome, @Login, '1', 'Cpf', @Documento, 'Brasil', 'pt-BR', '3', 'Ativo', 'Diretoria', 'D1', '1', @Lider)", new[]
+            {
+                new { Nome = "Edu", Login = "edu", Documento = "11010000005", Lider = "11010000006" },
+                new { Nome = "Fabi", Login = "fabi", Documento = "11010000006", Lider = "11010000005" }
+            });
+            antes = _servico.PedidosDaWebApi().Count;
+            _servico.Envie(new ImportacaoUsuarioProcessar { Id = 1103 });
+            Assert.Equal(new[] { "Edu", "Fabi" }, Postados(_servico.PedidosDaWebApi().Skip(antes)).Select(u => (string)u["Nome"]));
             _servico.Modulos();
+        }
+
+        /// <summary>
+        /// The users posted to the Web API stand-in, in the order they were sent.
+        /// </summary>
+        private static List<JObject> Postados(IEnumerable<JObject> pedidos)
+        {
+            return pedidos.Where(p => ((string)p["path"]).EndsWith("/api/integrar/importacaoEmMassa")).SelectMany(p => p["body"]["Dados"]).Cast<JObject>().ToList();
         }
 
         private static string Sha256(string texto)

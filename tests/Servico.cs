@@ -135,11 +135,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 appSettings.Add(new XElement("add", new XAttribute("key", pasta), new XAttribute("value", Directory.CreateDirectory(Path.Combine(Pasta, pasta)).FullName)));
             }
             appSettings.Add(new XElement("add", new XAttribute("key", "TemplateLogInconsistencia"), new XAttribute("value", Path.Combine(Raiz, "src", "Templates", "LogInconsistencia.xlsx"))));
-            // The Web API stand-in, one user per post (so a rejected user holds back no one else's batch).
+            // The Web API stand-in, with the service's own batch size.
             appSettings.Elements("add").Single(e => (string)e.Attribute("key") == "UrlWebApi").SetAttributeValue("value", UrlWebApi);
             foreach (var ajuste in new Dictionary<string, string>
             {
-                { "WebApiClientId", ClienteWebApi }, { "WebApiClientSecret", SegredoWebApi }, { "TimeOutWebApi", "1" }, { "QuantidadeDeRegistrosPorEnvio", "1" },
+                { "WebApiClientId", ClienteWebApi }, { "WebApiClientSecret", SegredoWebApi }, { "TimeOutWebApi", "1" }, { "QuantidadeDeRegistrosPorEnvio", "100" },
                 { "DiretorioLogRetorno", Directory.CreateDirectory(Path.Combine(Pasta, "DiretorioLogRetorno")).FullName },
                 { "TemplateLogInconsistenciaErro", Path.Combine(Raiz, "src", "Templates", "LogInconsistenciaErro.xlsx") }
             })

@@ -108,7 +108,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         /// <summary>
         /// The output order is: users with no usable leader first, then users whose leader is not
         /// in the input, then users led by those, level by level. A leader in the input is
-        /// therefore always sent before the users it leads.
+        /// therefore always sent before the users it leads. Users whose leaders form a cycle, and
+        /// the users under them, reach none of these groups and go last, in input order.
         /// </summary>
         private IEnumerable<IntegrarUsuarioViewModel> OrdenarUsuarios(IEnumerable<IntegrarUsuarioViewModel> registrosNumerados)
         {
@@ -125,6 +126,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             integrarUsuarioViewModelList.AddRange(lideres);
             // Passing the list built so far seeds the walk down the leadership levels.
             integrarUsuarioViewModelList.AddRange(this.ObterUsuariosLiderados(registrosNumerados, integrarUsuarioViewModelList));
+            integrarUsuarioViewModelList.AddRange(registrosNumerados.Except(integrarUsuarioViewModelList).ToList());
             this._log.Debug("Método OrdenarUsuarios executado");
             return (IEnumerable<IntegrarUsuarioViewModel>)integrarUsuarioViewModelList;
         }

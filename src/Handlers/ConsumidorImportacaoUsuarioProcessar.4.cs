@@ -59,7 +59,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     httpCliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Convert.ToString(desTokem.access_token));
                     httpCliente.Timeout = TimeSpan.FromMinutes(double.Parse(ConfigurationManager.AppSettings["TimeOutWebApi"]));
                     string result = JsonConvert.SerializeObject(obj);
-                    RegistrarLogEnvio(result);
+                    // The request and its response are logged in one folder, named when the call
+                    // starts.
+                    var pastaLog = DateTime.Now.ToString("yyyyMMddHHmmss");
+                    RegistrarLogEnvio(result, pastaLog);
 
                     var content = new StringContent(result, Encoding.UTF8, "application/json");
 
@@ -75,13 +78,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
                     _log.Debug(string.Format("result: {0}", resultMsg));
 
-                    RegistrarLogRetorno(resultMsg);
+                    RegistrarLogRetorno(resultMsg, pastaLog);
 
                     var log = JsonConvert.DeserializeObject<ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO>>(resultMsg);
 
-                    // A general error or any rejected record returns before passwords are updated,
-                    // so none of the users created in this batch get their status or password
-                    // changed.
+                    // A general error returns before passwords are updated. A rejected record does
+                    // not hold back the users created with it in this batch: they get their status
+                    // and password too.
                     if (log.ErroGeral != null)
                     {
                         _log.Error("Erro geral na web api");
@@ -91,6 +94,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     if (log.RegistrosComErro.Any())
                     {
                         _log.Error("Alguns registros não foram importados, ver log retorno.json");
+                        AlterarSenhaUsuariosNovos(log, import);
                         return log;
                     }
 
@@ -122,13 +126,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
         #region Private methods
 
-        private void RegistrarLogEnvio(string envio)
+        private void RegistrarLogEnvio(string envio, string pasta)
         {
             string caminho = ConfigurationManager.AppSettings["DiretorioLogRetorno"];
-            // The folder name has one-second resolution, so the request and response of one call
-            // land in the same folder only if both writes fall in the same second; otherwise they
-            // go to two sibling folders.
-            caminho = Path.Combine(caminho, DateTime.Now.ToString("yyyyMMddHHmmss"));
+            // The folder is the one the caller names for this call, so its request and response
+            // land side by side.
+            caminho = Path.Combine(caminho, pasta);
 
             if (!Directory.Exists(caminho))
                 Directory.CreateDirectory(caminho);
@@ -138,10 +141,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             File.WriteAllText($"{caminho}\\envio.json", JsonConvert.SerializeObject(envio, Formatting.Indented));
         }
 
-        private void RegistrarLogRetorno(string retorno)
+        private void RegistrarLogRetorno(string retorno, string pasta)
         {
             string caminho = ConfigurationManager.AppSettings["DiretorioLogRetorno"];
-            caminho = Path.Combine(caminho, DateTime.Now.ToString("yyyyMMddHHmmss"));
+            caminho = Path.Combine(caminho, pasta);
 
             if (!Directory.Exists(caminho))
                 Directory.CreateDirectory(caminho);
@@ -376,11 +379,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
         private OperationResult<object> GenerateUnexpectedErrorLog(int id, Exception exception)
         {
-            // The file name has one-second resolution, so two unexpected errors in the same second
-            // write to the same file.
+            // The file name has the import's id and one-second resolution, so two imports failing
+            // in the same second write to two files.
             var time = DateTime.Now.ToString("ddMMyyyy_HHmmss");
 
-            var path = string.Format("{0}\\log_erro_inesperado_{1}.xlsx", this.LOG_DIRECTORY, time);
+            var path = string.Format("{0}\\log_erro_inesperado_{1}_{2}.xlsx", this.LOG_DIRECTORY, id, time);
 
             var template = string.Format("{0}", this.TEMPLATE_INCONSISTENCY_LOG);
 

@@ -46,7 +46,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {
             _log.Debug($"[DEBUG] Executando 'GenerateErroLog'.");
             var now = DateTime.Now.ToString("ddMMyyyy_HHmmss");
-            var path = $@"{LOG_DIRECTORY}\log_inconsistencias_de_dados_{now}.xlsx";
+            // The import's id keeps two imports logged within the same second apart.
+            var path = $@"{LOG_DIRECTORY}\log_inconsistencias_de_dados_{import.Id}_{now}.xlsx";
             var template = $@"{TEMPLATE_INCONSISTENCY_ERROR_LOG}";
             // This is a lazy query. Count, Any and the worksheet write each enumerate it again.
             var errors = retorno.ResultadoIntegracaoUsuarios.RegistrosComErro.Select(x => new

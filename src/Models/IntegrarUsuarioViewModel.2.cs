@@ -52,13 +52,18 @@ namespace br.ixvanor.produto.mensagens.consumidor.Models
         public IntegrarUsuarioViewModel()
         {
             PublicosAlvo = new List<IntegrarUsuarioPublicoAlvoViewModel>();
-            // Convert.ToBoolean returns false for a missing key, but throws FormatException for
-            // any value other than "true" or "false", such as "yes".
-            AtualizarPublicoAlvo = System.Convert.ToBoolean(ConfigurationManager.AppSettings["AtualizarPublicoAlvo"]);
+            // Read as the configuration helper reads its flags: "yes" or "true" in any case is
+            // true, and a missing key or any other value is false.
+            AtualizarPublicoAlvo = Ligado(ConfigurationManager.AppSettings["AtualizarPublicoAlvo"]);
             GruposAcessoUsuario = new List<IntegrarUsuarioGrupoAcessoUsuarioViewModel>();
             // Always starts off, whatever the configuration says; a caller must set it explicitly.
             AtualizarGrupoAcessoUsuario = false;
-            AtualizarPerfil = System.Convert.ToBoolean(ConfigurationManager.AppSettings["AtualizarPerfil"]);
+            AtualizarPerfil = Ligado(ConfigurationManager.AppSettings["AtualizarPerfil"]);
+        }
+
+        private static bool Ligado(string valor)
+        {
+            return valor != null && (valor.ToLowerInvariant() == "yes" || (bool.TryParse(valor, out bool ligado) && ligado));
         }
     }
 }
