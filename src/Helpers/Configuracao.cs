@@ -152,7 +152,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Helpers
             return int.TryParse(value, out num) ? num : def;
         }
 
-        private static bool GetBool(string value, bool def)
+        internal static bool GetBool(string value, bool def)
         {
             if (value == null) return def;
             // Accepts "yes" or "true" in any case; anything else present, "no" included, is false.

@@ -52,18 +52,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Models
         public IntegrarUsuarioViewModel()
         {
             PublicosAlvo = new List<IntegrarUsuarioPublicoAlvoViewModel>();
-            // Read as the configuration helper reads its flags: "yes" or "true" in any case is
+            // Read by the configuration helper's flag reader: "yes" or "true" in any case is
             // true, and a missing key or any other value is false.
-            AtualizarPublicoAlvo = Ligado(ConfigurationManager.AppSettings["AtualizarPublicoAlvo"]);
+            AtualizarPublicoAlvo = Helpers.Configuracao.GetBool(ConfigurationManager.AppSettings["AtualizarPublicoAlvo"], false);
             GruposAcessoUsuario = new List<IntegrarUsuarioGrupoAcessoUsuarioViewModel>();
             // Always starts off, whatever the configuration says; a caller must set it explicitly.
             AtualizarGrupoAcessoUsuario = false;
-            AtualizarPerfil = Ligado(ConfigurationManager.AppSettings["AtualizarPerfil"]);
-        }
-
-        private static bool Ligado(string valor)
-        {
-            return valor != null && (valor.ToLowerInvariant() == "yes" || (bool.TryParse(valor, out bool ligado) && ligado));
+            AtualizarPerfil = Helpers.Configuracao.GetBool(ConfigurationManager.AppSettings["AtualizarPerfil"], false);
         }
     }
 }
