@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using br.ixvanor.produto.core.eventos.Produtos.Core;
@@ -58,12 +59,32 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             var itens = _servico.Envie(new RegraPublicoItensRemovidos { RegraExclusao = "Atualizacao", Tipo = "Unidade", IdPublico = 9201, IdRegra = 9201 });
 
             Assert.All(item.Concat(itens), p => Assert.Equal("ran", p.Resultado));
-            Assert.All(item, p => Assert.Equal(9201L, p["ItemId"]));
-            Assert.All(itens, p => Assert.Null(p["ItemId"]));
+            Assert.All(item.Where(p => p.Tipo == "rpc"), p => Assert.Equal(9201L, p["ItemId"]));
+            Assert.All(itens.Where(p => p.Tipo == "rpc"), p => Assert.Null(p["ItemId"]));
+            // The membership step and the rule-row delete of each message commit together.
+            Assert.All(new[] { item, itens }, pedidos =>
+            {
+                var transacao = Assert.Single(pedidos.Where(p => p.Tipo == "rpc").Select(p => p.Transacao).Distinct());
+                Assert.Contains(pedidos, p => p.Tipo == "commit" && p.Transacao == transacao);
+            });
             Assert.Equal(new[] { "9202 aberto", "9203 encerrado" }, _servico.Consulte<string>(
                 "SELECT IdUsuario || CASE WHEN DataFinal IS NULL THEN ' aberto' ELSE ' encerrado' END FROM UsuarioPublicoAlvo WHERE IdPublicoAlvo = 9201 ORDER BY IdUsuario"));
             Assert.Equal(new[] { 9202 }, _servico.Consulte<int>("SELECT IdCargo FROM RegraPublicoAlvoCargo WHERE IdRegra = 9201"));
             Assert.Empty(_servico.Consulte<int>("SELECT IdEmpresaUnidade FROM RegraPublicoAlvoUnidade WHERE IdRegra = 9201"));
+        }
+
+        [Fact]
+        public void Exclusoes_com_regra_de_exclusao_desconhecida_vao_para_a_fila_de_erro()
+        {
+            foreach (var mensagem in new object[]
+            {
+                new RegraPublicoItemRemovido { RegraExclusao = "Remocao", Tipo = "Cargo", IdPublico = 9211, IdItem = 9211, IdRegra = 9211 },
+                new RegraPublicoItensRemovidos { RegraExclusao = "Remocao", Tipo = "Cargo", IdPublico = 9211, IdRegra = 9211 },
+                new RegraPublicoPerfilRemovido { RegraExclusao = "Remocao", Perfil = "Perfil9211", IdPublico = 9211 }
+            })
+            {
+                Assert.EndsWith("ended in the error queue", Assert.ThrowsAny<Exception>(() => _servico.Envie(mensagem)).Message);
+            }
         }
 
         [Fact]
@@ -102,6 +123,21 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             Assert.Equal(new[] { "EXEC PROC_InscreverUsuariosTrilha NULL, NULL, @InscritoEm", "EXEC PROC_ClonarTrilhaIndividual" }, pedidos.Skip(1).Select(p => p.Sql));
             Assert.All(pedidos.Skip(1), p => Assert.Equal("recorded", p.Resultado));
             Assert.Equal(new[] { 9401, 9403 }, _servico.Consulte<int>("SELECT IdUsuario FROM UsuarioPublicoAlvo WHERE IdPublicoAlvo = 9401 AND DataInicial IS NOT NULL ORDER BY IdUsuario"));
+        }
+
+        [Fact]
+        public void RegraPublicoAlvoConfirmada_so_de_perfil_insere_quem_ainda_nao_e_membro_e_so_da_regra_confirmada()
+        {
+            _servico.Execute("INSERT INTO RegraPublicoAlvo (Id, Perfil, Situacao) VALUES (9411, 'Perfil9411', 'Confirmada'), (9412, 'Perfil9412', 'NaoConfirmada')");
+            _servico.Execute("INSERT INTO RegraPublicoAlvoPublicos (IdRegra, IdPublicoAlvo) VALUES (9411, 9411), (9412, 9412)");
+            _servico.Execute("INSERT INTO Usuario (IdPessoa, Perfil) VALUES (9411, 'Perfil9411'), (9412, 'Perfil9411'), (9413, 'Perfil9412')");
+            _servico.Execute("INSERT INTO UsuarioPublicoAlvo (IdUsuario, IdPublicoAlvo, DataInicial) VALUES (9411, 9411, '2024-01-01')");
+
+            _servico.Envie(new RegraPublicoAlvoConfirmada { Id = 9411 });
+            _servico.Envie(new RegraPublicoAlvoConfirmada { Id = 9412 });
+
+            Assert.Equal(new[] { "9411 9411", "9411 9412" }, _servico.Consulte<string>(
+                "SELECT IdPublicoAlvo || ' ' || IdUsuario FROM UsuarioPublicoAlvo WHERE IdPublicoAlvo IN (9411, 9412) ORDER BY IdUsuario"));
         }
 
         [Fact]

@@ -16,8 +16,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         { }
 
         /// <summary>
-        /// Any exception is logged and swallowed, so Process never rethrows and a failed rule is
-        /// not retried through this handler.
+        /// Any exception is logged and rethrown, so a failed rule is retried through the bus.
         /// </summary>
         protected override void Process(RegraPublicoAlvoConfirmada message)
         {
@@ -32,6 +31,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             catch(Exception ex)
             {
                 _log.Error($"Ops! Alguma coisa deu errado no processamento da regra de publico: ({message.Id}).", ex);
+                throw;
             }
         }
 
@@ -118,7 +118,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 							   ON r.Perfil = u.Perfil
 							 JOIN RegraPublicoAlvoPublicos rp
                                ON r.Id = rp.IdRegra
+                        LEFT JOIN UsuarioPublicoAlvo upa
+                               ON u.IdPessoa = upa.IdUsuario
+                              AND rp.IdPublicoAlvo = upa.IdPublicoAlvo
 							WHERE r.Id = @IdRegra
+                            AND r.Situacao = 'Confirmada'
+                            AND upa.Id IS NULL
                             AND NOT EXISTS (SELECT 1 FROM RegraPublicoAlvoEmpresa WHERE IdRegra = @IdRegra)
                             AND NOT EXISTS (SELECT 1 FROM RegraPublicoAlvoDepartamento WHERE IdRegra = @IdRegra)
                             AND NOT EXISTS (SELECT 1 FROM RegraPublicoAlvoCargoNivel WHERE IdRegra = @IdRegra)

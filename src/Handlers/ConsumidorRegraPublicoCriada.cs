@@ -54,7 +54,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 },
                 (ex) =>
                 {
-                    _log.Error($"Ops! Alguma coisa deu errado no processamento da regra de publico: {rule.Id}.", ex);
+                    _log.Error($"Ops! Alguma coisa deu errado no processamento da regra de publico: {message.Id}.", ex);
                 },
                 false);
         }

@@ -6,6 +6,7 @@ using log4net;
 using Rebus;
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Reflection;
 using System.Text.RegularExpressions;
 
@@ -14,7 +15,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
     /// <summary>
     /// Consumes both the single-item and the whole-type removal of an audience rule entry. Each
     /// message first applies its RegraExclusao strategy to the memberships, then deletes the rule
-    /// rows.
+    /// rows, both in one transaction.
     /// </summary>
     public class ConsumidorRegraPublicoItemExcluido : IHandleMessages<RegraPublicoItemRemovido>, IHandleMessages<RegraPublicoItensRemovidos>
     {
@@ -22,16 +23,16 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         /// <summary>
         /// Maps RegraExclusao to a strategy. "Correcao" deletes memberships and "Atualizacao"
         /// closes them with an end date. Any other value makes the dictionary lookup throw
-        /// KeyNotFoundException inside Watcher.Run.
+        /// KeyNotFoundException inside Watcher.Run, which rethrows it to the bus.
         /// </summary>
-        private readonly IDictionary<string, Func<string, int, int?, int, int>> _handlers;
+        private readonly IDictionary<string, Func<string, int, int?, int, IDbTransaction, int>> _handlers;
 
         private ILog _log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public ConsumidorRegraPublicoItemExcluido(IDbContext dbContext)
         {
             _dbContext = dbContext;
-            _handlers = new Dictionary<string, Func<string, int, int?, int, int>>
+            _handlers = new Dictionary<string, Func<string, int, int?, int, IDbTransaction, int>>
             {
                 {"Correcao", DeleteGroupFrom},
                 {"Atualizacao", UpdateGroupFrom},
@@ -44,17 +45,21 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
             Watcher.Run(() =>
             {
-                // This must run before Remove. The membership queries find users by joining the
-                // rule rows that Remove deletes, so swapping the order would leave no rows for
-                // them to match.
-                _handlers[message.RegraExclusao].Invoke(message.Tipo, message.IdPublico, null, message.IdRegra);
-                // A null item id turns the "@ItemId IS NULL OR ..." filter into a match on every
-                // entry of the rule, so the whole type is cleared.
-                Remove(message.Tipo, message.IdPublico, null, message.IdRegra);
+                using (var transaction = _dbContext.GetCurrentTransaction())
+                {
+                    // This must run before Remove. The membership queries find users by joining the
+                    // rule rows that Remove deletes, so swapping the order would leave no rows for
+                    // them to match.
+                    _handlers[message.RegraExclusao].Invoke(message.Tipo, message.IdPublico, null, message.IdRegra, transaction);
+                    // A null item id turns the "@ItemId IS NULL OR ..." filter into a match on every
+                    // entry of the rule, so the whole type is cleared.
+                    Remove(message.Tipo, message.IdPublico, null, message.IdRegra, transaction);
+                    transaction.Commit();
+                }
             }, ex =>
             {
                 _log.Error("Ops! Algo inesperado aconteceu", ex);
-            });
+            }, true);
         }
 
         public void Handle(RegraPublicoItemRemovido message)
@@ -63,21 +68,25 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
             Watcher.Run(() =>
             {
-                // Same order as the plural handler: the memberships are handled while the rule
-                // rows still exist to join against. Here only the one item is targeted.
-                _handlers[message.RegraExclusao].Invoke(message.Tipo, message.IdPublico, message.IdItem, message.IdRegra);
-                Remove(message.Tipo, message.IdPublico, message.IdItem, message.IdRegra);
+                using (var transaction = _dbContext.GetCurrentTransaction())
+                {
+                    // Same order as the plural handler: the memberships are handled while the rule
+                    // rows still exist to join against. Here only the one item is targeted.
+                    _handlers[message.RegraExclusao].Invoke(message.Tipo, message.IdPublico, message.IdItem, message.IdRegra, transaction);
+                    Remove(message.Tipo, message.IdPublico, message.IdItem, message.IdRegra, transaction);
+                    transaction.Commit();
+                }
             }, ex =>
             {
                 _log.Error("Ops! Algo inesperado aconteceu", ex);
-            });
+            }, true);
         }
 
         /// <summary>
         /// Deletes the rule rows of the given type for this audience and rule. It returns the
         /// affected row count, or 0 when the type matches no known branch.
         /// </summary>
-        private int Remove(string type, int id, int? itemId, int regraId)
+        private int Remove(string type, int id, int? itemId, int regraId, IDbTransaction transaction)
         {
             // The type is spliced into table and column names. Only single words of letters that
             // contain cargo, departamento or empresa reach this branch, which keeps the composed
@@ -89,7 +98,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                             JOIN RegraPublicoAlvoPublicos rp
                                               ON rd.IdRegra = rp.IdRegra
                                            WHERE IdPublicoAlvo = @IdPublico AND rd.IdRegra = @RegraId
-                                             AND (@ItemId IS NULL OR (@ItemId IS NOT NULL AND rd.Id{type} = @ItemId))", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                             AND (@ItemId IS NULL OR (@ItemId IS NOT NULL AND rd.Id{type} = @ItemId))", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
             else if (type.Match("unidade", RegexOptions.IgnoreCase))
             {
@@ -98,7 +107,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                              JOIN RegraPublicoAlvoPublicos rp
                                                ON rd.IdRegra = rp.IdRegra
                                             WHERE IdPublicoAlvo = @IdPublico AND rd.IdRegra = @RegraId
-                                              AND (@ItemId IS NULL OR (@ItemId IS NOT NULL AND rd.IdEmpresaUnidade = @ItemId))", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                              AND (@ItemId IS NULL OR (@ItemId IS NOT NULL AND rd.IdEmpresaUnidade = @ItemId))", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
             else if (type.Match("nivel", RegexOptions.IgnoreCase))
             {
@@ -107,7 +116,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 				                            JOIN RegraPublicoAlvoPublicos rp
 					                          ON rd.IdRegra = rp.IdRegra
 				                           WHERE IdPublicoAlvo = @IdPublico AND rd.IdRegra = @RegraId
-                                              AND (@ItemId IS NULL OR (@ItemId IS NOT NULL AND rd.IdEmpresaCargoNivel = @ItemId))", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                              AND (@ItemId IS NULL OR (@ItemId IS NOT NULL AND rd.IdEmpresaCargoNivel = @ItemId))", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
             else if (type.Match("usuario", RegexOptions.IgnoreCase))
             {
@@ -116,7 +125,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 				                            JOIN RegraPublicoAlvoPublicos rp
 					                          ON rd.IdRegra = rp.IdRegra
 				                           WHERE IdPublicoAlvo = @IdPublico AND rd.IdRegra = @RegraId
-                                             AND (@ItemId IS NULL OR (@ItemId IS NOT NULL AND rd.IdUsuario = @ItemId))", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                             AND (@ItemId IS NULL OR (@ItemId IS NOT NULL AND rd.IdUsuario = @ItemId))", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
 
             // An unrecognised type removes nothing and throws nothing.
@@ -127,7 +136,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         /// Deletes the open memberships (DataFinal IS NULL) of users reached through the rule's
         /// entries. Memberships that were already closed are left alone.
         /// </summary>
-        private int DeleteGroupFrom(string type, int id, int? itemId, int regraId)
+        private int DeleteGroupFrom(string type, int id, int? itemId, int regraId, IDbTransaction transaction)
         {
             // Same guard as in Remove, because the type is also interpolated here.
             if (type.Match("(cargo|departamento|empresa)", RegexOptions.IgnoreCase) && Regex.IsMatch(type, "^[A-Za-z]+$"))
@@ -146,7 +155,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                               JOIN UsuarioPublicoAlvo upa
                                                 ON u.IdPessoa = upa.IdUsuario
                                              WHERE upa.IdPublicoAlvo = @IdPublico
-                                               AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                               AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
             else if (type.Match("unidade", RegexOptions.IgnoreCase))
             {
@@ -162,7 +171,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                             JOIN UsuarioPublicoAlvo upa
                                               ON u.IdPessoa = upa.IdUsuario
                                            WHERE upa.IdPublicoAlvo = @IdPublico
-                                             AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                             AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
             else if (type.Match("nivel", RegexOptions.IgnoreCase))
             {
@@ -188,7 +197,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                           JOIN UsuarioPublicoAlvo upa
                                             ON u.IdPessoa = upa.IdUsuario
                                          WHERE upa.IdPublicoAlvo = @IdPublico
-                                           AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                           AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
             else if (type.Match("usuario", RegexOptions.IgnoreCase))
             {
@@ -204,7 +213,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                           JOIN UsuarioPublicoAlvo upa
                                             ON u.IdPessoa = upa.IdUsuario
                                          WHERE upa.IdPublicoAlvo = @IdPublico
-                                           AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                           AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
 
             return 0;
@@ -214,7 +223,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         /// Closes matching open memberships by stamping DataFinal with the database's current time
         /// instead of deleting them. Each run affects only rows still open.
         /// </summary>
-        private int UpdateGroupFrom(string type, int id, int? itemId, int regraId)
+        private int UpdateGroupFrom(string type, int id, int? itemId, int regraId, IDbTransaction transaction)
         {
             if (type.Match("(cargo|departamento|empresa)", RegexOptions.IgnoreCase) && Regex.IsMatch(type, "^[A-Za-z]+$"))
             {
@@ -233,7 +242,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                     JOIN UsuarioPublicoAlvo upa
                                       ON u.IdPessoa = upa.IdUsuario
                                    WHERE upa.IdPublicoAlvo = @IdPublico
-                                     AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                     AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
             else if (type.Match("unidade", RegexOptions.IgnoreCase))
             {
@@ -251,7 +260,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                       JOIN UsuarioPublicoAlvo upa
                                         ON u.IdPessoa = upa.IdUsuario
                                      WHERE upa.IdPublicoAlvo = @IdPublico
-                                       AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                       AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
             else if (type.Match("nivel", RegexOptions.IgnoreCase))
             {
@@ -276,7 +285,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                       JOIN UsuarioPublicoAlvo upa
                                         ON u.IdPessoa = upa.IdUsuario
                                      WHERE upa.IdPublicoAlvo = @IdPublico
-                                       AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                       AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
             else if (type.Match("usuario", RegexOptions.IgnoreCase))
             {
@@ -293,7 +302,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                           JOIN UsuarioPublicoAlvo upa
                                             ON u.IdPessoa = upa.IdUsuario
                                          WHERE upa.IdPublicoAlvo = @IdPublico
-                                           AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId });
+                                           AND upa.DataFinal IS NULL", new { IdPublico = id, ItemId = itemId, RegraId = regraId }, transaction);
             }
 
             return 0;

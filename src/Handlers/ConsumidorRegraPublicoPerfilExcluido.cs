@@ -25,7 +25,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             _log.Debug($"[DEBUG] Mensagem para {message.RegraExclusao} perfil '{message.Perfil}' do publico '{message.IdPublico}'.");
 
             // "Correcao" deletes memberships and "Atualizacao" end-dates them. Any other
-            // RegraExclusao value throws at lookup, and the error is only logged by Watcher.
+            // RegraExclusao value throws at lookup; Watcher logs the error and rethrows it.
             var handlers = new Dictionary<string, Func<int, string, int>>
             {
                 {"Correcao", DeleteGroupFromRole},
@@ -41,7 +41,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             }, ex =>
             {
                 _log.Error("Ops! Algo inesperado aconteceu", ex);
-            });
+            }, true);
         }
 
         /// <summary>
