@@ -152,12 +152,16 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             _servico.Envie(cargo);
             cargo.EhNovo = false;
             var repetido = _servico.Envie(cargo);
+            _servico.Envie(new TermoVocabularioCriadoEvento { Tipo = "CargoNivel", IdImportacao = 9501, De = "Senior [Empresa 9501]", Para = "Senior 9501", Codigo = "95011", EhNovo = true });
 
             Assert.Equal(new[] { "Empresa 9501" }, _servico.Consulte<string>("SELECT t.Nome FROM Empresa e JOIN EmpresaTraducao t ON e.Id = t.IdEmpresa WHERE e.IdentificadorCliente = '9501'"));
             Assert.Equal(new[] { "Analista 9501 Empresa 9501" }, _servico.Consulte<string>(
                 "SELECT ct.Nome || ' ' || et.Nome FROM Cargo c JOIN CargoTraducao ct ON c.Id = ct.IdCargo JOIN EmpresaTraducao et ON c.IdEmpresa = et.IdEmpresa WHERE c.IdentificadorCliente = '95010'"));
             Assert.Equal(3, repetido.Count);
             Assert.DoesNotContain(repetido, p => p.Sql.Contains("INSERT"));
+            Assert.Equal(new[] { "Senior 9501" }, _servico.Consulte<string>(
+                "SELECT t.Nome FROM EmpresaCargoNivel n JOIN EmpresaCargoNivelTraducao t ON n.Id = t.IdEmpresaCargoNivel WHERE n.IdentificadorCliente = '95011'"));
+            Assert.Empty(_servico.Consulte<int>("SELECT Id FROM Cargo WHERE IdentificadorCliente = '95011'"));
         }
 
         private void Planilha(string nome, params string[][] linhas)

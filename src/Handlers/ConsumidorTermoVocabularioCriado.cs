@@ -34,9 +34,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             _log.Debug($"[DEBUG] Mensagem recebi para verificar vocabulario do tipo '{message.Tipo}' da importacao ({message.IdImportacao}), para: {message.Para}, codigo: {message.Codigo}, transient: {message.EhNovo}.");
 
             // The checks are independent ifs, so a Tipo matching several keywords runs every
-            // matching creator.
+            // matching creator; a level's Tipo (e.g. CargoNivel) also names the role, so the
+            // role is left to types without the level keyword.
             if (message.Tipo.Match("empresa", RegexOptions.IgnoreCase)) CreateCompany(message);
-            if (message.Tipo.Match("cargo", RegexOptions.IgnoreCase)) CreateRole(message);
+            if (message.Tipo.Match("cargo", RegexOptions.IgnoreCase) && !message.Tipo.Match("nivel", RegexOptions.IgnoreCase)) CreateRole(message);
             if (message.Tipo.Match("departamento", RegexOptions.IgnoreCase)) CreateDepartment(message);
             if (message.Tipo.Match("nivel", RegexOptions.IgnoreCase)) CreateLevel(message);
             if (message.Tipo.Match("unidade", RegexOptions.IgnoreCase)) CreateUnit(message);
@@ -141,9 +142,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 }).FirstOrDefault();
             }
 
-            // The code is also tried as a numeric Id; CONVERT(BIGINT) fails in SQL Server when the
-            // code is not numeric.
-            return _dbContext.Query<dynamic>($@"SELECT Id FROM {table} (NOLOCK) WHERE (Id = CONVERT(BIGINT, @customerId) OR IdentificadorCliente = CONVERT(VARCHAR(100), @customerId)) AND IdEmpresa = @companyId", new
+            // The code is also tried as a numeric Id, only when it has digits alone, since
+            // CONVERT(BIGINT) fails in SQL Server on any other code.
+            return _dbContext.Query<dynamic>($@"SELECT Id FROM {table} (NOLOCK) WHERE (Id = CASE WHEN @customerId NOT LIKE '%[^0-9]%' THEN CONVERT(BIGINT, @customerId) END OR IdentificadorCliente = CONVERT(VARCHAR(100), @customerId)) AND IdEmpresa = @companyId", new
             {
                 customerId,
                 companyId
