@@ -29,6 +29,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
         {
             _servico.Execute(@"INSERT INTO Usuario (IdPessoa, Nome, IdIdioma, IdPosicao) VALUES (8000, 'Admin', 1, NULL), (8001, 'Ana', 1, 8005), (8002, 'Bruno', 1, NULL), (8003, 'Carla', 1, NULL), (8004, 'Davi', 1, NULL);
                 INSERT INTO Posicao (Id, IdEmpresa) VALUES (8005, 8006); INSERT INTO EmpresaTraducao VALUES (8006, 1, 'Ixvanor');
+                INSERT INTO PosicaoUsuarioHistorico (Id, IdPosicao, IdUsuario, DataTermino) VALUES (8008, 8005, 8001, NULL), (8009, 8005, 8004, '2024-01-01');
+                INSERT INTO HistoricoLider VALUES (8008, 8000, NULL), (8008, 8003, '2024-01-01'), (8009, 8003, '2024-01-01');
                 INSERT INTO GrupoAcessoTraducao VALUES (8007, 1, 'Gestores'); INSERT INTO UsuarioGruposDeAcesso VALUES (8001, 8007);
                 INSERT INTO Trilha (Id, Tipo, Status) VALUES (8010, 'Carreira', 'Ativo'); INSERT INTO TrilhaEmpresa VALUES (8010, 8010); INSERT INTO TrilhaEmpresaIndicadoPara VALUES (8010, 8011);
                 INSERT INTO PublicoAlvo (Id, Hierarquia, Tipo, TipoDeConteudo, ConteudoId) VALUES (8011, '80.', 1, NULL, NULL), (8012, '80.1.', 4, 1, 8013), (8014, '80.2.', 4, 1, 8015);
@@ -49,8 +51,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             Assert.Equal(new[] { 8001, 8002 }, _servico.Consulte<int>("SELECT IdUsuario FROM UsuariosTrilha WHERE IdTrilha = 8010 AND InscritoEm = @criadoEm ORDER BY IdUsuario", new { criadoEm }));
             // Only the automatic enrolments of the created users' audiences: not 8014, whose member 8000 was not created.
             Assert.Equal("http://localhost/produto/infra/operacoes/execute", _servico.Consulte<string>("SELECT Url FROM RotinasParametrosDeExecucaoOperacao WHERE IdDoConteudo IN (8013, 8015)").Single());
-            Assert.Equal(new[] { "8001 Cadastro Portal Admin Gestores,  Ixvanor", "8002 Cadastro Portal Admin  " },
-                Linhas("SELECT IdUsuario, Acao, Origem, Responsavel, GruposAcesso, NomeEmpresa FROM UsuarioHistorico WHERE IdUsuario IN (8001, 8002) ORDER BY IdUsuario"));
+            Assert.Equal(new[] { "8001 Cadastro Portal Admin Gestores,  Ixvanor Admin", "8002 Cadastro Portal Admin   " },
+                Linhas("SELECT IdUsuario, Acao, Origem, Responsavel, GruposAcesso, NomeEmpresa, NomeLider FROM UsuarioHistorico WHERE IdUsuario IN (8001, 8002) ORDER BY IdUsuario"));
             Calendario(pedidos, "where IdUsuario in (8001, 8002)");
 
             _servico.Modulos();
@@ -75,6 +77,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
         {
             _servico.Execute(@"INSERT INTO Usuario (IdPessoa, Nome, IdIdioma, IdPosicao) VALUES (8020, 'Admin', 1, NULL), (8021, 'Ana', 1, 8027), (8022, 'Bruno', 1, NULL), (8023, 'Carla', 1, NULL), (8025, 'Lider', 1, NULL);
                 INSERT INTO Posicao (Id) VALUES (8027); INSERT INTO PosicaoUsuarioHistorico (Id, IdPosicao, IdUsuario) VALUES (8026, 8027, 8021); INSERT INTO HistoricoLider VALUES (8026, 8025, NULL);
+                INSERT INTO PosicaoUsuarioHistorico (Id, IdPosicao, IdUsuario, DataTermino) VALUES (8024, 8027, 8023, '2024-01-01'); INSERT INTO HistoricoLider VALUES (8026, 8022, '2024-01-01'), (8024, 8022, '2024-01-01');
                 INSERT INTO Trilha (Id, Tipo, Status) VALUES (8028, 'Carreira', 'Ativo'); INSERT INTO TrilhaEmpresa VALUES (8028, 8028); INSERT INTO TrilhaEmpresaIndicadoPara VALUES (8028, 8029);
                 INSERT INTO PublicoAlvo (Id, Hierarquia) VALUES (8029, '802.'); INSERT INTO UsuarioPublicoAlvo (IdUsuario, IdPublicoAlvo, DataFinal) VALUES (8021, 8029, NULL), (8022, 8029, NULL)");
             var alteradoEm = new DateTime(2024, 6, 2, 10, 0, 0);
@@ -92,8 +95,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
             Assert.Equal(new object[] { 1L, 1L }, Valores(pedidos, Selecao, "SeguirVisibilidade"));
             Assert.Equal(Enumerable.Repeat<object>(null, 6), Valores(pedidos, StatusProg, "IdCurso").Concat(Valores(pedidos, StatusProg, "IdTrilha")).Concat(Valores(pedidos, RelCurOn, "IdCursoOnline")));
             Assert.Equal(new[] { 8021, 8022 }, _servico.Consulte<int>("SELECT IdUsuario FROM UsuariosTrilha WHERE IdTrilha = 8028 AND InscritoEm = @alteradoEm ORDER BY IdUsuario", new { alteradoEm }));
-            Assert.Equal(new[] { "8021 Edição RH True 2024-06-01 00:00", "8022 Edição RH True 2024-06-01 00:00" },
-                Linhas("SELECT IdUsuario, Acao, Origem, MudouLider, InicioStatus FROM UsuarioHistorico WHERE IdUsuario IN (8021, 8022) ORDER BY IdUsuario"));
+            Assert.Equal(new[] { "8021 Edição RH True 2024-06-01 00:00 Lider", "8022 Edição RH True 2024-06-01 00:00 " },
+                Linhas("SELECT IdUsuario, Acao, Origem, MudouLider, InicioStatus, NomeLider FROM UsuarioHistorico WHERE IdUsuario IN (8021, 8022) ORDER BY IdUsuario"));
             Assert.Equal("Lider", _servico.Consulte<string>("SELECT Gestor FROM PosicaoUsuarioHistorico WHERE Id = 8026").Single());
             var visibilidade = pedidos.Single(p => p.Sql == "EXEC PROC_AtualizarSeguirVisibilidade @IdUsuario, NULL, @IdsUsuario");
             Assert.Equal(new object[] { 0L, "8021,8022" }, new[] { visibilidade["IdUsuario"], visibilidade["IdsUsuario"] });
@@ -116,7 +119,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
         [Fact]
         public void UsuarioConsolidado_atualiza_posicoes_e_grava_historico_de_cada_usuario()
         {
-            _servico.Execute("INSERT INTO Usuario (IdPessoa, Nome, IdIdioma) VALUES (8030, 'Admin', 1), (8031, 'Ana', 1), (8032, 'Bruno', 1), (8033, 'Carla', 1)");
+            _servico.Execute(@"INSERT INTO Usuario (IdPessoa, Nome, IdIdioma, IdPosicao) VALUES (8030, 'Admin', 1, NULL), (8031, 'Ana', 1, 8034), (8032, 'Bruno', 1, NULL), (8033, 'Carla', 1, NULL);
+                INSERT INTO Posicao (Id) VALUES (8034); INSERT INTO PosicaoUsuarioHistorico (Id, IdPosicao, IdUsuario, DataTermino) VALUES (8035, 8034, 8031, NULL), (8036, 8034, 8033, '2024-01-01');
+                INSERT INTO HistoricoLider VALUES (8035, 8030, NULL), (8035, 8032, '2024-01-01'), (8036, 8032, '2024-01-01')");
             _servico.Modulos("pdi", "lms");
 
             var pedidos = _servico.Envie(new UsuarioConsolidadoEvento { IdsUsuarios = new List<int> { 8031, 8032 }, Origem = "Importacao", IdUsuarioLogado = 8030 });
@@ -125,8 +130,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Tests
                 pedidos.Where(p => p.Sql.StartsWith("EXEC")).Select(p => p.Sql));
             Assert.Equal("8031,8032", pedidos.Single(p => p.Sql == "EXEC PROC_DadosDaPosicao NULL, @IdsUsuario")["IdsUsuario"]);
             Assert.Equal(new object[] { 8031L, null, 8032L, null }, pedidos.Where(p => p.Sql == RelCurOn).SelectMany(p => new[] { p["IdUsuario"], p["IdCursoOnline"] }));
-            Assert.Equal(new[] { "8031 Cadastro Importacao Admin", "8032 Cadastro Importacao Admin" },
-                Linhas("SELECT IdUsuario, Acao, Origem, Responsavel FROM UsuarioHistorico WHERE IdUsuario IN (8031, 8032) ORDER BY IdUsuario"));
+            Assert.Equal(new[] { "8031 Cadastro Importacao Admin Admin", "8032 Cadastro Importacao Admin " },
+                Linhas("SELECT IdUsuario, Acao, Origem, Responsavel, NomeLider FROM UsuarioHistorico WHERE IdUsuario IN (8031, 8032) ORDER BY IdUsuario"));
 
             _servico.Modulos();
             pedidos = _servico.Envie(new UsuarioConsolidadoEvento { IdsUsuarios = new List<int> { 8033 }, Origem = "Importacao" });

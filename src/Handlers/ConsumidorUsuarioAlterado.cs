@@ -154,8 +154,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             // returns on failure depends on Watcher.
             return Watcher.Run(() =>
             {
-                // The leader joins are LEFT JOINs over all position history and leader history
-                // rows, so one user can yield several inserted rows, or null leader columns when
+                // The leader joins are LEFT JOINs over the user's open position history row and its
+                // open leader row, so one user yields one inserted row, with null leader columns when
                 // none match. GruposAcesso is a comma-separated list built with FOR XML PATH and
                 // ends with ", ".
                 return _dbContext.Execute(@"
@@ -261,8 +261,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 		                    AND dt.IdIdioma = u.IdIdioma
                     LEFT JOIN PosicaoUsuarioHistorico puh (NOLOCK)
 	                    ON p.id = puh.IdPosicao
+		                    AND puh.IdUsuario = u.IdPessoa
+		                    AND puh.DataTermino IS NULL
                     LEFT JOIN [HistoricoLider] hl (NOLOCK)
 	                    ON puh.Id = hl.IdPosicaoUsuarioHistorico
+		                    AND hl.Fim IS NULL
                     LEFT JOIN [Usuario] l (NOLOCK)
 	                    ON hl.IdUsuario = l.IdPessoa
                     WHERE u.IdPessoa = @IdUsuario    

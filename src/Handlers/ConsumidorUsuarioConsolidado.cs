@@ -89,9 +89,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             return Watcher.Run(() =>
             {
                 // The final true argument and the IdUsuario parameter come with the call. Only
-                // IdsUsuarios, through Split, decides which rows are inserted. The leader joins go
-                // through every PosicaoUsuarioHistorico row of the position, so one user can yield
-                // more than one row.
+                // IdsUsuarios, through Split, decides which rows are inserted. The leader joins take
+                // only the user's open PosicaoUsuarioHistorico row and its open leader, so each user
+                // yields one row.
                 return this._dbContext.Execute(@"INSERT INTO UsuarioHistorico(IdUsuario,
                                                                      Nome,
                                                                      Login,
@@ -192,8 +192,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                                                AND dt.IdIdioma = u.IdIdioma
                                                               LEFT JOIN PosicaoUsuarioHistorico puh (NOLOCK) 
                                                                 ON p.id = puh.IdPosicao
+                                                               AND puh.IdUsuario = u.IdPessoa
+                                                               AND puh.DataTermino IS NULL
                                                               LEFT JOIN [HistoricoLider] hl (NOLOCK) 
                                                                 ON puh.Id = hl.IdPosicaoUsuarioHistorico
+                                                               AND hl.Fim IS NULL
                                                               LEFT JOIN [Usuario] l (NOLOCK) 
                                                                 ON hl.IdUsuario = l.IdPessoa
                                                              WHERE u.IdPessoa in (SELECT Item FROM Split(@IdsUsuarios, ','))",
@@ -204,16 +207,16 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                                                 StatusHasChanged = false,
                                                                 StatusStart = DateTime.Now,
                                                                 StatusEnd = (DateTime?)null,
-                                                                IdUsuario = evento.IdsUsuarios.First(),
+                                                                IdUsuario = evento.IdsUsuarios.FirstOrDefault(),
                                                                 IdsUsuarios = idsUsuarios,
                                                                 Origin = evento.Origem,
                                                                 IdUsuarioLogado = evento.IdUsuarioLogado
                                                             }, true);
             }, (ex) =>
             {
-                // Logs only the first id plus the whole event as JSON, so the batch can be traced
-                // from the log. First() throws on an empty id list.
-                _log.Error(string.Format("Algo deu errado na criacao do historico do usuário: {0} com o evento: {1}", evento.IdsUsuarios.First(), JsonConvert.SerializeObject(evento)));
+                // Logs only the first id (0 for an empty list) plus the whole event as JSON, so the
+                // batch can be traced from the log.
+                _log.Error(string.Format("Algo deu errado na criacao do historico do usuário: {0} com o evento: {1}", evento.IdsUsuarios.FirstOrDefault(), JsonConvert.SerializeObject(evento)));
             }, false);
         }
 

@@ -109,9 +109,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         }
 
         /// <summary>
-        /// Writes one 'Cadastro' history row per matching leader-history row, marked as a new
-        /// record and the latest one, with every "changed" flag false. Errors are logged and
-        /// swallowed (the final false passed to Watcher.Run).
+        /// Writes one 'Cadastro' history row for the user, with the leader of the user's open
+        /// position history, marked as a new record and the latest one, with every "changed" flag
+        /// false. Errors are logged and swallowed (the final false passed to Watcher.Run).
         /// </summary>
         private int SaveUserHistory(UsuarioCriadoEvento evento, int idUsuario)
         {
@@ -222,8 +222,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 		                                            AND dt.IdIdioma = u.IdIdioma
                                             LEFT JOIN PosicaoUsuarioHistorico puh (NOLOCK)
 	                                            ON p.id = puh.IdPosicao
+		                                            AND puh.IdUsuario = u.IdPessoa
+		                                            AND puh.DataTermino IS NULL
                                             LEFT JOIN [HistoricoLider] hl (NOLOCK)
 	                                            ON puh.Id = hl.IdPosicaoUsuarioHistorico
+		                                            AND hl.Fim IS NULL
                                             LEFT JOIN [Usuario] l (NOLOCK)
 	                                            ON hl.IdUsuario = l.IdPessoa
                                             WHERE u.IdPessoa = @IdUsuario",
