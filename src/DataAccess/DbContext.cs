@@ -136,7 +136,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
                 commandTimeout: ConnectionManager.DbCommandTimeout);
 
             OnExecutingCommand(command);
-            return DoExecute<T>(connection => connection.ExecuteScalar<T>(command), persistConnection);
+            return DoExecute(connection => connection.ExecuteScalar<T>(command), persistConnection);
         }
 
         public T ExecuteScalar<T>(string sql, object param, IDbTransaction transaction, bool persistConnection = true)
@@ -154,7 +154,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
                 commandTimeout: ConnectionManager.DbCommandTimeout);
 
             OnExecutingCommand(command);
-            return DoExecute<T>(connection => connection.ExecuteScalar<T>(command), persistConnection);
+            return DoExecute(connection => connection.ExecuteScalar<T>(command), persistConnection);
         }
 
         /// <summary>
