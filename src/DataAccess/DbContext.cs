@@ -14,7 +14,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
     /// Every command is logged at debug level before it runs, and all commands share the single
     /// connection owned by the ConnectionManager.
     /// </summary>
-    public class DbContext : IDbContext, IDisposable
+    public class DbContext : IDbContext
     {
         private readonly ConnectionManager _connectionManager;
 

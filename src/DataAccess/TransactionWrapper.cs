@@ -8,7 +8,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
     /// Exposes the ConnectionManager's shared transaction; disposing ends it (rolled back unless
     /// committed) and releases it from the manager.
     /// </summary>
-    public class TransactionWrapper : ITransactionWrapper, IDbTransaction, IDisposable
+    public class TransactionWrapper : ITransactionWrapper
     {
         private readonly ConnectionManager _connectionManager;
         private readonly IDbTransaction _transaction;

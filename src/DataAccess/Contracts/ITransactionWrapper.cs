@@ -1,4 +1,3 @@
-using System;
 using System.Data;
 
 namespace br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts
@@ -6,7 +5,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts
   /// <summary>
   /// Internal exposes the wrapped IDbTransaction for APIs that need the raw transaction.
   /// </summary>
-  public interface ITransactionWrapper : IDbTransaction, IDisposable
+  public interface ITransactionWrapper : IDbTransaction
   {
     IDbTransaction Internal { get; }
   }
