@@ -346,22 +346,19 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
 
             if (args != null)
             {
-                if (args != null)
+                commandString.Append("\n");
+
+                PropertyInfo[] theProps = args.GetType().GetProperties();
+
+                foreach (var prop in theProps)
                 {
-                    commandString.Append("\n");
-
-                    PropertyInfo[] theProps = args.GetType().GetProperties();
-
-                    foreach (var prop in theProps)
-                    {
-                        // Each property becomes a line such as "\t -> @Id [System.Int32] = \"5\"".
-                        commandString.Append(string.Format("\t -> {0}{1} [{2}] = \"{3}\"\n", _paramPrefix, prop.Name, prop.PropertyType, prop.GetValue(args)));
-                    }
-
-                    // This drops the last newline; with no properties it drops the newline added
-                    // above instead.
-                    commandString.Remove(commandString.Length - 1, 1);
+                    // Each property becomes a line such as "\t -> @Id [System.Int32] = \"5\"".
+                    commandString.Append(string.Format("\t -> {0}{1} [{2}] = \"{3}\"\n", _paramPrefix, prop.Name, prop.PropertyType, prop.GetValue(args)));
                 }
+
+                // This drops the last newline; with no properties it drops the newline added
+                // above instead.
+                commandString.Remove(commandString.Length - 1, 1);
             }
             return commandString.ToString();
         }
