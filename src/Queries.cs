@@ -33,7 +33,7 @@ namespace br.ixvanor.produto.mensagens.consumidor
         /// <summary>
         /// Passing null as the user runs automatic enrolment for every user instead of one.
         /// </summary>
-        public static readonly string ExecutarProcedureGerarTodosUsuariosTrilhaInscricaoAutomatica = $"EXEC PROC_GerarUsuariosTrilhaInscricaoAutomatica null";
+        public static readonly string ExecutarProcedureGerarTodosUsuariosTrilhaInscricaoAutomatica = "EXEC PROC_GerarUsuariosTrilhaInscricaoAutomatica null";
 
         public static readonly string ExecutarProcedureAtualizarSeguirVisibilidade = "EXEC PROC_AtualizarSeguirVisibilidade @IdUsuario, NULL, @IdsUsuario";
 
