@@ -59,7 +59,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
             return Execute(sql, param, true);
         }
 
-        public int Execute(string sql, object param = null, IDbTransaction transaction = null, bool persistConnection = true, bool useStoredProcedure = false, bool useTransaction = false, bool shouldConvertComandTypeToStoredProcedure = false)
+        public int Execute(string sql, object param = null, IDbTransaction transaction = null, bool persistConnection = true, bool useStoredProcedure = false, bool useTransaction = false, bool shouldConvertCommandTypeToStoredProcedure = false)
         {
             if (useTransaction && transaction == null)
             {
@@ -81,7 +81,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess
 
             // Only a bare procedure name can run as a stored procedure; "EXEC PROC_X @a" and the
             // calendar scripts call their procedures as text.
-            var commandType = (useStoredProcedure || shouldConvertComandTypeToStoredProcedure) && !sql.Trim().Any(char.IsWhiteSpace)
+            var commandType = (useStoredProcedure || shouldConvertCommandTypeToStoredProcedure) && !sql.Trim().Any(char.IsWhiteSpace)
                 ? CommandType.StoredProcedure
                 : CommandType.Text;
 

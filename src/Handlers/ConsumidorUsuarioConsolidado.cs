@@ -229,7 +229,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {
             try
             {
-                _dbContext.Execute(ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message), transaction: transaction, shouldConvertComandTypeToStoredProcedure: true);
+                _dbContext.Execute(ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message), transaction: transaction, shouldConvertCommandTypeToStoredProcedure: true);
             }
             catch (Exception ex)
             {

@@ -61,11 +61,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.DataAccess.Contracts
     /// <param name="persistConnection">if set to <c>true</c> [persist connection].</param>
     /// <param name="useStoredProcedure">Runs a bare procedure name as a stored procedure; an "EXEC ..." text or a script runs as text.</param>
     /// <param name="useTransaction">With no transaction given, runs in the current transaction and commits it.</param>
-    /// <param name="shouldConvertComandTypeToStoredProcedure">The same as useStoredProcedure.</param>
+    /// <param name="shouldConvertCommandTypeToStoredProcedure">The same as useStoredProcedure.</param>
     /// <returns>
     /// Result of execution
     /// </returns>
-    int Execute(string sql, object param = null, IDbTransaction transaction = null, bool persistConnection = true, bool useStoredProcedure = false, bool useTransaction = false, bool shouldConvertComandTypeToStoredProcedure = false);
+    int Execute(string sql, object param = null, IDbTransaction transaction = null, bool persistConnection = true, bool useStoredProcedure = false, bool useTransaction = false, bool shouldConvertCommandTypeToStoredProcedure = false);
 
     /// <summary>
     /// Dapper's Execute method wrapper. Executes sql using connection with custom command type.
