@@ -27,7 +27,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             }
             catch (Exception e)
             {
-                this._log.Error(string.Format("Método IntegrarDados gerou exception: {0}, InnerException: {1}", (object)e.Message, (object)e.InnerException?.Message));
+                this._log.Error(string.Format("Método IntegrarDados gerou exception: {0}, InnerException: {1}", e.Message, e.InnerException?.Message));
                 // Only the message is rethrown. The original stack trace and the inner exception
                 // are logged above but not passed on.
                 throw new Exception(e.Message);
@@ -37,33 +37,33 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         private ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO> IntegrarDadosUsuarios(IEnumerable<IntegrarUsuarioViewModel> dados, dynamic import)
         {
             this._log.Debug("Método IntegrarDadosUsuarios a executar");
-            IEnumerable<IntegrarUsuarioViewModel> integrarUsuarioViewModels = this.OrdenarUsuarios(dados);
+            IEnumerable<IntegrarUsuarioViewModel> usuariosOrdenados = this.OrdenarUsuarios(dados);
 
             // The batch size comes from app settings on every call, and it is read before any
             // batch is built.
             var quantidadeRegistrosEnvio = ConfigurationManager.AppSettings["QuantidadeDeRegistrosPorEnvio"].ToString();
 
-            List<IntegrarUsuarioViewModel> integrarUsuarioViewModelList = new List<IntegrarUsuarioViewModel>();
+            List<IntegrarUsuarioViewModel> usuariosEnviados = new List<IntegrarUsuarioViewModel>();
             List<ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO>> usuarioDaIntegracaoDtoList = new List<ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO>>();
             // The loop ends once every ordered record has been added to the sent list. Each batch
             // is added only after its web service call returns.
-            while (integrarUsuarioViewModels.Count<IntegrarUsuarioViewModel>() > integrarUsuarioViewModelList.Count<IntegrarUsuarioViewModel>())
+            while (usuariosOrdenados.Count() > usuariosEnviados.Count)
             {
                 this._log.Debug("While do método IntegrarDadosUsuarios");
                 ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO> usuarioDaIntegracaoDto = new ResultadoDaIntegracaoDTO<IntegracaoDeUsuarioDTO>();
                 // Each pass skips the records already sent and takes the next batch. With 250
                 // records and a setting of 100, three calls go out, carrying 100, 100 and 50
                 // records.
-                IEnumerable<IntegrarUsuarioViewModel> dados1 = integrarUsuarioViewModels.Skip<IntegrarUsuarioViewModel>(integrarUsuarioViewModelList.Count<IntegrarUsuarioViewModel>()).Take<IntegrarUsuarioViewModel>(Convert.ToInt32(quantidadeRegistrosEnvio));
+                IEnumerable<IntegrarUsuarioViewModel> lote = usuariosOrdenados.Skip(usuariosEnviados.Count).Take(Convert.ToInt32(quantidadeRegistrosEnvio));
                 IntegracaoUsuariosViewModel model = new IntegracaoUsuariosViewModel();
-                model.Dados = dados1;
+                model.Dados = lote;
                 // Each batch is stamped with local time when it is built, so batches from one
                 // import carry different stamps.
                 model.Timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
                 this._log.Debug("Chamada do método IntegrarUsuariosWebApi");
                 usuarioDaIntegracaoDto = this.IntegrarUsuarioWebApi(model, import);
                 usuarioDaIntegracaoDtoList.Add(usuarioDaIntegracaoDto);
-                integrarUsuarioViewModelList.AddRange(dados1);
+                usuariosEnviados.AddRange(lote);
             }
             return this.OrganizarRetornoIntegracaoWebApi(usuarioDaIntegracaoDtoList);
         }
@@ -114,21 +114,21 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         private IEnumerable<IntegrarUsuarioViewModel> OrdenarUsuarios(IEnumerable<IntegrarUsuarioViewModel> registrosNumerados)
         {
             this._log.Debug("Método OrdenarUsuarios a executar");
-            List<IntegrarUsuarioViewModel> integrarUsuarioViewModelList = new List<IntegrarUsuarioViewModel>();
+            List<IntegrarUsuarioViewModel> usuariosOrdenados = new List<IntegrarUsuarioViewModel>();
             // A leader is usable only if it has a document with a non-blank number and a defined
             // DocumentoTipo. Users without one go first.
-            IEnumerable<IntegrarUsuarioViewModel> datas = registrosNumerados.Where<IntegrarUsuarioViewModel>((Func<IntegrarUsuarioViewModel, bool>)(x => x.Lider == null || x.Lider.Documento == null || string.IsNullOrWhiteSpace(x.Lider.Documento.Numero) ||
-            !Enum.IsDefined(typeof(DocumentoTipo), x.Lider.Documento.Tipo)));
-            integrarUsuarioViewModelList.AddRange(datas);
+            IEnumerable<IntegrarUsuarioViewModel> usuariosSemLider = registrosNumerados.Where(x => x.Lider == null || x.Lider.Documento == null || string.IsNullOrWhiteSpace(x.Lider.Documento.Numero) ||
+            !Enum.IsDefined(typeof(DocumentoTipo), x.Lider.Documento.Tipo));
+            usuariosOrdenados.AddRange(usuariosSemLider);
             // Users whose leader matches no record's document by number and type. The leader is
             // outside this import, so nothing here has to be sent before them.
-            IEnumerable<IntegrarUsuarioViewModel> lideres = registrosNumerados.Where<IntegrarUsuarioViewModel>((Func<IntegrarUsuarioViewModel, bool>)(x => x.Lider != null && x.Lider.Documento != null && !string.IsNullOrWhiteSpace(x.Lider.Documento.Numero) && Enum.IsDefined(typeof(DocumentoTipo), x.Lider.Documento.Tipo) && Enumerable.All<IntegrarUsuarioViewModel>(Enumerable.Where<IntegrarUsuarioViewModel>(registrosNumerados, (Func<IntegrarUsuarioViewModel, bool>)(y => y.Documento != null)), (Func<IntegrarUsuarioViewModel, bool>)(y => y.Documento.Numero != x.Lider.Documento.Numero || y.Documento.Tipo != x.Lider.Documento.Tipo))));
-            integrarUsuarioViewModelList.AddRange(lideres);
+            IEnumerable<IntegrarUsuarioViewModel> usuariosComLiderDeFora = registrosNumerados.Where(x => x.Lider != null && x.Lider.Documento != null && !string.IsNullOrWhiteSpace(x.Lider.Documento.Numero) && Enum.IsDefined(typeof(DocumentoTipo), x.Lider.Documento.Tipo) && registrosNumerados.Where(y => y.Documento != null).All(y => y.Documento.Numero != x.Lider.Documento.Numero || y.Documento.Tipo != x.Lider.Documento.Tipo));
+            usuariosOrdenados.AddRange(usuariosComLiderDeFora);
             // Passing the list built so far seeds the walk down the leadership levels.
-            integrarUsuarioViewModelList.AddRange(this.ObterUsuariosLiderados(registrosNumerados, integrarUsuarioViewModelList));
-            integrarUsuarioViewModelList.AddRange(registrosNumerados.Except(integrarUsuarioViewModelList).ToList());
+            usuariosOrdenados.AddRange(this.ObterUsuariosLiderados(registrosNumerados, usuariosOrdenados));
+            usuariosOrdenados.AddRange(registrosNumerados.Except(usuariosOrdenados).ToList());
             this._log.Debug("Método OrdenarUsuarios executado");
-            return (IEnumerable<IntegrarUsuarioViewModel>)integrarUsuarioViewModelList;
+            return usuariosOrdenados;
         }
 
         /// <summary>
@@ -138,18 +138,17 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         /// </summary>
         private IEnumerable<IntegrarUsuarioViewModel> ObterUsuariosLiderados(IEnumerable<IntegrarUsuarioViewModel> registrosNumerados, IEnumerable<IntegrarUsuarioViewModel> lideres)
         {
-            List<IntegrarUsuarioViewModel> integrarUsuarioViewModelList1 = new List<IntegrarUsuarioViewModel>();
+            List<IntegrarUsuarioViewModel> liderados = new List<IntegrarUsuarioViewModel>();
             // Leader matching uses both document number and type. Records without a document
             // cannot act as leaders.
-            List<IntegrarUsuarioViewModel> list = Enumerable.ToList<IntegrarUsuarioViewModel>(Enumerable.Where<IntegrarUsuarioViewModel>(registrosNumerados, (Func<IntegrarUsuarioViewModel, bool>)(x => x.Lider != null && x.Lider.Documento != null && !string.IsNullOrWhiteSpace(x.Lider.Documento.Numero) && Enum.IsDefined(typeof(DocumentoTipo), x.Lider.Documento.Tipo) && Enumerable.Any<IntegrarUsuarioViewModel>(Enumerable.Where<IntegrarUsuarioViewModel>(lideres, (Func<IntegrarUsuarioViewModel, bool>)(y => y.Documento != null)), (Func<IntegrarUsuarioViewModel, bool>)(y => y.Documento.Numero == x.Lider.Documento.Numero && y.Documento.Tipo == x.Lider.Documento.Tipo)))));
-            integrarUsuarioViewModelList1.AddRange((IEnumerable<IntegrarUsuarioViewModel>)list);
-            if (Enumerable.Any<IntegrarUsuarioViewModel>((IEnumerable<IntegrarUsuarioViewModel>)list))
+            List<IntegrarUsuarioViewModel> lideradosDoNivel = registrosNumerados.Where(x => x.Lider != null && x.Lider.Documento != null && !string.IsNullOrWhiteSpace(x.Lider.Documento.Numero) && Enum.IsDefined(typeof(DocumentoTipo), x.Lider.Documento.Tipo) && lideres.Where(y => y.Documento != null).Any(y => y.Documento.Numero == x.Lider.Documento.Numero && y.Documento.Tipo == x.Lider.Documento.Tipo)).ToList();
+            liderados.AddRange(lideradosDoNivel);
+            if (lideradosDoNivel.Any())
             {
-                List<IntegrarUsuarioViewModel> integrarUsuarioViewModelList2 = integrarUsuarioViewModelList1;
-                IEnumerable<IntegrarUsuarioViewModel> usuariosLiderados = this.ObterUsuariosLiderados(registrosNumerados, (IEnumerable<IntegrarUsuarioViewModel>)list);
-                integrarUsuarioViewModelList2.AddRange(usuariosLiderados);
+                IEnumerable<IntegrarUsuarioViewModel> lideradosDosNiveisSeguintes = this.ObterUsuariosLiderados(registrosNumerados, lideradosDoNivel);
+                liderados.AddRange(lideradosDosNiveisSeguintes);
             }
-            return (IEnumerable<IntegrarUsuarioViewModel>)integrarUsuarioViewModelList1;
+            return liderados;
         }
     }
 }
