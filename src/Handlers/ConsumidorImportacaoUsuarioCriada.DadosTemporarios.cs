@@ -15,13 +15,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         /// Inserts the rows that have no error yet into the temporary import table under import id
         /// idImportacao, and returns the same operation object with any failed rows marked.
         /// </summary>
-        private OperationListResult<ExcelDataRow> LoadSpreeadSheetData(
+        private OperationListResult<ExcelDataRow> LoadSpreadsheetData(
             int idImportacao, 
             OperationListResult<ExcelDataRow> operation)
         {
             // Dates in the sheet are parsed as day first with no leading zeros needed, so
             // "5/3/1990" is read as 5 March 1990.
-            _log.Debug($"[DEBUG] Executando '{nameof(LoadSpreeadSheetData)}'.");
+            _log.Debug($"[DEBUG] Executando '{nameof(LoadSpreadsheetData)}'.");
             // When an earlier step failed, nothing is written and the operation is passed on as it
             // came in, so its errors reach the import report.
             if (!operation.Success)

@@ -30,7 +30,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 // inconsistency log run on the loaded rows.
                 Combinators.Compose<string, OperationListResult<ExcelDataRow>>((c) => Process(c, allowNulls, isComplete))
                     .Compose((result) => CleanTemporaryTable(result, ImportacaoUsuarioTipo.ImportacaoUsuario.ToString()))
-                    .Compose((result) => LoadSpreeadSheetData(import.Id, result))
+                    .Compose((result) => LoadSpreadsheetData(import.Id, result))
                     .Compose((result) => LoadVocabulary(result, import))
                     .Compose((result) => CreateInconsistencyLog(result, import.Id))
                     .Compose((result) => UpdateImportData(result, import))
