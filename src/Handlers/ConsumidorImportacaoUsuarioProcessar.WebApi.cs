@@ -333,17 +333,16 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
             try
             {
-                // The name says the opposite of the value: it is true when the rule is
-                // SemTrocaDeSenha, and then the password column is left out of the update.
-                // Enum.Parse throws if RegraSenha does not match a member name.
-                var trocarSenha = (ImportacaoUsuarioRegraSenha)Enum.Parse(typeof(ImportacaoUsuarioRegraSenha), (string)import.RegraSenha) == ImportacaoUsuarioRegraSenha.SemTrocaDeSenha;
+                // True when the rule is SemTrocaDeSenha, and then the password column is left out
+                // of the update. Enum.Parse throws if RegraSenha does not match a member name.
+                var semTrocaDeSenha = (ImportacaoUsuarioRegraSenha)Enum.Parse(typeof(ImportacaoUsuarioRegraSenha), (string)import.RegraSenha) == ImportacaoUsuarioRegraSenha.SemTrocaDeSenha;
                 var registrosCadastrados = log.RegistrosCadastrados;
 
                 foreach (var item in registrosCadastrados)
                 {
                     var sql = @"UPDATE Usuario SET Status = @Status";
 
-                    if (!trocarSenha)
+                    if (!semTrocaDeSenha)
                     {
                         sql += ", Senha = @Senha";
                     }
@@ -355,7 +354,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     _dbContext.Execute(sql,
                     new
                     {
-                        Senha = trocarSenha ? null : GeneratePassword(import, item.Dados.Documento.Numero),
+                        Senha = semTrocaDeSenha ? null : GeneratePassword(import, item.Dados.Documento.Numero),
                         Documento = item.Dados.Documento.Numero,
                         DocumentoTipo = item.Dados.Documento.Tipo,
                         Status = (Boolean)import.DeveTrocarSenha ? UsuarioStatus.TrocarSenha.GetStringValue() : item.Dados.Status,
