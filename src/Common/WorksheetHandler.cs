@@ -12,11 +12,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
     /// </summary>
     public static void Write(string templatePath, string path, Action<ExcelWorksheets> action)
     {
-      using (FileStream stream = new FileStream(templatePath, FileMode.Open, FileAccess.ReadWrite))
+      using (FileStream templateStream = new FileStream(templatePath, FileMode.Open, FileAccess.ReadWrite))
       {
-        using (FileStream stream2 = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
+        using (FileStream outputStream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
         {
-          using (ExcelPackage excelPackage = new ExcelPackage(stream2, stream))
+          using (ExcelPackage excelPackage = new ExcelPackage(outputStream, templateStream))
           {
             ExcelWorksheets worksheets = excelPackage.Workbook.Worksheets;
             action?.Invoke(worksheets);
@@ -37,12 +37,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
         using (ExcelPackage excelPackage = new ExcelPackage(fileStream))
         {
           // The worksheet index base follows the EPPlus Worksheets indexer.
-          ExcelWorksheet arg = excelPackage.Workbook.Worksheets[worksheetIndex];
-          int row = arg.Dimension.End.Row;
-          for (int i = firstRow; i <= row; i++)
+          ExcelWorksheet worksheet = excelPackage.Workbook.Worksheets[worksheetIndex];
+          int lastRow = worksheet.Dimension.End.Row;
+          for (int i = firstRow; i <= lastRow; i++)
           {
-            Action<int, ExcelWorksheet> action2 = action;
-            action2?.Invoke(i, arg);
+            action?.Invoke(i, worksheet);
           }
         }
       }
