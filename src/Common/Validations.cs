@@ -23,9 +23,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
         {
             // Counts cells in the range whose text equals value, so the row itself counts once;
             // more than one means a repeat.
-            int cellsMatrcula = cells[range].Where(cell => cell.Value != null && cell.Value.ToString() == value.ToString()).Count();
+            int cellsIguais = cells[range].Where(cell => cell.Value != null && cell.Value.ToString() == value.ToString()).Count();
 
-            return cellsMatrcula > 1;
+            return cellsIguais > 1;
         }
 
         public static bool IsDocumentDuplicate(ExcelRange cells, string colTypeDoc, string rangeDoc, object value)
@@ -111,7 +111,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                     return false;
                 }
 
-                bool nonExistentDominObrigatorio = false;
+                bool dominioValido = false;
 
                 using (var transaction = dbContext.GetCurrentTransaction(IsolationLevel.ReadUncommitted))
                 {
@@ -122,10 +122,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
 
                     // Any matching allowed domain makes the result true, i.e. valid; the found
                     // domain is also written into the ref log string.
-                    if (!string.IsNullOrEmpty(documentoUsuarioLog)) { nonExistentDominObrigatorio = true; }
+                    if (!string.IsNullOrEmpty(documentoUsuarioLog)) { dominioValido = true; }
                 }
 
-                return nonExistentDominObrigatorio;
+                return dominioValido;
             }
         }
         /// <summary>
@@ -225,13 +225,13 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
                         // Finds the first sheet row whose document cell contains the database
                         // document; Contains, not equality, so "123" also matches a cell holding
                         // "91234".
-                        var emailDoBanco = cells[rangeDocumento].Where(cell => cell.Value != null && ((object)cell.Value).ToString().Contains(documentoUsuario)).Select(cell => cell.Address).FirstOrDefault();
-                        if (!string.IsNullOrWhiteSpace(emailDoBanco))
+                        var enderecoDoDocumento = cells[rangeDocumento].Where(cell => cell.Value != null && cell.Value.ToString().Contains(documentoUsuario)).Select(cell => cell.Address).FirstOrDefault();
+                        if (!string.IsNullOrWhiteSpace(enderecoDoDocumento))
                         {
                             // Keeps only the digits of the cell address, i.e. the row number, e.g.
                             // "D17" gives "17", so the e-mail cell becomes colunaDoEmail + "17".
-                            var colunaComNumeroDaAba = new string(emailDoBanco.ToArray().Where(char.IsDigit).ToArray());
-                            colunaDoEmail = string.Format("{0}{1}", colunaDoEmail, colunaComNumeroDaAba);
+                            var numeroDaLinha = new string(enderecoDoDocumento.ToArray().Where(char.IsDigit).ToArray());
+                            colunaDoEmail = string.Format("{0}{1}", colunaDoEmail, numeroDaLinha);
                             var rangeDoEmailDoBanco = string.Format("{0}:{0}", colunaDoEmail);
                             var emailDaPlanilha = cells[rangeDoEmailDoBanco].Value;
                             // The e-mail is flagged only when that row also carries the same
@@ -410,7 +410,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
             // Counts sheet rows whose type-plus-number key matches the leader's key; any match
             // means the leader is being imported in the same sheet, so the database lookup is
             // skipped and the row passes.
-            int cellsLider = cells[rangeDoc].Where(cell => cell.Value != null && (Convert.ToString(((ExcelRangeBase)cells[colTypeDoc + RemoverLetters(((ExcelAddress)cell).Address).ToString()]).Value) + ((object)cell.Value).ToString()).ToLower() == value.ToString().ToLower()).Count();
+            int cellsLider = cells[rangeDoc].Where(cell => cell.Value != null && (Convert.ToString(cells[colTypeDoc + RemoverLetters(cell.Address).ToString()].Value) + cell.Value.ToString()).ToLower() == value.ToString().ToLower()).Count();
             string tipoDocumentoLider = (valor.TipoDocumentoLider != null) ? valor.TipoDocumentoLider.ToString().Trim() : null;
             string documentoLider = (valor.DocumentoLider != null) ? valor.DocumentoLider.ToString() : null;
             var ValorProcurado = tipoDocumentoLider == "1" ? br.ixvanor.produto.core.dominio.Core.ObjetosValor.Cpf.TratarCpf(documentoLider) : documentoLider;
