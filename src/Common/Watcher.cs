@@ -28,11 +28,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
     /// </summary>
     public static T Run<T>(Func<T> action, Action<Exception> errorHandle, bool rethrow = false)
     {
-      T o;
-      o = default(T);
+      T result = default(T);
       try
       {
-        o = action();
+        result = action();
       }
       catch (Exception ex)
       {
@@ -40,7 +39,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Common
         if (rethrow)
           throw;
       }
-      return o;
+      return result;
     }
   }
 }
