@@ -29,7 +29,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 "DELETE FROM ImportacaoUsuarioVocabulario WHERE Situacao <> 'confirmado' AND @TipoImportacaoUsuario = @ImportType;",
                 new { TipoImportacaoUsuario = ImportacaoUsuarioTipo.ImportacaoUsuario.ToString(), ImportType = importType },
                 true,
-                new int?());
+                null);
 
 
             _log.Debug($"[DEBUG] Removidos itens pendentes do vocabulario.");
