@@ -43,7 +43,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                 throw new Exception("As chaves de autenticação da webapi são inválidas.");
             }
 
-            dynamic desTokem = JsonConvert.DeserializeObject(token, typeof(object));
+            dynamic tokenDesserializado = JsonConvert.DeserializeObject(token, typeof(object));
 
             using (var httpCliente = new HttpClient())
             {
@@ -56,15 +56,15 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                     // The bearer value is read from the access_token field of the token response;
                     // if that field is absent, Convert.ToString yields an empty string and the
                     // call proceeds without a usable token.
-                    httpCliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Convert.ToString(desTokem.access_token));
+                    httpCliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Convert.ToString(tokenDesserializado.access_token));
                     httpCliente.Timeout = TimeSpan.FromMinutes(double.Parse(ConfigurationManager.AppSettings["TimeOutWebApi"]));
-                    string result = JsonConvert.SerializeObject(obj);
+                    string envio = JsonConvert.SerializeObject(obj);
                     // The request and its response are logged in one folder, named when the call
                     // starts.
                     var pastaLog = DateTime.Now.ToString("yyyyMMddHHmmss");
-                    RegistrarLogEnvio(result, pastaLog);
+                    RegistrarLogEnvio(envio, pastaLog);
 
-                    var content = new StringContent(result, Encoding.UTF8, "application/json");
+                    var content = new StringContent(envio, Encoding.UTF8, "application/json");
 
                     _log.Debug("realizando a chamada para enviar os dados da importação para webapi");
 
@@ -291,12 +291,12 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             string[] arvoreDepartamentos = departamentos.Split(';');
             string[] arvoreCodigoClienteDepartamento = codigoClienteDepartamento.Split(';');
 
-            List<IntegrarUsuarioDepartamentoViewModel> IntegrarUsuarioDepartamento = new List<IntegrarUsuarioDepartamentoViewModel>();
+            List<IntegrarUsuarioDepartamentoViewModel> departamentosDaArvore = new List<IntegrarUsuarioDepartamentoViewModel>();
             IntegrarUsuarioDepartamentoViewModel integrarUsuarioDepartamentoViewModel = new IntegrarUsuarioDepartamentoViewModel();
 
             for (var i = 0; i < arvoreDepartamentos.Length; i++)
             {
-                IntegrarUsuarioDepartamento.Add(new IntegrarUsuarioDepartamentoViewModel
+                departamentosDaArvore.Add(new IntegrarUsuarioDepartamentoViewModel
                 {
                     Nome = arvoreDepartamentos[i],
                     IdentificadorDoCliente = arvoreCodigoClienteDepartamento[i]
@@ -307,15 +307,15 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             // leaf is returned.
             for (var i = arvoreDepartamentos.Length - 1; i > 0; i--)
             {
-                IntegrarUsuarioDepartamento[i].DepartamentoPai = IntegrarUsuarioDepartamento[i - 1];
-                integrarUsuarioDepartamentoViewModel = IntegrarUsuarioDepartamento[arvoreDepartamentos.Length - 1];
+                departamentosDaArvore[i].DepartamentoPai = departamentosDaArvore[i - 1];
+                integrarUsuarioDepartamentoViewModel = departamentosDaArvore[arvoreDepartamentos.Length - 1];
             }
 
             // With a single level the loop above does not run, so the lone department is copied
             // into the empty object created earlier.
             if (arvoreDepartamentos.Length == 1)
             {
-                foreach (var departamento in IntegrarUsuarioDepartamento)
+                foreach (var departamento in departamentosDaArvore)
                 {
                     integrarUsuarioDepartamentoViewModel.Nome = departamento.Nome;
                     integrarUsuarioDepartamentoViewModel.IdentificadorDoCliente = departamento.IdentificadorDoCliente;
