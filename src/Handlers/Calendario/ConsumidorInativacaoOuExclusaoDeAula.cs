@@ -32,8 +32,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         protected override void Process(AulaEvento message)
         {
             // Other AulaEvento subtypes are ignored.
-            var inativouOuExcluriu = message as AulaExcluida != null || message as AulaInativada != null;
-            if (inativouOuExcluriu)
+            var inativouOuExcluiu = message as AulaExcluida != null || message as AulaInativada != null;
+            if (inativouOuExcluiu)
             {
                 _dbContext.Execute(sqlRemoveCursoDoCalendarioGeral, new
                 {

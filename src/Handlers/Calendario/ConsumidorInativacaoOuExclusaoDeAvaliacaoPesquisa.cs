@@ -23,8 +23,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         protected override void Process(AvaliacaoPesquisaEvento message)
         {
-            var inativouOuExcluriu = message as AvaliacaoPesquisaExcluida != null || message as AvaliacaoPesquisaInativada != null;
-            if (inativouOuExcluriu)
+            var inativouOuExcluiu = message as AvaliacaoPesquisaExcluida != null || message as AvaliacaoPesquisaInativada != null;
+            if (inativouOuExcluiu)
             {
                 _dbContext.Execute(sqlRemoveAvaliacaoDoCalendarioIndividual, new { idAvaliacaoPesquisa = message.IdAvaliacaoPesquisa });
             }

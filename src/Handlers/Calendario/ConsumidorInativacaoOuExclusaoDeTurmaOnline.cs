@@ -21,8 +21,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         protected override void Process(TurmaOnlineEvento message)
         {
-            var inativouOuExcluriu = message as TurmaOnlineExcluida != null || message as TurmaOnlineInativada != null;
-            if (inativouOuExcluriu)
+            var inativouOuExcluiu = message as TurmaOnlineExcluida != null || message as TurmaOnlineInativada != null;
+            if (inativouOuExcluiu)
             {
                 // The two deletes are independent statements without a transaction.
                 _dbContext.Execute(sqlRemoveCursoDoCalendarioGeral, new

@@ -33,8 +33,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         {
             // Any other event type derived from TurmaPresencialEvento passes through without
             // changes.
-            var inativouOuExcluriu = message as TurmaPresencialExcluida != null || message as TurmaPresencialInativada != null;
-            if (inativouOuExcluriu)
+            var inativouOuExcluiu = message as TurmaPresencialExcluida != null || message as TurmaPresencialInativada != null;
+            if (inativouOuExcluiu)
             {
                 // The general calendar is deleted first, with no shared transaction, so a failure
                 // leaves the individual entries in place.
