@@ -114,7 +114,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
             var idDoCurso = message.IdCurso.ToString();
             // 1 is in-person and 2 is online. Any other value returns an empty string, and no
             // script is produced for the event.
-            var tipoDoCurso = (int)message.TipoCurso;
+            var tipoDoCurso = message.TipoCurso;
             var idDoUsuario = message.IdUsuario.ToString();
             var stringDeScript = new StringBuilder();
 
@@ -190,7 +190,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
             // find the one item. The rebuild step covers only the leaders' efficacy evaluations.
             var idDaAvaliacao = message.IdAvaliacaoPesquisa;
             var idDoContexto = message.IdContexto;
-            var tipoDoContexto = (int)message.TipoContexto;
+            var tipoDoContexto = message.TipoContexto;
             var idDoUsuario = message.IdUsuario.ToString();
             var stringDeScript = new StringBuilder();
             stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(null, idDoUsuario));
@@ -220,7 +220,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         {
             var idDaAvaliacao = message.IdAvaliacaoPesquisa;
             var idDoCurso = message.IdCurso.ToString();
-            var tipoDoCurso = (int)message.TipoCurso;
+            var tipoDoCurso = message.TipoCurso;
             var stringDeScript = new StringBuilder();
 
             // No user filter: every user of the course is rebuilt, because a new evaluation link
@@ -273,7 +273,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         {
             var idDaAvaliacao = message.IdAvaliacaoPesquisa;
             var idDoCurso = message.IdCurso.ToString();
-            var tipoDoCurso = (int)message.TipoCurso;
+            var tipoDoCurso = message.TipoCurso;
             var stringDeScript = new StringBuilder();
 
             // Support data is still required, because the leader rebuild below inserts into @temp.
@@ -297,7 +297,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         {
             var idDaAvaliacao = message.IdAvaliacaoPesquisa;
             var idDoCurso = message.IdCurso.ToString();
-            var tipoDoCurso = (int)message.TipoCurso;
+            var tipoDoCurso = message.TipoCurso;
             var stringDeScript = new StringBuilder();
 
             // The same rebuild as a course change, because the certificate requirement flag
@@ -380,7 +380,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
             // Only the general calendar is rebuilt. The personal calendar draws on enrolments and
             // trail assignments, not on the course being created.
             var idDoCurso = message.IdCurso.ToString();
-            var tipoDoCurso = (int)message.TipoCurso;
+            var tipoDoCurso = message.TipoCurso;
             var stringDeScript = new StringBuilder();
 
             stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(idDoCurso));
@@ -425,7 +425,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
             // Rebuilds both calendars. Each delete is followed immediately by the insert of its
             // own table variable.
             var idDoCurso = message.IdCurso.ToString();
-            var tipoDoCurso = (int)message.TipoCurso;
+            var tipoDoCurso = message.TipoCurso;
             var stringDeScript = new StringBuilder();
 
             stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(idDoCurso));
@@ -582,7 +582,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         public static string MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(StatusDoUsuarioNoCursoAlterado message)
         {
             var idsDoCursoPresencial = message.IdCurso.ToString();
-            var tipoDoCurso = (int)message.TipoCurso;
+            var tipoDoCurso = message.TipoCurso;
             var idDoUsuario = message.IdUsuario.ToString();
             var stringDeScript = new StringBuilder();
 
@@ -697,7 +697,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         public static string MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(TurmaCadastradaOuAlterada message)
         {
             var idDoCurso = message.IdCurso.ToString();
-            var tipoDoCurso = (int)message.TipoCurso;
+            var tipoDoCurso = message.TipoCurso;
             var stringDeScript = new StringBuilder();
 
             stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(idDoCurso));
@@ -753,8 +753,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         public static string MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(TurmaPresencialAtivada message)
         {
-            // The id is read through the base event type TurmaPresencialEvento.
-            var idDoCurso = ((TurmaPresencialEvento)message).IdCursoPresencial.ToString();
+            var idDoCurso = message.IdCursoPresencial.ToString();
             var stringDeScript = new StringBuilder();
 
             // No user filter, so the activated turma is evaluated for every user.
@@ -1001,7 +1000,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         public static string MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(CursoRealizado message)
         {
             var idDoCurso = message.IdCurso.ToString();
-            var tipoDoCurso = (int)message.TipoCurso;
+            var tipoDoCurso = message.TipoCurso;
             var idDoUsuario = message.IdUsuario.ToString();
             var stringDeScript = new StringBuilder();
 
