@@ -489,27 +489,27 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
             // independently, so every combination of the listed courses and users is rebuilt, not
             // only the pairs in the message. For example, pairs (1,10) and (2,20) also refresh
             // course 1 for user 20.
-            var idDoCurso = string.Join(", ", message.CursosUsuariosAndamento.Select(x => x.IdCurso).Distinct());
-            var idDoUsuario = string.Join(", ", message.CursosUsuariosAndamento.Select(x => x.IdUsuario).Distinct());
+            var idsDosCursos = string.Join(", ", message.CursosUsuariosAndamento.Select(x => x.IdCurso).Distinct());
+            var idsDosUsuarios = string.Join(", ", message.CursosUsuariosAndamento.Select(x => x.IdUsuario).Distinct());
             var stringDeScript = new StringBuilder();
 
-            stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(idDoCurso, idDoUsuario));
+            stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(idsDosCursos, idsDosUsuarios));
             stringDeScript.AppendLine();
 
             // Both in-person and online steps run because the message does not carry a course
             // type. Steps for the other type simply match no rows.
-            stringDeScript.AppendLine(MontarScriptDosCursosPresenciaisDoCatalogo(idDoCurso, idDoUsuario));
+            stringDeScript.AppendLine(MontarScriptDosCursosPresenciaisDoCatalogo(idsDosCursos, idsDosUsuarios));
             stringDeScript.AppendLine();
 
-            stringDeScript.AppendLine(MontarScriptDosCursosPresenciaisDeTrilha(null, idDoCurso, idDoUsuario));
+            stringDeScript.AppendLine(MontarScriptDosCursosPresenciaisDeTrilha(null, idsDosCursos, idsDosUsuarios));
 
-            stringDeScript.AppendLine(MontarScriptDosCursosOnlineDoCatalogo(idDoCurso, idDoUsuario));
+            stringDeScript.AppendLine(MontarScriptDosCursosOnlineDoCatalogo(idsDosCursos, idsDosUsuarios));
             stringDeScript.AppendLine();
 
-            stringDeScript.AppendLine(MontarScriptDosCursosOnlineDeTrilha(null, idDoCurso, idDoUsuario));
+            stringDeScript.AppendLine(MontarScriptDosCursosOnlineDeTrilha(null, idsDosCursos, idsDosUsuarios));
             stringDeScript.AppendLine();
 
-            stringDeScript.AppendLine(MontarScriptDeExclusaoDosItensDoCurso(idDoCurso, idDoUsuario));
+            stringDeScript.AppendLine(MontarScriptDeExclusaoDosItensDoCurso(idsDosCursos, idsDosUsuarios));
             stringDeScript.AppendLine();
 
             stringDeScript.AppendLine(MontarScriptDeInsert());
@@ -948,21 +948,21 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         {
             // Every user of the message is rebuilt in one batch; an empty list drops the user
             // filter.
-            var idUsuario = string.Join(", ", message.IdsDosUsuarios);
+            var idsDosUsuarios = string.Join(", ", message.IdsDosUsuarios);
             var stringDeScript = new StringBuilder();
 
             // No course filter: every course is evaluated for these users.
-            stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(null, idUsuario));
+            stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(null, idsDosUsuarios));
             stringDeScript.AppendLine();
 
-            stringDeScript.AppendLine(MontarScriptCursosPresenciaisDoCatalogoDoCalendarioGeral(null, idUsuario));
+            stringDeScript.AppendLine(MontarScriptCursosPresenciaisDoCatalogoDoCalendarioGeral(null, idsDosUsuarios));
             stringDeScript.AppendLine();
 
-            stringDeScript.AppendLine(MontarScriptCursosOnlineDoCatalogoDoCalendarioGeral(null, idUsuario));
+            stringDeScript.AppendLine(MontarScriptCursosOnlineDoCatalogoDoCalendarioGeral(null, idsDosUsuarios));
             stringDeScript.AppendLine();
 
             // The course ids are null, so all of these users' general calendar rows are replaced.
-            stringDeScript.AppendLine(MontarScriptDeExclusaoDosItensDoCursoDoCalendarioGeral(null, idUsuario));
+            stringDeScript.AppendLine(MontarScriptDeExclusaoDosItensDoCursoDoCalendarioGeral(null, idsDosUsuarios));
             stringDeScript.AppendLine();
 
             stringDeScript.AppendLine(MontarScriptDeInsertDoCalendarioGeral());
@@ -974,19 +974,19 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         {
             // Every user of the message is rebuilt. A change in profile can alter target groups, so
             // every course is re-evaluated.
-            var idUsuario = string.Join(", ", message.IdsDosUsuarios);
+            var idsDosUsuarios = string.Join(", ", message.IdsDosUsuarios);
             var stringDeScript = new StringBuilder();
 
-            stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(null, idUsuario));
+            stringDeScript.AppendLine(MontarScriptDeGeracaoDosDadosDeApoio(null, idsDosUsuarios));
             stringDeScript.AppendLine();
 
-            stringDeScript.AppendLine(MontarScriptCursosPresenciaisDoCatalogoDoCalendarioGeral(null, idUsuario));
+            stringDeScript.AppendLine(MontarScriptCursosPresenciaisDoCatalogoDoCalendarioGeral(null, idsDosUsuarios));
             stringDeScript.AppendLine();
 
-            stringDeScript.AppendLine(MontarScriptCursosOnlineDoCatalogoDoCalendarioGeral(null, idUsuario));
+            stringDeScript.AppendLine(MontarScriptCursosOnlineDoCatalogoDoCalendarioGeral(null, idsDosUsuarios));
             stringDeScript.AppendLine();
 
-            stringDeScript.AppendLine(MontarScriptDeExclusaoDosItensDoCursoDoCalendarioGeral(null, idUsuario));
+            stringDeScript.AppendLine(MontarScriptDeExclusaoDosItensDoCursoDoCalendarioGeral(null, idsDosUsuarios));
             stringDeScript.AppendLine();
 
             stringDeScript.AppendLine(MontarScriptDeInsertDoCalendarioGeral());
