@@ -63,12 +63,9 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
         /// </summary>
         protected bool PossuiIntegracaoW3()
         {
-            bool output = false; 
             var results = _dbContext.Query<string>(Queries.ObterFlagSePossuiIntegracaoW3, new { });
 
-            output = results.Any() && results.First().Equals("true") ? true : false;
-
-            return output;
+            return results.Any() && results.First().Equals("true");
         }
     }
 }

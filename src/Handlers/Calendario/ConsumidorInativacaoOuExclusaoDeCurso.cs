@@ -84,12 +84,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         protected bool PossuiIntegracaoW3(ITransactionWrapper transaction)
         {
-            var possuiIntegracaoW3 = false;
             var result = _dbContext.Query<string>(Queries.ObterFlagSePossuiIntegracaoW3, new { }, transaction);
             // Only a first row exactly equal to "true" enables the integration; no rows, other
             // casing or any other value count as disabled.
-            possuiIntegracaoW3 = result.Any() && result.First().Equals("true");
-            return possuiIntegracaoW3;
+            return result.Any() && result.First().Equals("true");
         }
     }
 }
