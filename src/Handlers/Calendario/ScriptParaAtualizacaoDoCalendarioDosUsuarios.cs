@@ -218,7 +218,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         public static string MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(AvaliacaoPesquisaAdicionadoNoCurso message)
         {
-            var idDaAvaliacao = message.IdAvaliacaoPesquisa;
             var idDoCurso = message.IdCurso.ToString();
             var tipoDoCurso = message.TipoCurso;
             var stringDeScript = new StringBuilder();
@@ -271,9 +270,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         public static string MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(AvaliacaoPesquisaRemovidoDoCurso message)
         {
-            var idDaAvaliacao = message.IdAvaliacaoPesquisa;
             var idDoCurso = message.IdCurso.ToString();
-            var tipoDoCurso = message.TipoCurso;
             var stringDeScript = new StringBuilder();
 
             // Support data is still required, because the leader rebuild below inserts into @temp.
@@ -295,7 +292,6 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers.Calendario
 
         public static string MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(AlteradoRequisitoParaCertificadoNoCurso message)
         {
-            var idDaAvaliacao = message.IdAvaliacaoPesquisa;
             var idDoCurso = message.IdCurso.ToString();
             var tipoDoCurso = message.TipoCurso;
             var stringDeScript = new StringBuilder();
