@@ -43,74 +43,74 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
             if (message.Tipo.Match("unidade", RegexOptions.IgnoreCase)) CreateUnit(message);
         }
 
-        private void CreateCompany(TermoVocabularioCriadoEvento messsage)
+        private void CreateCompany(TermoVocabularioCriadoEvento message)
         {
             var idioma = FindLanguage();
-            var company = FindCompany(messsage);
+            var company = FindCompany(message);
             // An existing company is left untouched, so a repeated event inserts nothing.
             if (company != null) return;
 
             const string sql = @"INSERT INTO empresa(IdentificadorCliente) output INSERTED.Id VALUES(@codigo)";
             var idempresa = _dbContext.ExecuteScalar<int>(sql, new
             {
-                codigo = messsage.Codigo
+                codigo = message.Codigo
             });
 
             // The name is stored only as a translation in the language found by FindLanguage; if
             // no pt-BR row exists, idioma is null and this line throws.
-            const string sql2 = @"INSERT INTO empresatraducao(Nome, IdIdioma, IdEmpresa) VALUES(@nome, @idioma, @idempresa)";
-            _dbContext.ExecuteScalar<int>(sql2, new
+            const string sqlTraducao = @"INSERT INTO empresatraducao(Nome, IdIdioma, IdEmpresa) VALUES(@nome, @idioma, @idempresa)";
+            _dbContext.ExecuteScalar<int>(sqlTraducao, new
             {
-                nome = messsage.Para,
+                nome = message.Para,
                 idioma = idioma.Id,
                 idempresa
             });
         }
 
-        private void CreateUnit(TermoVocabularioCriadoEvento messsage)
+        private void CreateUnit(TermoVocabularioCriadoEvento message)
         {
-            Create("EmpresaUnidade", messsage);
+            Create("EmpresaUnidade", message);
         }
 
-        private void CreateRole(TermoVocabularioCriadoEvento messsage)
+        private void CreateRole(TermoVocabularioCriadoEvento message)
         {
-            Create("Cargo", messsage);
+            Create("Cargo", message);
         }
 
-        private void CreateDepartment(TermoVocabularioCriadoEvento messsage)
+        private void CreateDepartment(TermoVocabularioCriadoEvento message)
         {
-            Create("Departamento", messsage);
+            Create("Departamento", message);
         }
 
-        private void CreateLevel(TermoVocabularioCriadoEvento messsage)
+        private void CreateLevel(TermoVocabularioCriadoEvento message)
         {
-            Create("EmpresaCargoNivel", messsage);
+            Create("EmpresaCargoNivel", message);
         }
 
         /// <summary>
         /// The table name is spliced into the SQL, so it must be one of the fixed names passed by
         /// the Create* wrappers, each having a matching {table}Traducao table and Id{table} column.
         /// </summary>
-        private void Create(string table, TermoVocabularioCriadoEvento messsage)
+        private void Create(string table, TermoVocabularioCriadoEvento message)
         {
             var idioma = FindLanguage();
-            var company = FindCompany(messsage);
+            var company = FindCompany(message);
             // Throws if the import has no matching company, because company is dereferenced
             // without a null check.
-            var entity = Find(table, messsage.Codigo, company.Id, messsage.De, messsage.EhNovo);
+            var entity = Find(table, message.Codigo, company.Id, message.De, message.EhNovo);
             if (entity != null) return;
 
             string sql = $@"INSERT INTO {table}(IdentificadorCliente, IdEmpresa) output INSERTED.Id VALUES(@codigo, @idempresa)";
             var id = _dbContext.ExecuteScalar<int>(sql, new
             {
-                codigo = messsage.Codigo,
+                codigo = message.Codigo,
                 idempresa = company.Id
             });
 
-            string sql2 = $@"INSERT INTO {table}Traducao(Nome, IdIdioma, Id{table}) VALUES(@nome, @idioma, @id)";
-            _dbContext.ExecuteScalar<int>(sql2, new
+            string sqlTraducao = $@"INSERT INTO {table}Traducao(Nome, IdIdioma, Id{table}) VALUES(@nome, @idioma, @id)";
+            _dbContext.ExecuteScalar<int>(sqlTraducao, new
             {
-                nome = messsage.Para,
+                nome = message.Para,
                 idioma = idioma.Id,
                 id
             });
@@ -167,13 +167,11 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                      JOIN Empresa e (NOLOCK)
                                        ON iuv.CodigoCliente = e.IdentificadorCliente
                                     WHERE empresa = @companyName";
-            var company = _dbContext.Query<dynamic>(sql, new
+            return _dbContext.Query<dynamic>(sql, new
             {
                 id = message.IdImportacao,
                 companyName = name
             }).FirstOrDefault();
-
-            return company;
         }
 
         private string Extract(string value)
