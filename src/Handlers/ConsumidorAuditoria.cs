@@ -22,10 +22,10 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         protected override void Process(AuditoriaEvento message)
         {
             var listaAtributos = message.AtributosAfetados;            
-            AdicionarUsuariosBulkDapper(listaAtributos);            
+            AdicionarAtributosAfetadosBulk(listaAtributos);            
         }
 
-        public void AdicionarUsuariosBulkDapper(List<AtributoAfetadoDTO> listaAtributos)
+        public void AdicionarAtributosAfetadosBulk(List<AtributoAfetadoDTO> listaAtributos)
         {
             // This handler opens its own connection from the "default" connection string, outside
             // the injected IDbContext and any transaction of its own.
