@@ -20,27 +20,27 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {          
                     if (ModulosDAO.Modulos.Any(x => x == "lms"))
                     {
-                        foreach (var aety in message.Itens)
+                        foreach (var item in message.Itens)
                         {
                             _dbContext.Execute(Queries.ExecutarProcedureUsuarioCursoStatusProg, new
                             {
-                                idUsuario = aety.IdUsuarioLogado,
+                                idUsuario = item.IdUsuarioLogado,
                                 idCurso = (int?)null,
                                 idTurma = (int?)null,
                                 IdTrilha = (int?)null
                             }, true); 
                         }
                     }
-                    foreach (var aety in message.Itens)
+                    foreach (var item in message.Itens)
                     {
                         // A null idCursoContexto is checked before the comparison, so both null
                         // and zero are skipped.
-                        if(aety.IdUsuarioLogado >0 && aety.idCursoContexto != null && aety.idCursoContexto > 0)
+                        if(item.IdUsuarioLogado >0 && item.idCursoContexto != null && item.idCursoContexto > 0)
                         {
                             _dbContext.Execute(Queries.ExecutarProcedureRelCursoOnlineUsuarioPend, new
                             {
-                                idUsuario = aety.IdUsuarioLogado,
-                                IdCursoOnline = aety.idCursoContexto,
+                                idUsuario = item.IdUsuarioLogado,
+                                IdCursoOnline = item.idCursoContexto,
                             }, true);
                         }
                 }
