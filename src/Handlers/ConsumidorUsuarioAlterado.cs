@@ -297,8 +297,8 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         {
             try
             {
-                var document = Calendario.ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
-                _dbContext.Execute(document, transaction: transaction);
+                var script = Calendario.ScriptParaAtualizacaoDoCalendarioDosUsuarios.MontarScriptParaAtualizacaoDoCalendarioDosUsuarios(message);
+                _dbContext.Execute(script, transaction: transaction);
             } catch(Exception) { throw; }
         }
 
