@@ -424,7 +424,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
 
             // Only rows that passed ValidateException are looked up. Rows whose user is not found
             // get an error here, so they also appear in the error spreadsheet.
-            rows.Items.Where(_ => !((ExcelDataRow)_).HasError).Cast<dynamic>().ForEach(row =>
+            rows.Items.Where(c => !c.HasError).Cast<dynamic>().ForEach(row =>
             {
                 string origem = row.Origem.ToString();
                 bool found = FindUser(origem, row.Valor.ToString());
