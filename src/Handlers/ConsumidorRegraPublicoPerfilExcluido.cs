@@ -62,7 +62,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
         /// Removes only open memberships of users whose Perfil equals the removed profile in a rule
         /// of this audience.
         /// </summary>
-        private int DeleteGroupFromRole(int id, string roles)
+        private int DeleteGroupFromRole(int id, string role)
         {
             return _dbContext.Execute(@"DELETE upa
                                  FROM Usuario u
@@ -76,7 +76,7 @@ namespace br.ixvanor.produto.mensagens.consumidor.Handlers
                                  JOIN UsuarioPublicoAlvo upa
                                    ON u.IdPessoa = upa.IdUsuario
                                 WHERE upa.IdPublicoAlvo = @IdPublico
-                                  AND upa.DataFinal IS NULL", new { IdPublico = id, Perfil = roles });
+                                  AND upa.DataFinal IS NULL", new { IdPublico = id, Perfil = role });
         }
 
         /// <summary>
