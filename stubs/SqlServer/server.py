@@ -1,7 +1,7 @@
 # A stand-in for SQL Server, NOT a SQL Server: it speaks enough of the TDS protocol for Mono's SqlClient,
 # keeps its tables in SQLite, runs plain statements there after a short list of T-SQL rewrites, records
 # stored-procedure calls without running them, and writes a journal line (JSON) for every request.
-# It never answers with data that did not come from its tables. See shared/sqlserver-stand-in.md.
+# It never answers with data that did not come from its tables. See README.md, Stand-ins.
 # Usage: python3 stubs/SqlServer/server.py PORT SQLITE_FILE JOURNAL_FILE SCHEMA_FILE
 import datetime as dt, decimal, itertools, json, re, socket, sqlite3, struct, sys, threading, traceback, uuid
 
